@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
-using CalvaNix.Core.Journal;
 using CalvaNix.Core.Model;
 using CalvaNix.Transport;
 using CalvaNix.Transport.Abstractions;

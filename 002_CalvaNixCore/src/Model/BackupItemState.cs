@@ -59,7 +59,7 @@ public sealed record BackupItemState
     /// <summary>True once the item no longer needs work or waiting — verified, or deliberately skipped.</summary>
     [JsonIgnore]
     public bool IsComplete =>
-        Status is ItemStatus.Verified or ItemStatus.Backed_up or ItemStatus.Skipped;
+        Status is ItemStatus.Verified or ItemStatus.Done or ItemStatus.Skipped;
 
     /// <summary>True once no further automatic attempt is made, whatever the outcome.</summary>
     [JsonIgnore]

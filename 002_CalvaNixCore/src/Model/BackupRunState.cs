@@ -100,7 +100,7 @@ public sealed record BackupRunState
 
         // Checks run worst first: any failed item, or a verification that failed or is missing,
         // outweighs warnings and licence skips.
-        if (Items.Any(i => i.Status == ItemStatus.Failed || i.Verification?.Status is VerificationStatus.Failed or VerificationStatus.Missing))
+        if (Items.Any(i => i.Status == ItemStatus.Failed || i.Verification?.Status is VerificationStatus.Problem or VerificationStatus.Missing))
             return OutcomeStatus.Problem;
 
         return Items.Any(i => i.Status == ItemStatus.Warning || i.IsSkippedForLicence)

@@ -28,7 +28,7 @@ public sealed record ConnectionProfile
   public string? InitialLocalPath { get; init; }
   public string? SshConfigAlias { get; init; }
   public IReadOnlyList<RemoteShortcut> Shortcuts { get; init; } = [];
-  public CapabilitySet Capabilities { get; init; } = CapabilitySet.None;
+  public CapabilitySet? Capabilities { get; init; }
   public DateTimeOffset CreatedAt { get; init; } = DateTimeOffset.UtcNow;
 
   /// <summary>When the server last refused the login; null if it has not.</summary>

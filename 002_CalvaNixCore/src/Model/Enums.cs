@@ -21,12 +21,15 @@ public enum BackupItemKind
 public enum ItemStatus { Pending, Running, Done, Verified, Warning, Failed, Skipped }
 /// <summary>
 /// The default is NotStarted, so a freshly created run never reads as Running or Failed.
+/// Completed covers a run whose items all verified, warnings included; Abandoned is an unfinished
+/// run that will not be resumed.
 /// </summary>
-public enum RunStatus { NotStarted, Running, Interrupted, Completed, CompletedWithProblems, Failed, Cancelled }
+public enum RunStatus { NotStarted, Running, Interrupted, Completed, CompletedWithProblems, Failed, Cancelled, Abandoned }
 /// <summary>
 /// NotVerified comes first, so anything not yet checked defaults to it rather than to Ok.
+/// NothingToVerify passes vacuously: the item had nothing to check (an empty folder, no databases).
 /// </summary>
-public enum VerificationStatus { NotVerified, Ok, OkApprox, Problem, Missing }
+public enum VerificationStatus { NotVerified, Ok, OkApprox, Problem, Missing, NothingToVerify }
 public enum DatabaseEngine { MariaDb, Postgres, Sqlite }
 public enum DatabaseAccessKind { ConfigFile, ServerSocket, SqliteFiles }
 /// <summary>

@@ -15,9 +15,9 @@ public sealed record VerificationResult(
     long? Expected = null,
     long? Actual = null)
 {
-    /// <summary>True for <see cref="VerificationStatus.Verified"/> and vacuous statuses.</summary>
+    /// <summary>True for <see cref="VerificationStatus.Ok"/> and vacuous statuses.</summary>
     [JsonIgnore]
     public bool Passed =>
-        Status is VerificationStatus.Verified
+        Status is VerificationStatus.Ok
         or VerificationStatus.NothingToVerify;
 }

@@ -45,7 +45,7 @@ public static class CatchUpRule
     /// and left a snapshot.
     /// </summary>
     public static bool Covered(RunOutcome outcome) =>
-        outcome.Status is RunStatus.Succeeded or RunStatus.CompletedWithWarnings &&
+        outcome.Status is RunStatus.Completed &&
         outcome.SnapshotId != null;
 
     /// <summary>

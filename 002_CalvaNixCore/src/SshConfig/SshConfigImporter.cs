@@ -27,7 +27,7 @@ public static class SshConfigImporter
             // The first IdentityFile that exists is THE resolvable one (keeping the profile key-capable
             // if one path is stale); when NONE exist the host falls back to password and gets a notice.
             var keyPath = entry.IdentityFiles.FirstOrDefault(fileExists);
-            var auth = keyPath is not null ? AuthMethod.KeyFile : AuthMethod.Password;
+            var auth = keyPath is not null ? AuthMethod.PrivateKey : AuthMethod.Password;
             // A host with no IdentityFile at all also gets password auth, but without a notice,
             // since nothing was missing.
             if (keyPath is null && entry.IdentityFiles.Count > 0)

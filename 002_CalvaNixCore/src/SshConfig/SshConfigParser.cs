@@ -36,7 +36,7 @@ public static partial class SshConfigParser
 
         var context = new ParseContext(baseDirectory, fileReader, home);
         var blocks = new List<SshConfigBlock>();
-        var global = new SshConfigBlock(["*"], isMatch: false);
+        var global = new SshConfigBlock(["*"], isMatchBlock: false);
         ParseInto(text, blocks, global, context, depth: 0);
         // The synthetic "*" block collects directives that appear before any Host or Match line;
         // it is placed first only when it holds something, so an empty preamble adds no block.
@@ -73,11 +73,11 @@ public static partial class SshConfigParser
             switch (key)
             {
                 case "host":
-                    current = new SshConfigBlock(SplitArguments(value), isMatch: false);
+                    current = new SshConfigBlock(SplitArguments(value), isMatchBlock: false);
                     blocks.Add(current);
                     break;
                 case "match":
-                    current = new SshConfigBlock(SplitArguments(value), isMatch: true);
+                    current = new SshConfigBlock(SplitArguments(value), isMatchBlock: true);
                     blocks.Add(current);
                     break;
                 case "include":

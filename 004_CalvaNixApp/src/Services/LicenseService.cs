@@ -73,7 +73,7 @@ public sealed class LicenseService : ILicenseService
             Load();
             return _license is null
                 ? LicenseState.Decide(_builtIn, _today(), _buildReleased, _builtIn is not null)
-                : LicenseState.Decide(_license, _today(), _buildReleased, trial: false);
+                : LicenseState.Decide(_license, _today(), _buildReleased, builtIn: false);
         }
     }
 
@@ -92,7 +92,7 @@ public sealed class LicenseService : ILicenseService
         // The verifier has already accepted the text, so the parse is taken to succeed; the key is
         // stored in its formatted form so later starts read back the same text.
         var parts = LicenseKey.Parse(keyText, out _);
-        var formatted = LicenseKey.Format(parts!.Value.Payload, parts.Value.Signature);
+        var formatted = LicenseKey.Format(parts!.Payload, parts.Signature);
         // The secret and the fields change together under the gate, so a reader never sees a new
         // licence with old key text.
         lock (_gate)

@@ -1,7 +1,6 @@
 using CalvaNix.App.Infrastructure;
 using CalvaNix.App.Services;
 using CalvaNix.Core.Settings;
-using CalvaNix.Core.Storage;
 using CalvaNix.Storage.Offsite;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

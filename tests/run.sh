@@ -1,0 +1,25 @@
+#!/usr/bin/env bash
+# Builds and tests the whole solution on a clean Linux machine: installs the servers and tools
+# the tests start when they are missing, puts restic in place, then runs dotnet test.
+set -euo pipefail
+root="$(cd "$(dirname "$0")/.." && pwd)"
+cd "$root"
+
+packages=(openssh-server openssh-client proftpd-basic proftpd-mod-crypto mariadb-server mariadb-client
+  postgresql sqlite3 apache2 tar gzip coreutils findutils openssl)
+missing=()
+for p in "${packages[@]}"; do
+  dpkg-query -W -f='${Status}' "$p" 2>/dev/null | grep -q "install ok installed" || missing+=("$p")
+done
+if [ ${#missing[@]} -gt 0 ]; then
+  export DEBIAN_FRONTEND=noninteractive
+  apt-get update -qq
+  # Keep packaged daemons from starting on install: the tests start their own on loopback.
+  printf '#!/bin/sh\nexit 101\n' > /usr/sbin/policy-rc.d && chmod +x /usr/sbin/policy-rc.d
+  apt-get install -y -qq --no-install-recommends "${missing[@]}" >/dev/null
+  rm -f /usr/sbin/policy-rc.d
+fi
+
+bash tools/restic/fetch.sh >/dev/null
+
+dotnet test CalvaNix.sln --nologo -v q "$@"
