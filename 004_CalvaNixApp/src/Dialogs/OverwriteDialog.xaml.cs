@@ -30,7 +30,7 @@ public partial class OverwriteDialog : Window
 
     private void OnSkipClick(object sender, RoutedEventArgs e)
     {
-        Decision = OverwriteDecision.SkipExisting;
+        Decision = OverwriteDecision.Skip;
         DialogResult = true;
     }
 

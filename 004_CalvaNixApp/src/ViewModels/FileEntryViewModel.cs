@@ -20,7 +20,7 @@ public sealed partial class FileEntryViewModel : ObservableObject
     /// Symbolic links count as navigable because they may point at a folder, but IsDirectory stays
     /// false for them.
     /// </summary>
-    public bool IsNavigable => Entry.Kind is EntryKind.Directory or EntryKind.SymbolicLink;
+    public bool IsNavigable => Entry.Kind is EntryKind.Directory or EntryKind.Symlink;
     public bool Hidden => Entry.Hidden;
 
     /// <summary>
@@ -37,7 +37,7 @@ public sealed partial class FileEntryViewModel : ObservableObject
     public string Glyph => Entry.Kind switch
     {
         EntryKind.Directory => "\uE8B7",   // folder
-        EntryKind.SymbolicLink => "\uE157", // link
+        EntryKind.Symlink => "\uE157", // link
         EntryKind.File => "\uE873",
         _ => "\uE8B6",
     };

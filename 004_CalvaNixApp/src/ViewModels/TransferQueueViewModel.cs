@@ -90,7 +90,7 @@ public sealed partial class TransferQueueViewModel : ObservableObject
         // Counts are recomputed from every row on each change, so they never drift from the rows
         // themselves.
         var running = Items.Count(i => i.State == TransferState.Running);
-        var waiting = Items.Count(i => i.State == TransferState.Waiting);
+        var waiting = Items.Count(i => i.State == TransferState.Queued);
         var failed = Items.Count(i => i.State == TransferState.Failed);
         var done = Items.Count(i => i.State == TransferState.Done);
 

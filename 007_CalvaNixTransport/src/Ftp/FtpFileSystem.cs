@@ -64,7 +64,7 @@ public sealed class FtpFileSystem : IFileSystem
     public Task<RemoteEntry?> StatAsync(string path, CancellationToken cancellationToken) =>
         RunAsync<RemoteEntry?>(path, async () =>
         {
-            var info = await _client.GetObjectInfo(path, dataConnection: true, cancellationToken).ConfigureAwait(false);
+            var info = await _client.GetObjectInfo(path, dateModified: true, cancellationToken).ConfigureAwait(false);
             // A missing object yields null rather than an exception, so callers can test for
             // absence without catching.
             return info is null ? null : ToEntry(info, Core.Paths.RemotePath.GetParent(path));
@@ -200,7 +200,7 @@ public sealed class FtpFileSystem : IFileSystem
         var kind = item.Type switch
         {
             FtpObjectType.Directory => EntryKind.Directory,
-            FtpObjectType.Link => EntryKind.SymbolicLink,
+            FtpObjectType.Link => EntryKind.Symlink,
             _ => EntryKind.File,
         };
 

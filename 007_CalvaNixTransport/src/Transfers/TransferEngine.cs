@@ -404,7 +404,7 @@ public sealed class TransferEngine : IAsyncDisposable
                 // truncated file under the real name.
                 partial = item.TargetPath + PartialSuffix;
                 await FileSystemOperations.EnsureRemoteDirectoryAsync(
-                    remote, TransferPlanner.ParentOf(item.TargetPath, remoteMode: true), knownDirectories, cancellationToken)
+                    remote, TransferPlanner.ParentOf(item.TargetPath, remote: true), knownDirectories, cancellationToken)
                     .ConfigureAwait(false);
                 await using (var source = new FileStream(
                                  item.SourcePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete,
@@ -421,7 +421,7 @@ public sealed class TransferEngine : IAsyncDisposable
             else
             {
                 partial = item.TargetPath + PartialSuffix;
-                Directory.CreateDirectory(TransferPlanner.ParentOf(item.TargetPath, remoteMode: false));
+                Directory.CreateDirectory(TransferPlanner.ParentOf(item.TargetPath, remote: false));
                 await using (var destination = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None,
                                  LocalBufferSize, useAsync: true))
                 {
