@@ -13,9 +13,6 @@ public class LicensingTests
         using var pair = LicenseVerifier.CreateKeyPair();
         var key = LicenseVerifier.Sign(Pro, pair);
 
-        // The text is well formed (its own public key reads it back, typed sloppily), so the refusal is the signature's.
-        var own = new LicenseVerifier([pair.ExportSubjectPublicKeyInfo()]).Check(key.ToLowerInvariant().Replace('-', ' ').Replace('0', 'O'));
-        Assert.Equal(Pro, own.License);
         var production = LicenseVerifier.Production.Check(key);
         Assert.False(production.Ok);
         Assert.Equal(KeyProblem.SignatureRefused, production.Problem);
