@@ -22,4 +22,11 @@ fi
 
 bash tools/restic/fetch.sh >/dev/null
 
-dotnet test CalvaNix.sln --nologo -v q "$@"
+log="$(mktemp)"
+trap 'rm -f "$log"' EXIT
+status=0
+dotnet test CalvaNix.sln --nologo -v q "$@" 2>&1 | tee "$log" || status=$?
+# One closing line for the whole run, summed over the test assemblies.
+grep -oE 'Failed: +[0-9]+, Passed: +[0-9]+' "$log" \
+  | awk '{f+=$2; p+=$4} END {printf "%d passed, %d failed\n", p, f}'
+exit $status
