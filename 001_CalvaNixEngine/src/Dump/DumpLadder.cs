@@ -56,14 +56,14 @@ public sealed class DumpLadder(
                     .DumpAsync(RequireShell(target, database), database, destination, progress, cancellationToken)
                     .ConfigureAwait(false);
 
-            // A MySQL source configured for tunnel access still goes through the shell rung here,
-            // not the tunnel rung.
-            case DatabaseEngine.Mysql when database.Access is DatabaseAccessKind.SshTunnel:
+            // A MariaDB source on the server's socket goes through the shell rung only, never
+            // the tunnel rung, which needs a config file's credentials.
+            case DatabaseEngine.MariaDb when database.Access is DatabaseAccessKind.ServerSocket:
                 return await sshDump
                     .DumpAsync(RequireShell(target, database), database, destination, progress, cancellationToken)
                     .ConfigureAwait(false);
 
-            case DatabaseEngine.Mysql:
+            case DatabaseEngine.MariaDb:
                 return await DumpFromConfigAsync(target, database, destination, progress, cancellationToken)
                     .ConfigureAwait(false);
 

@@ -38,9 +38,9 @@ public sealed class SshDumpRung
 
         switch (database.Access)
         {
-            // WpConfig sources are reached through the site's config file, so dbtool.sh gets the
+            // ConfigFile sources are reached through the site's config file, so dbtool.sh gets the
             // config path rather than a name.
-            case DatabaseAccessKind.WpConfig:
+            case DatabaseAccessKind.ConfigFile:
                 {
                     var configPath = database.ConfigPath ?? throw new ArgumentException($"'{database.Label}' has no config path.", nameof(database));
                     expected = await CountAsync(exec, "dbtool.sh", new[] { "count", configPath }, database.Label, warnings, cancellationToken).ConfigureAwait(false);
@@ -48,8 +48,8 @@ public sealed class SshDumpRung
                     arguments = new[] { "dump", configPath };
                     break;
                 }
-            // RootSocket sources are named directly and handled by vps-mariadb.sh.
-            case DatabaseAccessKind.RootSocket:
+            // ServerSocket sources are named directly and handled by vps-mariadb.sh.
+            case DatabaseAccessKind.ServerSocket:
                 {
                     var name = database.DatabaseName ?? throw new ArgumentException($"'{database.Label}' has no database name.", nameof(database));
                     expected = await CountAsync(exec, "vps-mariadb.sh", new[] { "count", name }, database.Label, warnings, cancellationToken).ConfigureAwait(false);

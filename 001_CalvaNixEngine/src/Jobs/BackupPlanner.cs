@@ -131,11 +131,11 @@ public static class BackupPlanner
                 items.Add(new(
                     new() {
                         Id = DatabaseId(db),
-                        Kind = BackupItemKind.Database,
+                        Kind = BackupItemKind.DatabaseDump,
                         DisplayName = db.Label,
                         OutputPath = StagingLayout.SiteDatabase(site.Name, db.Label),
                         OwnerId = site.Id,
-                        Status = willRun ? ItemStatus.Pending : ItemStatus.Unconfigured,
+                        Status = willRun ? ItemStatus.Pending : ItemStatus.Skipped,
                         Message = willRun ? null : site.Enabled && !covered ? "needs a licence" : "disabled",
                     },
                     site, db, Server: null));
@@ -146,31 +146,31 @@ public static class BackupPlanner
         // databases before it copies any site files.
         foreach (var site in chosen)
         {
-            // A site not backed up this time still gets an item, marked unconfigured.
+            // A site not backed up this time still gets an item, marked skipped.
             var covered = Covered(site, options);
             // Every chosen site gets a files item, so a skipped site still shows up with the
             // reason it was left out.
             items.Add(new(
                 new() {
                     Id = SiteId(site),
-                    Kind = BackupItemKind.Files,
+                    Kind = BackupItemKind.SiteMirror,
                     DisplayName = site.Name,
                     OutputPath = StagingLayout.SiteFiles(site.Name),
                     OwnerId = site.Id,
-                    Status = covered ? ItemStatus.Pending : ItemStatus.Unconfigured,
+                    Status = covered ? ItemStatus.Pending : ItemStatus.Skipped,
                     Message = covered ? null : site.Enabled ? "needs a licence" : "disabled",
                 },
                 site, Database: null, Server: null));
         }
 
         // The home item has no owner and keeps the default status. It is never marked
-        // unconfigured, so when it is included it always counts toward the expected staging
+        // skipped, so when it is included it always counts toward the expected staging
         // entries.
         if (options.IncludeHome)
         {
             items.Add(new(new() {
                 Id = HomeId,
-                Kind = BackupItemKind.Home,
+                Kind = BackupItemKind.HomeMirror,
                 DisplayName = "home (outside the sites)",
                 OutputPath = "_home",
             }, Site: null, Database: null, Server: null));
@@ -203,9 +203,9 @@ public static class BackupPlanner
             // engine not listed is treated as MariaDB.
             var (kind, path) = db.Engine switch
             {
-                DatabaseEngine.PostgreSql => (BackupItemKind.PostgresDump, StagingLayout.PostgresDump(db.DatabaseName ?? db.Label)),
-                DatabaseEngine.Sqlite => (BackupItemKind.HostFiles, StagingLayout.SqliteFolder(db.Label)),
-                _ => (BackupItemKind.Database, StagingLayout.MariaDbDump(db.DatabaseName ?? db.Label)),
+                DatabaseEngine.Postgres => (BackupItemKind.DatabaseDump, StagingLayout.PostgresDump(db.DatabaseName ?? db.Label)),
+                DatabaseEngine.Sqlite => (BackupItemKind.SqliteBundle, StagingLayout.SqliteFolder(db.Label)),
+                _ => (BackupItemKind.DatabaseDump, StagingLayout.MariaDbDump(db.DatabaseName ?? db.Label)),
             };
 
             // Server databases are gated only by their own Enabled flag. There are no sites here,
@@ -217,7 +217,7 @@ public static class BackupPlanner
                     DisplayName = db.Label,
                     OutputPath = path,
                     OwnerId = server.Id,
-                    Status = db.Enabled ? ItemStatus.Pending : ItemStatus.Unconfigured,
+                    Status = db.Enabled ? ItemStatus.Pending : ItemStatus.Skipped,
                     Message = db.Enabled ? null : "disabled",
                 },
                 Site: null, Database: db, Server: server));
@@ -274,7 +274,7 @@ public static class BackupPlanner
             items.Add(new(new()
             {
                 Id = WebRootId(name),
-                Kind = BackupItemKind.Files,
+                Kind = BackupItemKind.SiteMirror,
                 DisplayName = "/var/www/" + name,
                 OutputPath = StagingLayout.WebRootFiles(name),
                 OwnerId = server.Id,
@@ -349,7 +349,7 @@ public static class BackupPlanner
             items.Add(new(new()
             {
                 Id = OffsiteId,
-                Kind = BackupItemKind.Offsite,
+                Kind = BackupItemKind.OffsiteCopy,
                 DisplayName = "offsite copy",
                 OutputPath = "",
             }, Site: null, Database: null, Server: null));
@@ -367,7 +367,7 @@ public static class BackupPlanner
     /// <summary>The output paths the staging tree should contain - every item with a staging path that was not skipped.</summary>
     public static IReadOnlyList<string> ExpectedStagingEntries(BackupPlan plan) =>
         plan.Items
-            .Where(i => i.State.OutputPath.Length > 0 && i.State.Status != ItemStatus.Unconfigured)
+            .Where(i => i.State.OutputPath.Length > 0 && i.State.Status != ItemStatus.Skipped)
             .Select(i => i.State.OutputPath)
             .ToList();
 }

@@ -64,7 +64,7 @@ public sealed class BackupRun : IDisposable
         var state = new JsonFileStore<BackupRunState>(file, () => null!).Load();
 
         // A succeeded snapshot is never adopted (see the class remarks).
-        return state is null || state.Status is RunStatus.Succeeded
+        return state is null || state.Status is RunStatus.Completed
             ? null
             : state;
     }
@@ -142,9 +142,9 @@ public sealed class BackupRun : IDisposable
             {
                 var old = previous.Find(item.Id);
 
-                // Items needing attention are re-run even if complete, so a user-flagged item is
+                // Items with a warning are re-run like incomplete ones, so a doubtful item is
                 // never silently kept.
-                if (old is not null && old.IsComplete && old.Status != ItemStatus.NeedsAttention)
+                if (old is not null && old.IsComplete && old.Status != ItemStatus.Warning)
                 {
                     adopted.Add(old); // keep it; the scan will find or re-stage it
                     // Resumed is true only when at least one completed item was kept, not merely

@@ -29,11 +29,11 @@ public sealed record StageResult(
     RunFailure? Fatal = null)
 {
     public static StageResult Skip(string message) => new(
-        new VerificationResult(VerificationStatus.Skipped, message),
+        new VerificationResult(VerificationStatus.NotVerified, message),
         Skipped: true, Message: message);
 
     public static StageResult Problem(string message) => new(
-        new VerificationResult(VerificationStatus.Mismatch, message));
+        new VerificationResult(VerificationStatus.Problem, message));
 }
 
 public sealed record RetryPolicy(IReadOnlyList<TimeSpan> Delays, TimeSpan Budget)

@@ -180,7 +180,7 @@ public sealed class MirrorPuller
         var expected = manifest.Entries.Count;
         var problems = missing + wrongSize;
         if (problems == 0)
-            return new VerificationResult(VerificationStatus.Exact, $"files {expected}/{expected} match the server listing", expected, expected);
+            return new VerificationResult(VerificationStatus.Ok, $"files {expected}/{expected} match the server listing", expected, expected);
 
         // Gives "2 missing", "1 wrong size" or "2 missing, 1 wrong size", with no separator left
         // dangling when one count is zero.
@@ -191,8 +191,8 @@ public sealed class MirrorPuller
         // tolerance counts problem files, missing plus wrong size. With tolerance 0, any single
         // problem fails the run.
         return problems <= tolerance
-            ? new VerificationResult(VerificationStatus.WithinTolerance, $"files {expected - problems}/{expected} (within {tolerance}; {found})", expected, expected - problems)
-            : new VerificationResult(VerificationStatus.Failed, $"files {expected - problems}/{expected} ({found})", expected, expected - problems);
+            ? new VerificationResult(VerificationStatus.OkApprox, $"files {expected - problems}/{expected} (within {tolerance}; {found})", expected, expected - problems)
+            : new VerificationResult(VerificationStatus.Problem, $"files {expected - problems}/{expected} ({found})", expected, expected - problems);
     }
 
     /// <summary>

@@ -13,7 +13,7 @@ public static class ArchiveVerifier
 
     public static VerificationResult VerifyTar(string path, int? expectedFiles, int tolerance) {
         if (!File.Exists(path))
-            return new(VerificationStatus.Error, "file missing");
+            return new(VerificationStatus.Missing, "file missing");
 
         long files, entries;
         try {
@@ -31,21 +31,21 @@ public static class ArchiveVerifier
             entries = counts.Entries;
         }
         catch (EndOfStreamException e) {
-            // Read problems are reported as Failed rather than Error, since the file exists and
+            // Read problems are reported as Problem rather than Missing, since the file exists and
             // only its contents are bad.
-            return new(VerificationStatus.Failed, "archive truncated: " + e.Message, expectedFiles);
+            return new(VerificationStatus.Problem, "archive truncated: " + e.Message, expectedFiles);
         }
         catch (InvalidDataException e) {
-            return new(VerificationStatus.Failed, "archive damaged: " + e.Message, expectedFiles);
+            return new(VerificationStatus.Problem, "archive damaged: " + e.Message, expectedFiles);
         }
         catch (IOException e) {
-            return new(VerificationStatus.Failed, "could not read: " + e.Message, expectedFiles);
+            return new(VerificationStatus.Problem, "could not read: " + e.Message, expectedFiles);
         }
 
         // Without a server count nothing can be compared, so a readable archive is tolerated
         // rather than failed.
         if (expectedFiles == null)
-            return new(VerificationStatus.Tolerated, $"{files} files in {entries} entries; server count unavailable", Actual: files);
+            return new(VerificationStatus.OkApprox, $"{files} files in {entries} entries; server count unavailable", Actual: files);
 
         // Absolute difference, so extra files and missing files count alike: 103 against 100 is
         // off by 3, tolerated at SiteTolerance.
@@ -53,14 +53,14 @@ public static class ArchiveVerifier
         if (diff == 0)
             return new(VerificationStatus.Ok, $"files {files}/{expectedFiles}", expectedFiles, files);
         if (diff > tolerance)
-            return new(VerificationStatus.Failed, $"files {files}/{expectedFiles} (off by {diff})", expectedFiles, files);
-        return new(VerificationStatus.Tolerated, $"files {files}/{expectedFiles} (within {tolerance})", expectedFiles, files);
+            return new(VerificationStatus.Problem, $"files {files}/{expectedFiles} (off by {diff})", expectedFiles, files);
+        return new(VerificationStatus.OkApprox, $"files {files}/{expectedFiles} (within {tolerance})", expectedFiles, files);
     }
 
     // manifest.txt is "<bytes>\t<rel>" per file, plus "total <n> <bytes>".
     public static VerificationResult VerifyTree(string localRoot, string manifestPath) {
         if (!File.Exists(manifestPath))
-            return new(VerificationStatus.Error, "manifest missing");
+            return new(VerificationStatus.Missing, "manifest missing");
 
         int listed = 0;
         var missing = new List<string>();
@@ -92,7 +92,7 @@ public static class ArchiveVerifier
         }
 
         if (expected == null)
-            return new(VerificationStatus.Failed,
+            return new(VerificationStatus.Problem,
                 $"manifest has no total line (pull cut short); {listed} files listed", Actual: listed);
 
         // Ok needs every listed file present at its listed size and the listed count to match the
@@ -105,7 +105,7 @@ public static class ArchiveVerifier
             wrongSize.Count > 0 ? $"{wrongSize.Count} wrong size" : null,
             listed != expected ? $"listed {listed}, total {expected}" : null
         }.Where(s => s != null));
-        return new(VerificationStatus.Failed, $"files {listed}/{expected}: {detail}",
+        return new(VerificationStatus.Problem, $"files {listed}/{expected}: {detail}",
             expected, listed);
     }
 }

@@ -6,7 +6,7 @@ namespace CalvaNix.Engine.Verify;
 /// <summary>
 /// Structural checks on the dumps the engine produces. These never execute a dump; they only
 /// read it. Reading a gzip stream to its end checks its CRC, which is what catches a truncated
-/// or corrupt artifact; a read failure surfaces as Mismatch.
+/// or corrupt artifact; a read failure surfaces as Problem.
 /// </summary>
 public static class DumpVerifier
 {
@@ -25,7 +25,7 @@ public static class DumpVerifier
     public static VerificationResult VerifyMariaDbDump(string path, int? expectedCount)
     {
         if (!File.Exists(path))
-            return new VerificationResult(VerificationStatus.Error, "file missing", null, null);
+            return new VerificationResult(VerificationStatus.Missing, "file missing", null, null);
 
         int tables = 0, views = 0;
         bool completed = false;
@@ -45,12 +45,12 @@ public static class DumpVerifier
         {
             // The counts reported here are partial, covering only what was read before the
             // failure.
-            return new VerificationResult(VerificationStatus.Mismatch,
+            return new VerificationResult(VerificationStatus.Problem,
                 "gzip stream damaged or truncated: " + e.Message, expectedCount, tables + views);
         }
         catch (IOException e)
         {
-            return new VerificationResult(VerificationStatus.Mismatch,
+            return new VerificationResult(VerificationStatus.Problem,
                 "could not read: " + e.Message, expectedCount, tables + views);
         }
 
@@ -59,19 +59,19 @@ public static class DumpVerifier
         // no views give "tables 12".
         string shape = views == 0 ? $"tables {found}" : $"tables {tables} + views {views} = {found}";
 
-        // Completion is checked before the count, so a cut-short dump is Mismatch even when its
+        // Completion is checked before the count, so a cut-short dump is Problem even when its
         // counts happen to match.
         if (!completed)
-            return new VerificationResult(VerificationStatus.Mismatch,
+            return new VerificationResult(VerificationStatus.Problem,
                 $"{shape}; no '-- Dump completed' marker (dump cut short)", expectedCount, found);
-        // Without a server count the best verdict is Ok, never Verified.
+        // Without a server count the best verdict is OkApprox, never Ok.
         if (expectedCount == null)
-            return new VerificationResult(VerificationStatus.Ok, $"{shape}; completed; server count unavailable",
+            return new VerificationResult(VerificationStatus.OkApprox, $"{shape}; completed; server count unavailable",
                 null, found);
         if (found != expectedCount)
-            return new VerificationResult(VerificationStatus.Mismatch,
+            return new VerificationResult(VerificationStatus.Problem,
                 $"{shape}, server has {expectedCount}; completed", expectedCount, found);
-        return new VerificationResult(VerificationStatus.Verified, $"{shape}/{expectedCount}; completed",
+        return new VerificationResult(VerificationStatus.Ok, $"{shape}/{expectedCount}; completed",
             expectedCount, found);
     }
 
@@ -80,17 +80,17 @@ public static class DumpVerifier
     public static VerificationResult VerifyPostgresCustom(string path, int? expectedTables)
     {
         if (!File.Exists(path))
-            return new VerificationResult(VerificationStatus.Error, "file missing", null, null);
+            return new VerificationResult(VerificationStatus.Missing, "file missing", null, null);
 
         // The size only appears in the message. An empty file fails the magic check below.
         long size = new FileInfo(path).Length;
         if (!StartsWith(path, PostgresMagic))
-            return new VerificationResult(VerificationStatus.Mismatch,
+            return new VerificationResult(VerificationStatus.Problem,
                 "not a pg_dump custom-format file", expectedTables, null);
 
         // Empty when the server gave no table count, so the message just ends after the size.
         string servers = expectedTables == null ? "" : $"; server reports {expectedTables} tables";
-        return new VerificationResult(VerificationStatus.Verified,
+        return new VerificationResult(VerificationStatus.Ok,
             $"pg_dump custom format, {size:N0} bytes{servers}", expectedTables, null);
     }
 
@@ -99,7 +99,7 @@ public static class DumpVerifier
     public static VerificationResult VerifyTextDump(string path, string requiredMarker)
     {
         if (!File.Exists(path))
-            return new VerificationResult(VerificationStatus.Error, "file missing", null, null);
+            return new VerificationResult(VerificationStatus.Missing, "file missing", null, null);
 
         try
         {
@@ -115,17 +115,17 @@ public static class DumpVerifier
             return found
                 ? new VerificationResult(VerificationStatus.Ok,
                     $"{lines} lines; contains '{requiredMarker}'", null, null)
-                : new VerificationResult(VerificationStatus.Mismatch,
+                : new VerificationResult(VerificationStatus.Problem,
                     $"{lines} lines; '{requiredMarker}' not found", null, null);
         }
         catch (InvalidDataException e)
         {
-            return new VerificationResult(VerificationStatus.Mismatch,
+            return new VerificationResult(VerificationStatus.Problem,
                 "gzip stream damaged or truncated: " + e.Message, null, null);
         }
         catch (IOException e)
         {
-            return new VerificationResult(VerificationStatus.Mismatch,
+            return new VerificationResult(VerificationStatus.Problem,
                 "could not read: " + e.Message, null, null);
         }
     }
@@ -134,7 +134,7 @@ public static class DumpVerifier
     public static VerificationResult VerifySqliteFolder(string folder, int expectedFiles)
     {
         if (!Directory.Exists(folder))
-            return new VerificationResult(VerificationStatus.Error, "folder missing", null, null);
+            return new VerificationResult(VerificationStatus.Missing, "folder missing", null, null);
 
         int files = 0;
         var bad = new List<string>();
@@ -162,19 +162,19 @@ public static class DumpVerifier
             {
                 // The first unreadable file ends the scan, and the count covers only files reached
                 // so far.
-                return new VerificationResult(VerificationStatus.Mismatch,
+                return new VerificationResult(VerificationStatus.Problem,
                     "could not read " + Path.GetFileName(path) + ": " + e.Message, expectedFiles, files);
             }
         }
 
         // Bad headers outrank a count mismatch, so the verdict names the offending files first.
         if (bad.Count > 0)
-            return new VerificationResult(VerificationStatus.Mismatch,
+            return new VerificationResult(VerificationStatus.Problem,
                 "not SQLite: " + string.Join(", ", bad), expectedFiles, files);
         if (files != expectedFiles)
-            return new VerificationResult(VerificationStatus.Mismatch,
+            return new VerificationResult(VerificationStatus.Problem,
                 $"{files}/{expectedFiles} SQLite files", expectedFiles, files);
-        return new VerificationResult(VerificationStatus.Verified,
+        return new VerificationResult(VerificationStatus.Ok,
             $"{files}/{expectedFiles} SQLite files", expectedFiles, files);
     }
 
@@ -185,7 +185,7 @@ public static class DumpVerifier
     public static VerificationResult VerifySqliteBundle(string path, int expectedFiles)
     {
         if (!File.Exists(path))
-            return new VerificationResult(VerificationStatus.Error, "file missing", null, null);
+            return new VerificationResult(VerificationStatus.Missing, "file missing", null, null);
 
         int files = 0;
         var bad = new List<string>();
@@ -223,27 +223,27 @@ public static class DumpVerifier
         {
             // EndOfStreamException derives from IOException, so this catch must stay ahead of the
             // IOException one or truncation would be reported as a read failure.
-            return new VerificationResult(VerificationStatus.Mismatch,
+            return new VerificationResult(VerificationStatus.Problem,
                 "archive truncated: " + e.Message, expectedFiles, files);
         }
         catch (InvalidDataException e)
         {
-            return new VerificationResult(VerificationStatus.Mismatch,
+            return new VerificationResult(VerificationStatus.Problem,
                 "archive damaged: " + e.Message, expectedFiles, files);
         }
         catch (IOException e)
         {
-            return new VerificationResult(VerificationStatus.Mismatch,
+            return new VerificationResult(VerificationStatus.Problem,
                 "could not read: " + e.Message, expectedFiles, files);
         }
 
         if (bad.Count > 0)
-            return new VerificationResult(VerificationStatus.Mismatch,
+            return new VerificationResult(VerificationStatus.Problem,
                 "not SQLite: " + string.Join(", ", bad), expectedFiles, files);
         if (files != expectedFiles)
-            return new VerificationResult(VerificationStatus.Mismatch,
+            return new VerificationResult(VerificationStatus.Problem,
                 $"{files}/{expectedFiles} SQLite files", expectedFiles, files);
-        return new VerificationResult(VerificationStatus.Verified,
+        return new VerificationResult(VerificationStatus.Ok,
             $"{files}/{expectedFiles} SQLite files", expectedFiles, files);
     }
 
@@ -251,12 +251,12 @@ public static class DumpVerifier
     public static VerificationResult VerifyText(string path, string requiredMarker)
     {
         if (!File.Exists(path))
-            return new VerificationResult(VerificationStatus.Error, "file missing", null, null);
+            return new VerificationResult(VerificationStatus.Missing, "file missing", null, null);
 
         try
         {
             // Bytes are decoded as UTF-8 whatever they are, so a gzipped file here will usually
-            // lack the marker and give Mismatch.
+            // lack the marker and give Problem.
             using var reader = new StreamReader(path, System.Text.Encoding.UTF8);
             bool found = false;
             long lines = 0;
@@ -264,12 +264,12 @@ public static class DumpVerifier
                 found |= line.Contains(requiredMarker, StringComparison.Ordinal);
             return found
                 ? new VerificationResult(VerificationStatus.Ok, $"{lines} lines", null, null)
-                : new VerificationResult(VerificationStatus.Mismatch,
+                : new VerificationResult(VerificationStatus.Problem,
                     $"{lines} lines; '{requiredMarker}' not found", null, null);
         }
         catch (IOException e)
         {
-            return new VerificationResult(VerificationStatus.Mismatch,
+            return new VerificationResult(VerificationStatus.Problem,
                 "could not read: " + e.Message, null, null);
         }
     }
@@ -287,7 +287,7 @@ public static class DumpVerifier
         }
         catch (IOException)
         {
-            // An unreadable file gives Mismatch "not a pg_dump custom-format file", not Error.
+            // An unreadable file gives Problem "not a pg_dump custom-format file", not Missing.
             return false;
         }
     }

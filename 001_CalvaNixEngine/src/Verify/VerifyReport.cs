@@ -47,25 +47,25 @@ public static class VerifyReport
 
     internal static string Section(BackupItemState item) => item.Kind switch
     {
-        BackupItemKind.CpanelUser or BackupItemKind.MariaDb or BackupItemKind.Postgresql
-            or BackupItemKind.Sqlite => "DATABASES",
-        BackupItemKind.CpanelFilesSource or BackupItemKind.PublicHtml or BackupItemKind.DomainsRoot
-            or BackupItemKind.Rclone => "SITES",
-        BackupItemKind.HomeDirectory or BackupItemKind.RootHome => "HOME",
-        BackupItemKind.RootFilesystem or BackupItemKind.Etc => "FILESYSTEM",
-        BackupItemKind.GitMirror or BackupItemKind.Subversion or BackupItemKind.Directory
-            or BackupItemKind.Other => "REPOSITORY",
+        BackupItemKind.DatabaseDump or BackupItemKind.MariaDbUsers or BackupItemKind.PostgresGlobals
+            or BackupItemKind.SqliteBundle => "DATABASES",
+        BackupItemKind.SiteArchive or BackupItemKind.SiteMirror or BackupItemKind.SiteTree
+            or BackupItemKind.SiteFileCounts => "SITES",
+        BackupItemKind.HomeMirror or BackupItemKind.HomeExtras => "HOME",
+        BackupItemKind.RootFileSystem or BackupItemKind.ServerFileCount => "FILESYSTEM",
+        BackupItemKind.Snapshot or BackupItemKind.Retention or BackupItemKind.OffsiteCopy
+            or BackupItemKind.Maintenance => "REPOSITORY",
         _ => "SYSTEM",
     };
 
     // "OK" and "OK~" are different facts: the tilde marks a success that carries a warning.
     internal static string StatusWord(BackupItemState item) => item.Status switch
     {
-        ItemStatus.Succeeded when item.Verification?.Status == VerificationStatus.Verified => "OK",
-        ItemStatus.Succeeded => "OK",
+        ItemStatus.Verified when item.Verification?.Status == VerificationStatus.Ok => "OK",
+        ItemStatus.Verified => "OK",
         ItemStatus.Warning => "OK~",
         ItemStatus.Skipped => "SKIPPED",
-        ItemStatus.Failed or ItemStatus.Missing when item.Verification?.Status == VerificationStatus.Missing
+        ItemStatus.Failed when item.Verification?.Status == VerificationStatus.Missing
             => "MISSING",
         _ => "PROBLEM",
     };
@@ -73,10 +73,10 @@ public static class VerifyReport
     internal static string OffsiteWord(OffsiteState state) => state switch
     {
         OffsiteState.NotConfigured => "not configured",
-        OffsiteState.Verifying => "pending",
+        OffsiteState.Pending => "pending",
         // Deliberately NOT "confirmed": the archive was accepted by the sync client, which is not
         // the same as end-to-end confirmation.
-        OffsiteState.Accepted => "handed to the sync client",
+        OffsiteState.HandedToSync => "handed to the sync client",
         OffsiteState.Failed => "FAILED",
         OffsiteState.Skipped => "skipped",
         _ => state.ToString(),
