@@ -48,7 +48,7 @@ public sealed class OffsiteCopyStage : IRunStage
             { Apply = state => state with { Offsite = OffsiteState.NotConfigured } };
         if (context.Run.State.SnapshotId is null)
             return StageResult.Skip("no snapshot this run, nothing to copy") with
-            { Apply = state => state with { Offsite = OffsiteState.NotApplicable } };
+            { Apply = state => state with { Offsite = OffsiteState.Skipped } };
 
         var offsiteFolder = layout.OffsiteRepo;
         // A configured but absent repository is a failure rather than a skip, so the run turns
@@ -140,7 +140,7 @@ public sealed class OffsiteCopyStage : IRunStage
             // The snapshot count reported is after, the count measured before retention ran.
             return new StageResult(new VerificationResult(VerificationStatus.Ok, summary, null, after),
                 grown, warnings) with
-            { Apply = state => state with { Offsite = OffsiteState.Ok } };
+            { Apply = state => state with { Offsite = OffsiteState.HandedToSync } };
         }
         catch (ResticException ex)
         {

@@ -97,7 +97,7 @@ public sealed class RetentionStage : IRunStage
             // The bytes figure is zero because forgetting without a prune adds nothing and frees
             // nothing yet.
             return new StageResult(
-                    new VerificationResult(VerificationStatus.Passed, summary, null, kept),
+                    new VerificationResult(VerificationStatus.Ok, summary, null, kept),
                     0L, warnings);
         }
         catch (ResticException exception)

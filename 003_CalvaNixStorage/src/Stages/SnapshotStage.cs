@@ -122,7 +122,7 @@ public sealed class SnapshotStage : IRunStage
 
             // Ids shorter than 8 characters are shown whole rather than throwing on the slice.
             var idShort = summary.SnapshotId.Length >= 8 ? summary.SnapshotId[..8] : summary.SnapshotId;
-            var verification = new VerificationResult(VerificationStatus.Passed,
+            var verification = new VerificationResult(VerificationStatus.Ok,
                 $"snapshot {idShort}: {summary.TotalFilesProcessed:N0} files, {summary.FilesNew:N0} new, "
                 + $"{summary.FilesChanged:N0} changed, {Bytes(summary.DataAdded)} added to the repository",
                 summary.TotalFilesProcessed, summary.TotalFilesProcessed);

@@ -48,7 +48,7 @@ public sealed class ExposedScanStage : IRunStage
 
     /// <summary>
     ///     The web roots this plan wrote, as mirrored on disk: the enabled sites that are not excluded in the scan
-    ///     settings, plus the home-directory items that belong to no site and write under www/.
+    ///     settings, plus the mirror items that belong to no site and write under www/.
     /// </summary>
     public static IReadOnlyList<ScanTarget> TargetsFor(BackupPlan plan, ScanSettings settings)
     {
@@ -74,10 +74,10 @@ public sealed class ExposedScanStage : IRunStage
             targets.Add(new ScanTarget(site.Id, site.Name, webRoot, UrlMapper.DomainFor(site.Name)));
         }
 
-        // Home-directory items that belong to no site but write under www/ are web roots too; they are scanned under
+        // Mirror items that belong to no site but write under www/ are web roots too; they are scanned under
         // the server's id, or an empty id when the plan has no server.
         foreach (var item in plan.Items.Where(i =>
-                     i.Kind == BackupItemKind.HomeDirectories && i.Site is null &&
+                     i.Kind == BackupItemKind.SiteMirror && i.Site is null &&
                      i.State.OutputPath.StartsWith("www/", StringComparison.Ordinal)))
         {
             var siteName = item.State.DisplayName;
@@ -173,11 +173,11 @@ public sealed class ExposedScanStage : IRunStage
             .Concat(notes).ToList();
 
         _logger.LogInformation("Exposed-file scan for {Name}: {Summary}", context.Plan.Name, summary);
-        // The status is Passed whether or not anything is reachable; reachable files surface only
+        // The status is Ok whether or not anything is reachable; reachable files surface only
         // as warnings.
         return new StageResult(
-            new VerificationResult(VerificationStatus.Passed, summary, files.Count, files.Count),
-            BytesTransferred: 0, Warnings: notesForStatus);
+            new VerificationResult(VerificationStatus.Ok, summary, files.Count, files.Count),
+            Bytes: 0, Warnings: notesForStatus);
     }
 
     /// <summary>Writes both report files into a run folder.</summary>

@@ -99,15 +99,15 @@ public sealed class Pusher
         // Only the first ignored path is reported, with a count of the rest, so a large ignore
         // list does not flood the activity feed.
         foreach (var path in plan.Ignored.Take(1))
-            Report(context, path, SyncAction.Skipped, 0,
+            Report(context, path, SyncAction.Ignored, 0,
                 plan.Ignored.Count != 1 ? $"and {plan.Ignored.Count - 1:N0} more ignored" : null, now);
 
         foreach (var path in plan.DeletionsNotMirrored)
-            Report(context, path, SyncAction.Deferred, 0,
+            Report(context, path, SyncAction.Skipped, 0,
                 "deleted here; deletions are not mirrored for this site", now);
 
         foreach (var path in plan.Deferred)
-            Report(context, path, SyncAction.Deferred, 0,
+            Report(context, path, SyncAction.Skipped, 0,
                 "in use; tried again after the next change", now);
 
         // The changes left for a watcher to carry into its next pass when the connection is lost.
@@ -142,7 +142,7 @@ public sealed class Pusher
             {
                 // A folder is on the server where this file should go.
                 failed++;
-                Report(context, upload.RelativePath, SyncAction.StorageFailure, 0,
+                Report(context, upload.RelativePath, SyncAction.Failed, 0,
                     "a directory with this name exists on the server", now);
                 continue;
             }
@@ -237,7 +237,7 @@ public sealed class Pusher
                 {
                     // Deleted or held by a writer between classification and now.
                     deferred++;
-                    Report(context, upload.RelativePath, SyncAction.Deferred, 0,
+                    Report(context, upload.RelativePath, SyncAction.Skipped, 0,
                            "in use; tried again after the next change", now);
                     continue;
                 }
@@ -301,7 +301,7 @@ public sealed class Pusher
                 failed++;
                 _logger.LogWarning("Push of {Path} failed: {Message}", upload.RelativePath,
                                    transferEx.Message);
-                Report(context, upload.RelativePath, SyncAction.StorageFailure, 0, transferEx.Message, now);
+                Report(context, upload.RelativePath, SyncAction.Failed, 0, transferEx.Message, now);
             }
         }
 
@@ -332,7 +332,7 @@ public sealed class Pusher
             catch (TransportException transportEx)
             {
                 failed++;
-                Report(context, path, SyncAction.StorageFailure, 0, transportEx.Message, now);
+                Report(context, path, SyncAction.Failed, 0, transportEx.Message, now);
             }
         }
 
