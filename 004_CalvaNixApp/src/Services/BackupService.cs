@@ -191,7 +191,7 @@ public sealed partial class BackupService : IBackupService
             if (_catalog.FindSite(site.Id) is not { } code) continue;
             // Copies count both clean and warned successes; the denominator leaves out skipped
             // items, e.g. 3 succeeded of 5 items with 1 skipped gives "3/4 OK".
-            var copies = mine.Count(i => i.Status is ItemStatus.Succeeded or ItemStatus.SucceededWithWarnings);
+            var copies = mine.Count(i => i.Status is ItemStatus.Verified or ItemStatus.Warning);
             var status = OutcomeFor(state, [.. mine, .. shared]);
             updated.Add(code with
             {
@@ -205,21 +205,21 @@ public sealed partial class BackupService : IBackupService
 
     /// <summary>The items no single website owns — the shared database and account-wide data — that a run covered. They belong to every run on the server, so they contribute to each scope's outcome and to none of their counts.</summary>
     internal static IReadOnlyList<BackupItemState> SharedItems(BackupRunState state) =>
-        state.Items.Where(i => i.OwnerId is null && i.Kind is BackupItemKind.DatabaseDump or BackupItemKind.DatabaseUsers
-            or BackupItemKind.DatabaseGrants or BackupItemKind.EmailAccount).ToList();
+        state.Items.Where(i => i.OwnerId is null && i.Kind is BackupItemKind.DatabaseDump or BackupItemKind.MariaDbUsers
+            or BackupItemKind.PostgresGlobals or BackupItemKind.HomeExtras).ToList();
 
     internal static OutcomeStatus OutcomeFor(BackupRunState state, IReadOnlyList<BackupItemState> items)
     {
         // Order matters: unfinished beats failed, failed beats the early-stop check, and warnings
         // only downgrade an otherwise clean scope.
-        if (items.Any(i => !i.IsFinished)) return OutcomeStatus.InProgress;
-        if (items.Any(i => i.Status == ItemStatus.Failed)) return OutcomeStatus.Failed;
+        if (items.Any(i => !i.IsFinished)) return OutcomeStatus.Failed;
+        if (items.Any(i => i.Status == ItemStatus.Failed)) return OutcomeStatus.Problem;
         // a run that stopped early did not check what it had not reached: an empty scope is not evidence of nothing
-        if (state.Status is RunStatus.Cancelled or RunStatus.AuthFailed or RunStatus.Unreachable && items.All(i => i.Status == ItemStatus.Skipped))
-            return OutcomeStatus.InProgress;
-        // Warnings map to CompletedWithErrors, so a scope with only warned items is never reported
-        // as Success.
-        if (items.Any(i => i.Status == ItemStatus.SucceededWithWarnings)) return OutcomeStatus.CompletedWithErrors;
-        return OutcomeStatus.Success;
+        if (state.Status is RunStatus.Cancelled or RunStatus.Failed or RunStatus.Interrupted && items.All(i => i.Status == ItemStatus.Skipped))
+            return OutcomeStatus.Failed;
+        // Warnings map to Warning, so a scope with only warned items is never reported
+        // as Verified.
+        if (items.Any(i => i.Status == ItemStatus.Warning)) return OutcomeStatus.Warning;
+        return OutcomeStatus.Verified;
     }
 }

@@ -123,7 +123,7 @@ public sealed class DiscoveryService : IDiscoveryService
             // Only sites found on the server earlier and missing from this result are removed;
             // sites from any other source are kept even when discovery no longer sees them.
             var stale = _catalog.SitesFor(profile.Id)
-                .Where(s => s.Source == SiteSource.ServerUsed
+                .Where(s => s.Source == SiteSource.Detected
                     && merged.All(n => n.Id != s.Id))
                 .ToList();
 

@@ -74,12 +74,12 @@ public sealed class HeadlessRunner
 
     /// <summary>
     /// A null status, from no outcome at all, counts as a failure, like any status other than
-    /// Succeeded or Incomplete.
+    /// Completed or CompletedWithProblems.
     /// </summary>
     public static int ExitCodeFor(RunStatus? status) => status switch
     {
-        RunStatus.Succeeded => ExitOk,
-        RunStatus.Incomplete => ExitProblems,
+        RunStatus.Completed => ExitOk,
+        RunStatus.CompletedWithProblems => ExitProblems,
         _ => ExitFailed,
     };
 

@@ -85,7 +85,7 @@ public sealed partial class AddSiteViewModel : ObservableObject
             Name = Name.Trim(),
             RootPath = root.Length == 0 ? "/" : root,
             DocRoot = doc.Length == 0 ? null : (root.Length == 0 ? "/" : root) + "/" + doc,
-            Source = SiteSource.Configured,
+            Source = SiteSource.Manual,
         };
     }
 }

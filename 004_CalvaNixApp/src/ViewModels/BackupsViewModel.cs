@@ -108,10 +108,10 @@ public sealed partial class BackupsViewModel : ObservableObject
         }
 
         int running = state.Count(ItemStatus.Running);
-        int queued = state.Count(ItemStatus.Queued);
+        int queued = state.Count(ItemStatus.Pending);
         int failed = state.Count(ItemStatus.Failed);
-        // Uncertain counts as done alongside Verified; Landed, Failed and Queued do not.
-        int finished = state.Items.Count(i => i.Status is ItemStatus.Verified or ItemStatus.Uncertain);
+        // Warning counts as done alongside Verified; Done (not yet verified), Failed and Pending do not.
+        int finished = state.Items.Count(i => i.Status is ItemStatus.Verified or ItemStatus.Warning);
         // Skipped items leave the denominator, so 3 of 4 items with 1 skipped reads "3/3".
         int relevant = state.Items.Count(i => i.Status != ItemStatus.Skipped);
 
@@ -128,7 +128,7 @@ public sealed partial class BackupsViewModel : ObservableObject
                 + (state.Reconnects > 0 ? $", {state.Reconnects} reconnect(s)" : ""),
             RunStatus.Completed =>
                 $"{state.ConnectionName}: {state.Summary()}, all verified, finished {Formatting.LocalTime(state.FinishedAt)}",
-            RunStatus.CompletedWithIssues =>
+            RunStatus.CompletedWithProblems =>
                 $"{state.ConnectionName}: {state.Summary()}, {failed} problem(s), finished {Formatting.LocalTime(state.FinishedAt)}",
             RunStatus.Interrupted => $"{state.ConnectionName}: interrupted at {state.Summary()}; Back up now resumes it",
             RunStatus.Cancelled => $"{state.ConnectionName}: cancelled at {state.Summary()}; Back up now resumes it",
@@ -179,21 +179,21 @@ public sealed partial class BackupItemViewModel : ObservableObject
         KindText = state.Kind switch
         {
             BackupItemKind.DatabaseDump => "database",
-            BackupItemKind.SqliteBackup => "sqlite",
-            BackupItemKind.PostgresRoles => "users+grants",
+            BackupItemKind.SqliteBundle => "sqlite",
+            BackupItemKind.MariaDbUsers => "users+grants",
             BackupItemKind.PostgresGlobals => "pg globals",
             BackupItemKind.SystemInfo => "system info",
-            BackupItemKind.FilesList or BackupItemKind.HomeList => "file count",
+            BackupItemKind.SiteFileCounts or BackupItemKind.ServerFileCount => "file count",
             BackupItemKind.SiteArchive => "site archive",
             BackupItemKind.SiteMirror => "site mirror",
-            BackupItemKind.SiteFiles => "site files",
+            BackupItemKind.SiteTree => "site files",
             BackupItemKind.HomeExtras => "home extras",
             BackupItemKind.HomeMirror => "home mirror",
-            BackupItemKind.RootImage => "root image",
+            BackupItemKind.RootFileSystem => "root image",
             BackupItemKind.Snapshot => "snapshot",
             BackupItemKind.Retention => "retention",
             BackupItemKind.OffsiteCopy => "offsite copy",
-            BackupItemKind.ExposedFiles => "exposed files",
+            BackupItemKind.ExposedScan => "exposed files",
             _ => state.Kind.ToString(),
         };
         OutputPath = state.OutputPath;
@@ -204,11 +204,11 @@ public sealed partial class BackupItemViewModel : ObservableObject
 
     public string StatusText => Status switch
     {
-        ItemStatus.Queued => "queued",
+        ItemStatus.Pending => "queued",
         ItemStatus.Running => Attempts > 1 ? $"running (attempt {Attempts})" : "running",
-        ItemStatus.Landed => "landed",
+        ItemStatus.Done => "landed",
         ItemStatus.Verified => "verified",
-        ItemStatus.Uncertain => "verified ~",
+        ItemStatus.Warning => "verified ~",
         ItemStatus.Failed => "problem",
         ItemStatus.Skipped => "skipped",
         _ => Status.ToString(),
@@ -222,8 +222,8 @@ public sealed partial class BackupItemViewModel : ObservableObject
     public void Update(BackupItemState state)
     {
         // Exposed files offers Review only once verified and when its newest result is an issue report.
-        CanReview = state.Kind == BackupItemKind.ExposedFiles
-            && (state.Status is ItemStatus.Verified or ItemStatus.Uncertain)
+        CanReview = state.Kind == BackupItemKind.ExposedScan
+            && (state.Status is ItemStatus.Verified or ItemStatus.Warning)
             && (ReviewFolderHasReport?.Invoke() ?? false);
         Status = state.Status;
         Attempts = state.Attempts;

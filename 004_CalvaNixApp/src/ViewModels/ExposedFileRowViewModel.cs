@@ -39,8 +39,8 @@ public sealed partial class ExposedFileRowViewModel : ObservableObject
     {
         ExposedVerdict.Reachable => "Reachable",
         ExposedVerdict.Blocked => "Blocked",
-        ExposedVerdict.NotServed => "Not served",
-        ExposedVerdict.CatchAll => "Catch-all page",
+        ExposedVerdict.NotFound => "Not served",
+        ExposedVerdict.SoftNotFound => "Catch-all page",
         _ => "Unchecked" + (File.Detail is null ? string.Empty : ": " + File.Detail),
     };
 

@@ -30,7 +30,7 @@ public sealed partial class ImportCandidateViewModel : ObservableObject
 
     public string Alias => Profile.Name;
     public string Endpoint => Profile.Endpoint;
-    public string AuthText => Profile.Auth == AuthMethod.File ? "key" : "password (enter later)";
+    public string AuthText => Profile.Auth == AuthMethod.PrivateKey ? "key" : "password (enter later)";
 
     /// <summary>
     /// True for an entry that authenticates by password: ssh_config never holds a

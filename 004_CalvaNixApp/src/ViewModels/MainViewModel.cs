@@ -479,7 +479,7 @@ public sealed partial class MainViewModel : ObservableObject
                 ? $" · snapshot {state.SnapshotId[..8]}" : "";
             var offsite = state.Offsite switch
             {
-                OffsiteState.Deposited => $" · second copy {SecondCopyWords()}",
+                OffsiteState.HandedToSync => $" · second copy {SecondCopyWords()}",
                 OffsiteState.Failed => " · second copy FAILED",
                 _ => ""
             };
@@ -661,7 +661,7 @@ public sealed partial class MainViewModel : ObservableObject
         // in the queue.
         MarkNoticeSeen(key);
         // The wrong copy for its owner: the notice puts the download page in reach.
-        if (notice.Kind == LicenseNoticeKind.WrongCopyForOwner)
+        if (notice.Kind == LicenseNoticeKind.BuildAfterUpdates)
         {
             ShowNotice(LicenseWords.Notice(notice), "Download page",
                 action: () => Browser.Open("https://vendor.example/download/"));

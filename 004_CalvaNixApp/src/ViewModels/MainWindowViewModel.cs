@@ -103,7 +103,7 @@ public static class SyncBadge
     public static string TextFor(SiteSyncState state) => state switch
     {
         SiteSyncState.Off => "OFF",
-        SiteSyncState.Watching => "ON",
+        SiteSyncState.InSync => "ON",
         SiteSyncState.Pending => "PENDING",
         SiteSyncState.Pushing => "PUSHING",
         SiteSyncState.Paused => "PAUSED",
@@ -121,7 +121,7 @@ public static class SyncBadge
         {
             SiteSyncState.Off => profile is null ? "Insta sync is not set up for this site"
                                                  : "Insta sync is off" + target,
-            SiteSyncState.Watching => "Insta sync is on: in sync" + target,
+            SiteSyncState.InSync => "Insta sync is on: in sync" + target,
             SiteSyncState.Pending => "Insta sync: changes waiting for the quiet period" + target,
             SiteSyncState.Pushing => "Insta sync: pushing" + target,
             SiteSyncState.Paused => "Insta sync is paused" + target,

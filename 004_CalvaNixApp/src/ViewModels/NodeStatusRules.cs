@@ -14,7 +14,7 @@ public static class NodeStatusRules
 
     /// <summary>
     /// Maps the newest outcome to a lamp plus a sentence. A null outcome means no backup has run;
-    /// any status other than Ok, Warn or Error counts as an unfinished run and shows red.
+    /// any status other than Verified, Warning or Problem counts as an unfinished run and shows red.
     /// </summary>
     public static (NodeStatus Status, string Detail) For(BackupOutcome? outcome, DateTimeOffset now)
     {
@@ -28,11 +28,11 @@ public static class NodeStatusRules
         var summary = string.IsNullOrEmpty(outcome.Summary) ? string.Empty : $" ({outcome.Summary})";
         return outcome.Status switch
         {
-            OutcomeStatus.Ok when now - outcome.At > StaleAfter =>
+            OutcomeStatus.Verified when now - outcome.At > StaleAfter =>
                 (NodeStatus.Warn, $"Last verified backup {when}, older than {StaleAfter.TotalDays:F0} days{summary}"),
-            OutcomeStatus.Ok => (NodeStatus.Ok, "Verified " + when + summary),
-            OutcomeStatus.Warn => (NodeStatus.Warn, "Backed up " + when + " with warnings" + summary),
-            OutcomeStatus.Error => (NodeStatus.Error, "Problems in the backup of " + when + summary),
+            OutcomeStatus.Verified => (NodeStatus.Ok, "Verified " + when + summary),
+            OutcomeStatus.Warning => (NodeStatus.Warn, "Backed up " + when + " with warnings" + summary),
+            OutcomeStatus.Problem => (NodeStatus.Error, "Problems in the backup of " + when + summary),
             _ => (NodeStatus.Error, "Backup of " + when + " did not finish" + summary),
         };
     }

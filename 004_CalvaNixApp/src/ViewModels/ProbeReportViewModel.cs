@@ -77,7 +77,7 @@ public sealed partial class ProbeReportViewModel : ObservableObject
                 new("Tools found", caps.Tools.Count == 0 ? "none" : string.Join(", ", caps.Tools)),
                 new("Database dumps", caps.CanDumpMariaDb ? "server-side with mariadb-dump/mysqldump" : "no dump binary; tunnel method"),
                 new("Archive streaming", caps.CanStreamTar ? "tar + gzip available" : "no tar/gzip; per-file download"),
-                new("Site layout", caps.HasDomainsLayout ? $"~/domains detected, {Profile.Shortcuts.Count(s => s.Source == ShortcutSource.Discovered)} sites" : "no ~/domains layout"),
+                new("Site layout", caps.HasDomainsLayout ? $"~/domains detected, {Profile.Shortcuts.Count(s => s.Source == ShortcutSource.Detected)} sites" : "no ~/domains layout"),
             };
             return facts;
         }

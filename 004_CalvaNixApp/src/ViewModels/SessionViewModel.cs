@@ -867,7 +867,7 @@ public sealed partial class SessionViewModel : ObservableObject, IAsyncDisposabl
     {
         // The action pattern binds before &&, so the remaining conditions apply to all three
         // actions.
-        if (e.Action is SyncAction.Uploaded or SyncAction.UploadFailed or SyncAction.Conflict
+        if (e.Action is SyncAction.Pushed or SyncAction.Failed or SyncAction.Conflict
             && !Remote.HistoryMode && _sync.Profile(e.ProfileId) is { } profile)
         {
             var remote = profile.RemotePathFor(e.RelativePath);
@@ -876,7 +876,7 @@ public sealed partial class SessionViewModel : ObservableObject, IAsyncDisposabl
             {
                 row.StatusText = e.Action switch
                 {
-                    SyncAction.Uploaded => "Synced " + Formatting.Clock(e.At),
+                    SyncAction.Pushed => "Synced " + Formatting.Clock(e.At),
                     SyncAction.Conflict => "Sync conflict",
                     _ => "Sync failed",
                 };
@@ -905,10 +905,10 @@ public sealed partial class SessionViewModel : ObservableObject, IAsyncDisposabl
             SiteSyncState.Off => _bannerProfile.Enabled ? "off (repository not ready)" : "off",
             SiteSyncState.InSync => "in sync",
             SiteSyncState.Pending => "changes pending",
-            SiteSyncState.Syncing => "pushing…",
+            SiteSyncState.Pushing => "pushing…",
             SiteSyncState.Paused => "paused",
             SiteSyncState.Conflict => "conflict, see the Insta sync tab",
-            SiteSyncState.Faulted => "stopped: " + (_sync.ErrorFor(_bannerProfile.SiteId) ?? "error"),
+            SiteSyncState.Error => "stopped: " + (_sync.ErrorFor(_bannerProfile.SiteId) ?? "error"),
             _ => state.ToString(),
         };
         Local.SyncBannerText = $"Insta sync to {site?.Name ?? _bannerProfile.RemotePath}: {text} · {_sync.TotalsFor(_bannerProfile.Id).Pushed:N0} pushed";

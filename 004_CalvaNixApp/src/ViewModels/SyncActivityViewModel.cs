@@ -52,11 +52,11 @@ public sealed class SyncActivityViewModel
         {
             SyncAction.Pushed => "Pushed",
             SyncAction.Ignored => "Ignored",
-            SyncAction.Conflicted => "Conflict",
+            SyncAction.Conflict => "Conflict",
             SyncAction.Failed => "Failed",
-            SyncAction.Removed => "Deleted on server",
+            SyncAction.Deleted => "Deleted on server",
             SyncAction.Skipped => "Skipped",
-            SyncAction.Differed => "Compared",
+            SyncAction.Baseline => "Compared",
             _ => Activity.Action.ToString(),
         };
 

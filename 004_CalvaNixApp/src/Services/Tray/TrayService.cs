@@ -170,7 +170,7 @@ public sealed partial class TrayService : IDisposable
 			var assessment = HeartbeatRule.Assess(beat, recorded, now, Environment.ProcessId);
 			switch (assessment.Verdict)
 			{
-				case HeartbeatVerdict.InProgress:
+				case HeartbeatVerdict.RunningElsewhere:
 					// The run is still going: show it as running, with the item it says it is working on.
 					summary = summary with { Running = true };
 					_backupLine = assessment.Line;
@@ -195,7 +195,7 @@ public sealed partial class TrayService : IDisposable
 						summary = TrayText.Summarize(_lookup.NewestPerConnection(_profiles.All), now, ScheduledConnections());
 					}
 					break;
-				case HeartbeatVerdict.Stale:
+				case HeartbeatVerdict.Leftover:
 					// Nothing to record and nothing that needs reporting: just drop the pulse once it is well
 					// past its interval so it stops competing.
 					if (now - beat.At > HeartbeatFile.Interval * 2)

@@ -35,13 +35,13 @@ public static class TrayText
         if (running || syncPushing)
             return TrayState.Running;
 
-        if (lastStatus is RunStatus.Failed or RunStatus.Interrupted or RunStatus.Cancelled or RunStatus.Locked)
+        if (lastStatus is RunStatus.Failed or RunStatus.Interrupted or RunStatus.Cancelled or RunStatus.Abandoned)
             return TrayState.Error;
 
-        if (lastStatus == RunStatus.Warning)
+        if (lastStatus == RunStatus.CompletedWithProblems)
             return TrayState.Warning;
 
-        // Only reached when the newest status is neither failing nor Warning; a null lastAt
+        // Only reached when the newest status is neither failing nor CompletedWithProblems; a null lastAt
         // (nothing recorded) never ages into a warning.
         if (lastAt is { } at && now - at > StaleAfter)
             return TrayState.Warning;
@@ -64,9 +64,9 @@ public static class TrayText
         foreach (var outcome in newestPerConnection)
         {
             var status = outcome.Status;
-            if (status == RunStatus.InProgress)
+            if (status == RunStatus.Running)
             {
-                // An InProgress record younger than RunningLimit counts as a live run and is left
+                // A Running record younger than RunningLimit counts as a live run and is left
                 // out of the worst and stalest tallies entirely.
                 if (now - outcome.StartedAt <= RunOutcome.RunningLimit)
                 {
@@ -78,13 +78,13 @@ public static class TrayText
                 status = RunStatus.Failed;
             }
 
-            // Succeeded ranks 0, Warning 1 and every other status 2, so one failure outranks any
+            // Completed ranks 0, CompletedWithProblems 1 and every other status 2, so one failure outranks any
             // number of warnings; on ties the first outcome seen is kept.
             var rank = Rank(status);
             if (rank > worstRank)
             {
                 worstRank = rank;
-                // The copy carries the downgraded status, so an orphaned InProgress reaches
+                // The copy carries the downgraded status, so an orphaned Running reaches
                 // StateFor as Failed and shows as Error.
                 worst = outcome with { Status = status };
             }
@@ -104,13 +104,13 @@ public static class TrayText
     }
 
     /// <summary>
-    /// Partial maps to Warning; any status not listed, including ones added later, reads as Failed.
+    /// Warning maps to Completed, Problem to CompletedWithProblems; any status not listed, including ones added later, reads as Failed.
     /// </summary>
     public static RunStatus RunStatusFor(OutcomeStatus status) => status switch
     {
-        OutcomeStatus.Success => RunStatus.Succeeded,
-        OutcomeStatus.Warning => RunStatus.Warning,
-        OutcomeStatus.Partial => RunStatus.Warning,
+        OutcomeStatus.Verified => RunStatus.Completed,
+        OutcomeStatus.Warning => RunStatus.Completed,
+        OutcomeStatus.Problem => RunStatus.CompletedWithProblems,
         _ => RunStatus.Failed,
     };
 
@@ -130,15 +130,15 @@ public static class TrayText
         var summary = state.Summary();
         var offsite = state.Offsite switch
         {
-            OffsiteState.Copied => " Offsite copy handed to the sync folder.",
+            OffsiteState.HandedToSync => " Offsite copy handed to the sync folder.",
             OffsiteState.Failed => " Offsite copy FAILED.",
             _ => string.Empty,
         };
 
         return state.Status switch
         {
-            RunStatus.Succeeded => new ToastMessage("Backup finished: " + state.ConnectionName, summary + "." + offsite),
-            RunStatus.Warning => new ToastMessage("Backup finished with problems: " + state.ConnectionName, summary + ". Open the Backups tab for the details." + offsite, TrayState.Warning),
+            RunStatus.Completed => new ToastMessage("Backup finished: " + state.ConnectionName, summary + "." + offsite),
+            RunStatus.CompletedWithProblems => new ToastMessage("Backup finished with problems: " + state.ConnectionName, summary + ". Open the Backups tab for the details." + offsite, TrayState.Warning),
             RunStatus.Interrupted => new ToastMessage("Backup interrupted: " + state.ConnectionName, summary + ". It resumes with the next Back up now.", TrayState.Error),
             _ => new ToastMessage("Backup failed: " + state.ConnectionName, summary + ". Open the Log tab for the reason.", TrayState.Error),
         };
@@ -152,10 +152,10 @@ public static class TrayText
         var when = outcome.At.LocalDateTime.ToString("ddd HH:mm", CultureInfo.CurrentCulture);
         var headline = outcome.Status switch
         {
-            RunStatus.Warning => "Last backup of " + outcome.ConnectionName + " finished with problems",
+            RunStatus.CompletedWithProblems => "Last backup of " + outcome.ConnectionName + " finished with problems",
             RunStatus.Interrupted => "Last backup of " + outcome.ConnectionName + " was interrupted",
             RunStatus.Cancelled => "Last backup of " + outcome.ConnectionName + " was cancelled",
-            RunStatus.InProgress => "Last backup of " + outcome.ConnectionName + " did not finish",
+            RunStatus.Running => "Last backup of " + outcome.ConnectionName + " did not finish",
             _ => "Last backup of " + outcome.ConnectionName + " failed",
         };
 
@@ -163,8 +163,8 @@ public static class TrayText
         var detail = outcome.Summary;
         return new ToastMessage(
             headline,
-            when + ": " + (string.IsNullOrEmpty(detail) || outcome.Status == RunStatus.InProgress ? string.Empty : detail + ". ") + reason,
-            Icon: outcome.Status == RunStatus.Warning ? TrayState.Warning : TrayState.Error);
+            when + ": " + (string.IsNullOrEmpty(detail) || outcome.Status == RunStatus.Running ? string.Empty : detail + ". ") + reason,
+            Icon: outcome.Status == RunStatus.CompletedWithProblems ? TrayState.Warning : TrayState.Error);
     }
 
     public static ToastMessage ForCatchUp(TimeSpan? age) => new(
@@ -206,8 +206,8 @@ public static class TrayText
 
     private static int Rank(RunStatus status) => status switch
     {
-        RunStatus.Succeeded => 0,
-        RunStatus.Warning => 1,
+        RunStatus.Completed => 0,
+        RunStatus.CompletedWithProblems => 1,
         _ => 2,
     };
 }
