@@ -142,7 +142,7 @@ public sealed class BackupRun : IDisposable
             {
                 var old = previous.Find(item.Id);
 
-                // Items with a warning are re-run like incomplete ones, so a doubtful item is
+                // Items with a warning are re-run even if complete, so a doubtful item is
                 // never silently kept.
                 if (old is not null && old.IsComplete && old.Status != ItemStatus.Warning)
                 {

@@ -56,10 +56,10 @@ public sealed record BackupItemState
     [JsonIgnore]
     public bool IsSkippedForLicence => Status is ItemStatus.Skipped && Message is NeedsLicence;
 
-    /// <summary>True once the item no longer needs work or waiting — verified, or deliberately skipped.</summary>
+    /// <summary>True once the item no longer needs work or waiting — verified (with a warning too), or deliberately skipped.</summary>
     [JsonIgnore]
     public bool IsComplete =>
-        Status is ItemStatus.Verified or ItemStatus.Done or ItemStatus.Skipped;
+        Status is ItemStatus.Verified or ItemStatus.Warning or ItemStatus.Done or ItemStatus.Skipped;
 
     /// <summary>True once no further automatic attempt is made, whatever the outcome.</summary>
     [JsonIgnore]

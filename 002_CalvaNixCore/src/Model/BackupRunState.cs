@@ -47,7 +47,7 @@ public sealed record BackupRunState
     /// disagree.
     /// </summary>
     [JsonIgnore]
-    public bool IsFinished => Status is RunStatus.Completed or RunStatus.Failed or RunStatus.Interrupted or RunStatus.Abandoned;
+    public bool IsFinished => Status is RunStatus.Completed or RunStatus.CompletedWithProblems or RunStatus.Failed or RunStatus.Interrupted or RunStatus.Abandoned;
 
     /// <summary>Items not yet complete. Non-empty while a run is non-terminal means there is resumable work.</summary>
     [JsonIgnore]
@@ -94,7 +94,8 @@ public sealed record BackupRunState
     public OutcomeStatus Outcome()
     {
         // An unfinished run counts as failed here, so a run still in progress or abandoned midway
-        // never reads as a good backup; Completed and Abandoned pass on to the item checks.
+        // never reads as a good backup; Completed, CompletedWithProblems and Abandoned pass on to the
+        // item checks.
         if (!IsFinished || Status is RunStatus.Failed or RunStatus.Interrupted)
             return OutcomeStatus.Failed;
 

@@ -17,6 +17,8 @@ public enum BackupItemKind
 
 /// <summary>
 /// The first member is the default, so a new item reads Pending before any work starts.
+/// Done is backed up without a verification verdict; Warning passed with a doubt (an approximate count);
+/// Skipped is also an item the plan leaves out (disabled, or needs a licence).
 /// </summary>
 public enum ItemStatus { Pending, Running, Done, Verified, Warning, Failed, Skipped }
 /// <summary>
@@ -64,6 +66,9 @@ public enum SiteSyncState
 /// <summary>What a sync pass did with one path.</summary>
 public enum SyncAction { Pushed, Ignored, Conflict, Failed, Deleted, Skipped, Baseline }
 public enum ShortcutSource { Manual, Detected }
+/// <summary>
+/// Problem is a backup that finished with failed or unverified items; Failed one that did not finish.
+/// </summary>
 public enum OutcomeStatus { Verified, Warning, Problem, Failed }
 /// <summary>
 /// Unchecked is the default, so a path with no scan yet never shows a verdict.
