@@ -102,7 +102,8 @@ public static class FileSystemOperations
         {
             cancellationToken.ThrowIfCancellationRequested();
             await fileSystem.DeleteFileAsync(file, cancellationToken).ConfigureAwait(false);
-            progress?.Report(new DeleteProgress(++completed, total, file));
+            completed++;
+            progress?.Report(new DeleteProgress(completed, total, file));
         }
 
         // Reversing the breadth-first order deletes the deepest directories first, so each one is
@@ -111,10 +112,12 @@ public static class FileSystemOperations
         {
             cancellationToken.ThrowIfCancellationRequested();
             await fileSystem.DeleteDirectoryAsync(directories[i], cancellationToken).ConfigureAwait(false);
-            progress?.Report(new DeleteProgress(++completed, total, directories[i]));
+            completed++;
+            progress?.Report(new DeleteProgress(completed, total, directories[i]));
         }
         await fileSystem.DeleteDirectoryAsync(entry.FullPath, cancellationToken).ConfigureAwait(false);
-        progress?.Report(new DeleteProgress(++completed, total, entry.FullPath));
+        completed++;
+        progress?.Report(new DeleteProgress(completed, total, entry.FullPath));
         return completed;
     }
 

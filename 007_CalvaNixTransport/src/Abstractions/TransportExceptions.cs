@@ -17,8 +17,8 @@ public sealed class ServerBusyException(string message, TimeSpan retryAfter, Exc
 public sealed class AuthenticationFailedException(string message, Exception? inner = null) : TransportException(message, inner);
 
 /// <summary>The server's key is not the one pinned on first use.</summary>
-public sealed class HostKeyChangedException(string host, int port, string algorithm, string expectedFingerprint, string actualFingerprint)
-    : TransportException($"The host key of {host}:{port} changed: pinned SHA256:{expectedFingerprint}, presented {algorithm} SHA256:{actualFingerprint}.")
+public sealed class HostKeyChangedException(string host, int port, string algorithm, string expectedFingerprint, string actualFingerprint, Exception? inner = null)
+    : TransportException($"The host key of {host}:{port} changed: pinned SHA256:{expectedFingerprint}, presented {algorithm} SHA256:{actualFingerprint}.", inner)
 {
     public string Host { get; } = host;
     public int Port { get; } = port;

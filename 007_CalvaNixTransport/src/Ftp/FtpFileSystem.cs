@@ -56,6 +56,10 @@ public sealed class FtpFileSystem : IFileSystem
         RunAsync<IReadOnlyList<RemoteEntry>>(path, async () =>
         {
             var items = await _client.GetListing(path, FtpListOption.Auto, cancellationToken).ConfigureAwait(false);
+            // A missing folder lists as empty on many servers; it is reported as missing, as SFTP
+            // and the local disk do.
+            if (items.Length == 0 && !await _client.DirectoryExists(path, cancellationToken).ConfigureAwait(false))
+                throw new RemotePathNotFoundException(path);
             // Each listing item is given the requested path as its parent, so an item without a
             // full name gets one built from that path and its own name.
             return items.Select(i => ToEntry(i, path)).ToList();
@@ -64,6 +68,15 @@ public sealed class FtpFileSystem : IFileSystem
     public Task<RemoteEntry?> StatAsync(string path, CancellationToken cancellationToken) =>
         RunAsync<RemoteEntry?>(path, async () =>
         {
+            // GetObjectInfo needs MLST; without it the entry is looked up in its folder's listing.
+            if (!_client.HasFeature(FtpCapability.MLST))
+            {
+                var parent = Core.Paths.RemotePath.GetParent(path);
+                var name = Core.Paths.RemotePath.GetFileName(path);
+                var listed = await _client.GetListing(parent, FtpListOption.Auto, cancellationToken).ConfigureAwait(false);
+                return listed.FirstOrDefault(i => i.Name == name) is { } item ? ToEntry(item, parent) : null;
+            }
+
             var info = await _client.GetObjectInfo(path, dateModified: true, cancellationToken).ConfigureAwait(false);
             // A missing object yields null rather than an exception, so callers can test for
             // absence without catching.

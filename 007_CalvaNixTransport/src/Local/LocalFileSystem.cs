@@ -69,7 +69,7 @@ public sealed class LocalFileSystem : IFileSystem, IAsyncDisposable
             }
         }, cancellationToken);
 
-    public Task<RemoteEntry?> StatAsync(string path, CancellationToken cancellationToken)
+    public Task<RemoteEntry?> StatAsync(string path, CancellationToken cancellationToken = default)
     {
         // The directory check runs first; a path that is neither a directory nor a file yields
         // null rather than throwing.

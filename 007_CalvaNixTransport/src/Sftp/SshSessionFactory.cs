@@ -234,10 +234,7 @@ public sealed class SshSessionFactory
             // inside the block.
             var v = verification;
             throw new HostKeyChangedException(profile.Host, profile.Port, v.Presented.Algorithm,
-                v.Pinned?.FingerprintSha256 ?? "(none)", v.Presented.FingerprintSha256)
-            {
-                HelpLink = ex.Message,
-            };
+                v.Pinned?.FingerprintSha256 ?? "(none)", v.Presented.FingerprintSha256, ex);
         }
         catch (SshAuthenticationException ex)
         {

@@ -77,7 +77,7 @@ public sealed class TransferEngine : IAsyncDisposable
     public async Task<TransferBatch?> EnqueueAsync(
         TransferRequest request,
         Func<OverwritePrompt, Task<OverwriteDecision>> overwritePrompt,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         if (request.Sources.Count == 0)
         {

@@ -69,7 +69,7 @@ public sealed class TransferItem : NotifyingObject
     public string? Error => _error;
 
     public string StatusText => Error is null ? State.ToString() : State + ": " + Error;
-    public bool IsFinished => State is TransferState.Done or TransferState.Failed or TransferState.Cancelled or TransferState.Interrupted;
+    public bool IsFinished => State is TransferState.Done or TransferState.Failed or TransferState.Cancelled or TransferState.Interrupted or TransferState.Skipped;
     public bool IsActive => State is TransferState.Queued or TransferState.Running;
     public bool CanRetry => State is TransferState.Failed or TransferState.Cancelled;
 
