@@ -9,7 +9,7 @@ internal static class FileSystemJob
 {
     public static async Task RunAsync(IFileSystem fs, string root)
     {
-        var dir = root + "/job";
+        var dir = root.TrimEnd('/') + "/job-" + Guid.NewGuid().ToString("N")[..8];
         await fs.CreateDirectoryAsync(dir);
         await fs.CreateDirectoryAsync(dir + "/sub");
         await UploadAsync(fs, dir + "/a.txt", "hello", overwrite: false);
