@@ -1,0 +1,120 @@
+using CalvaNix.Core.Model;
+using CalvaNix.Tests.Hosts;
+using CalvaNix.Transport.Abstractions;
+using CalvaNix.Transport.Local;
+using CalvaNix.Transport.Transfers;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace CalvaNix.Tests.Transport;
+
+public sealed class TransferEngineTests(SshHost host) : IClassFixture<SshHost>
+{
+    /// <summary>
+    /// A folder goes up and comes back down; a second upload asks about the clashes and honours
+    /// Cancel, Skip and Overwrite; every batch that runs ends with BatchFinished.
+    /// </summary>
+    [Fact]
+    public async Task Uploads_and_downloads_batches_asking_before_overwriting()
+    {
+        using var connections = new Connections();
+        var profile = connections.WithPassword(host.Profile(AuthMethod.Password), host.Password);
+        await using var engine = new TransferEngine(connections.Factory, 2, NullLogger<TransferEngine>.Instance);
+        await using var fs = await connections.Factory.OpenFileSystemAsync(profile);
+        var remote = $"{await fs.GetInitialDirectoryAsync()}/transfer-{Guid.NewGuid():N}";
+        var local = Directory.CreateTempSubdirectory("calvanix-transfer-").FullName;
+        try
+        {
+            var tree = Directory.CreateDirectory(Path.Combine(local, "up", "site", "sub")).Parent!.FullName;
+            File.WriteAllText(Path.Combine(tree, "a.txt"), "a1");
+            File.WriteAllText(Path.Combine(tree, "sub", "b.txt"), "b1");
+            await fs.CreateDirectoryAsync(remote);
+            var upload = new TransferRequest(profile, TransferDirection.Upload, [(await new LocalFileSystem().StatAsync(tree))!], remote);
+
+            var asked = new List<OverwritePrompt>();
+            var first = await RunAsync(engine, upload, OverwriteDecision.Cancel, asked);
+            Assert.Equal((0, TransferState.Done), (asked.Count, first!.Items.Select(i => i.State).Distinct().Single()));
+
+            File.WriteAllText(Path.Combine(tree, "a.txt"), "a2");
+            Assert.Null(await RunAsync(engine, upload, OverwriteDecision.Cancel, asked));
+            var skipped = await RunAsync(engine, upload, OverwriteDecision.Skip, asked);
+            Assert.Equal(2, skipped!.Count(TransferState.Skipped));
+            Assert.Equal("a1", await ReadAsync(fs, remote + "/site/a.txt"));
+            await RunAsync(engine, upload, OverwriteDecision.Overwrite, asked);
+            Assert.Equal("a2", await ReadAsync(fs, remote + "/site/a.txt"));
+            Assert.All(asked, p => Assert.Equal((2, 2), (p.Existing, p.TotalFiles)));
+            Assert.Equal(3, asked.Count);
+
+            var download = new TransferRequest(profile, TransferDirection.Download, [(await fs.StatAsync(remote + "/site"))!], Path.Combine(local, "down"));
+            Assert.Equal(TransferState.Done, (await RunAsync(engine, download, OverwriteDecision.Cancel, asked))!.Items.Select(i => i.State).Distinct().Single());
+            Assert.Equal(["a2", "b1"], new[] { "a.txt", "sub/b.txt" }.Select(f => File.ReadAllText(Path.Combine(local, "down", "site", f))));
+        }
+        finally
+        {
+            await CalvaNix.Transport.FileSystemOperations.DeleteRecursiveAsync(fs, (await fs.StatAsync(remote))!, null, default);
+            Directory.Delete(local, recursive: true);
+        }
+    }
+
+    [Fact]
+    public async Task A_failed_item_is_retried_and_finishes_its_batch_again()
+    {
+        using var connections = new Connections();
+        var profile = connections.WithPassword(host.Profile(AuthMethod.Password), host.Password);
+        await using var engine = new TransferEngine(connections.Factory, 1, NullLogger<TransferEngine>.Instance);
+        await using var fs = await connections.Factory.OpenFileSystemAsync(profile);
+        var remote = $"{await fs.GetInitialDirectoryAsync()}/locked-{Guid.NewGuid():N}";
+        var file = Path.GetTempFileName();
+        try
+        {
+            await fs.CreateDirectoryAsync(remote);
+            await fs.SetPermissionsAsync(remote, 365); // 0555: the upload is refused
+            var request = new TransferRequest(profile, TransferDirection.Upload, [(await new LocalFileSystem().StatAsync(file))!], remote);
+            var item = (await RunAsync(engine, request, OverwriteDecision.Overwrite, []))!.Items.Single();
+            Assert.Equal(TransferState.Failed, item.State);
+
+            await fs.SetPermissionsAsync(remote, 493); // 0755
+            var finished = NextBatch(engine);
+            engine.Retry(item);
+            await finished;
+            Assert.Equal(TransferState.Done, item.State);
+        }
+        finally
+        {
+            await CalvaNix.Transport.FileSystemOperations.DeleteRecursiveAsync(fs, (await fs.StatAsync(remote))!, null, default);
+            File.Delete(file);
+        }
+    }
+
+    /// <summary>Enqueues a request, answering a clash prompt with <paramref name="answer"/>, and waits for its BatchFinished.</summary>
+    private static async Task<TransferBatch?> RunAsync(TransferEngine engine, TransferRequest request, OverwriteDecision answer, List<OverwritePrompt> asked)
+    {
+        var finished = NextBatch(engine);
+        var batch = await engine.EnqueueAsync(request, prompt =>
+        {
+            asked.Add(prompt);
+            return Task.FromResult(answer);
+        });
+        if (batch is not null)
+            Assert.Same(batch, await finished);
+        return batch;
+    }
+
+    private static Task<TransferBatch> NextBatch(TransferEngine engine)
+    {
+        var finished = new TaskCompletionSource<TransferBatch>(TaskCreationOptions.RunContinuationsAsynchronously);
+        void OnFinished(object? sender, TransferBatch batch)
+        {
+            engine.BatchFinished -= OnFinished;
+            finished.TrySetResult(batch);
+        }
+        engine.BatchFinished += OnFinished;
+        return finished.Task.WaitAsync(TimeSpan.FromSeconds(30));
+    }
+
+    private static async Task<string> ReadAsync(IFileSystem fs, string path)
+    {
+        using var copy = new MemoryStream();
+        await fs.DownloadAsync(path, copy, null);
+        return System.Text.Encoding.UTF8.GetString(copy.ToArray());
+    }
+}
