@@ -16,12 +16,13 @@ internal sealed class Connections : IDisposable
 
     public Connections()
     {
-        HostKeys = new HostKeyStore(Path.Combine(_folder, "known_hosts.json"));
+        HostKeys = new HostKeyStore(KnownHostsPath);
         Factory = new ConnectionFactory(Pool,
             new SshSessionFactory(Secrets, HostKeys, NullLogger<SshSessionFactory>.Instance),
             new FtpSessionFactory(Secrets, HostKeys, NullLogger<FtpSessionFactory>.Instance));
     }
 
+    public string KnownHostsPath => Path.Combine(_folder, "known_hosts.json");
     public InMemorySecretStore Secrets { get; } = new();
     public HostKeyStore HostKeys { get; }
     public ConnectionPool Pool { get; } = new();

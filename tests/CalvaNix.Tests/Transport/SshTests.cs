@@ -3,6 +3,7 @@ using CalvaNix.Core.Model;
 using CalvaNix.Core.SshConfig;
 using CalvaNix.Tests.Hosts;
 using CalvaNix.Transport.Abstractions;
+using CalvaNix.Transport.HostKeys;
 
 namespace CalvaNix.Tests.Transport;
 
@@ -40,8 +41,8 @@ public sealed class SshTests(SshHost host) : IClassFixture<SshHost>
         await host.RestartWithNewHostKeyAsync();
         var changed = await Assert.ThrowsAsync<HostKeyChangedException>(() => connections.Factory.OpenFileSystemAsync(host.Profile()));
         Assert.Equal((pinned, host.HostKeyFingerprintSha256), (changed.ExpectedFingerprint, changed.ActualFingerprint));
-        // Nothing re-pinned, and the refused connect gave its pool slot back.
-        Assert.Equal(pinned, Assert.Single(connections.HostKeys.Find(host.Host, host.Port)).FingerprintSha256);
+        // Nothing re-pinned (known_hosts.json read afresh), and the refused connect gave its pool slot back.
+        Assert.Equal(pinned, Assert.Single(new HostKeyStore(connections.KnownHostsPath).Find(host.Host, host.Port)).FingerprintSha256);
         Assert.Equal(0, connections.Pool.ActiveCount(host.Host, host.Port));
     }
 
