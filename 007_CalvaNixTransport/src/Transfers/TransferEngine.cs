@@ -369,6 +369,10 @@ public sealed class TransferEngine : IAsyncDisposable
                 // many more workers to start.
                 _workers[profile.Id] = Math.Max(0, _workers.GetValueOrDefault(profile.Id) - 1);
             }
+
+            // An item queued (a retry, a new batch) after this worker's last claim but while it
+            // still counted as running found no worker to start; one is started for it now.
+            EnsureWorkers(profile);
         }
     }
 
