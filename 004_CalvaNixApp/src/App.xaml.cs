@@ -493,8 +493,8 @@ public partial class App : System.Windows.Application
                     "BugOut Backup: unexpected error",
                     body,
                     "The details are also in the log (Help, About, Open log folder).",
-                    "OK", showCancel: false, defaultCancel: false,
-                    error.Technical) { Owner = owner }.ShowDialog();
+                    "OK", destructive: false, cancelVisible: false,
+                    technical: error.Technical) { Owner = owner }.ShowDialog();
             }
             catch (System.Exception exception2) when (exception2 is not System.OutOfMemoryException)
             {

@@ -54,7 +54,7 @@ public sealed class DialogService : IDialogService
 
     public Task<bool> ConfirmAsync(string title, string message, string confirmText = "OK",
         string? detail = null, bool destructive = false)
-        => OnUiAsync(() => new ConfirmDialog(title, message, detail, confirmText, destructive, cancellable: true) { Owner = Owner }.ShowDialog() == true);
+        => OnUiAsync(() => new ConfirmDialog(title, message, detail, confirmText, destructive, cancelVisible: true) { Owner = Owner }.ShowDialog() == true);
 
     public Task<string?> PromptTextAsync(string title, string label, string? initial, string okText,
         Func<string, string?> validate, int selectLength = -1) => OnUiAsync(() =>
@@ -73,19 +73,20 @@ public sealed class DialogService : IDialogService
     public Task<OverwriteDecision> AskOverwriteAsync(OverwritePrompt prompt) => OnUiAsync(() =>
     {
         var dialog = new OverwriteDialog(prompt) { Owner = Owner };
-        // Cancelling or closing the dialog counts as Skip, so a dismissed prompt never overwrites
-        // anything.
-        return dialog.ShowDialog() == true ? dialog.Decision : OverwriteDecision.Skip;
+        // Cancelling or closing the dialog leaves its Decision at Cancel, so a dismissed prompt
+        // queues nothing and overwrites nothing.
+        dialog.ShowDialog();
+        return dialog.Decision;
     });
 
     public Task ShowErrorAsync(string title, string message) => OnUiAsync(()
-        => new ConfirmDialog(title, message, null, "OK", destructive: false, cancellable: false) { Owner = Owner }.ShowDialog());
+        => new ConfirmDialog(title, message, null, "OK", destructive: false, cancelVisible: false) { Owner = Owner }.ShowDialog());
 
     public Task ShowErrorAsync(string title, Exception exception, string? context = null) => OnUiAsync(() =>
     {
         // The plain sentence up front, the technical details beside it.
         var plain = PlainError.From(exception);
-        return new ConfirmDialog(title, plain.Message(context), null, "OK", destructive: false, cancellable: false, technicalDetail: plain.Technical)
+        return new ConfirmDialog(title, plain.Message(context), null, "OK", destructive: false, cancelVisible: false, technical: plain.Technical)
             { Owner = Owner }.ShowDialog();
     });
 
