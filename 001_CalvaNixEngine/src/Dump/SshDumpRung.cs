@@ -105,12 +105,12 @@ public sealed class SshDumpRung
         var count = await RemoteScriptRunner.TextAsync(exec, script, arguments, cancellationToken).ConfigureAwait(false);
         if (count.Succeeded)
         {
-            // When a schema line fails to parse, dbtool output gives 0 tables rather than null,
-            // unlike the other script.
+            // A schema line that fails to parse gives null, like the other script's unreadable
+            // count, so verification checks the completion marker only.
             return script == "dbtool.sh"
                 // dbtool reports its count on its first non-blank schema line.
                 ? DiscoveryParsers.ParseSchemaLine(count.StandardOutput.Split('\n').FirstOrDefault(l => l.Trim().Length > 0))
-                    ?.TableCount ?? 0
+                    ?.TableCount
                 : RemoteScriptRunner.FirstInteger(count.StandardOutput);
         }
 

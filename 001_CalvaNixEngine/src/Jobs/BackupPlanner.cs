@@ -124,7 +124,8 @@ public static class BackupPlanner
             {
                 // Coverage is re-checked for each database, and a database only runs when its site
                 // is covered and the database itself is enabled. An enabled site outside
-                // CoveredSites gets "needs a licence". Every other skip gets "disabled", including
+                // CoveredSites, or one the licence turned off (LeftOutByLicence), gets "needs a
+                // licence". Every other skip gets "disabled", including
                 // a disabled database on a covered site.
                 var covered = Covered(site, options);
                 var willRun = covered && db.Enabled;
@@ -136,7 +137,7 @@ public static class BackupPlanner
                         OutputPath = StagingLayout.SiteDatabase(site.Name, db.Label),
                         OwnerId = site.Id,
                         Status = willRun ? ItemStatus.Pending : ItemStatus.Skipped,
-                        Message = willRun ? null : site.Enabled && !covered ? "needs a licence" : "disabled",
+                        Message = willRun ? null : site.LeftOutByLicence || site.Enabled && !covered ? BackupItemState.NeedsLicence : "disabled",
                     },
                     site, db, Server: null));
             }
@@ -158,7 +159,7 @@ public static class BackupPlanner
                     OutputPath = StagingLayout.SiteFiles(site.Name),
                     OwnerId = site.Id,
                     Status = covered ? ItemStatus.Pending : ItemStatus.Skipped,
-                    Message = covered ? null : site.Enabled ? "needs a licence" : "disabled",
+                    Message = covered ? null : site.Enabled || site.LeftOutByLicence ? BackupItemState.NeedsLicence : "disabled",
                 },
                 site, Database: null, Server: null));
         }
@@ -364,10 +365,14 @@ public static class BackupPlanner
         }, Site: null, Database: null, Server: null));
     }
 
-    /// <summary>The output paths the staging tree should contain - every item with a staging path that was not skipped.</summary>
-    public static IReadOnlyList<string> ExpectedStagingEntries(BackupPlan plan) =>
+    /// <summary>
+    /// The output paths the staging tree should contain - every item with a staging path that was
+    /// not skipped. The run's state wins over the plan's: a resume plans the sites it already
+    /// finished as skipped, yet their copies belong to this run.
+    /// </summary>
+    public static IReadOnlyList<string> ExpectedStagingEntries(BackupPlan plan, BackupRunState state) =>
         plan.Items
-            .Where(i => i.State.OutputPath.Length > 0 && i.State.Status != ItemStatus.Skipped)
+            .Where(i => i.State.OutputPath.Length > 0 && (state.Find(i.Id) ?? i.State).Status != ItemStatus.Skipped)
             .Select(i => i.State.OutputPath)
             .ToList();
 }

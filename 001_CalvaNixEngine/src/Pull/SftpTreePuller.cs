@@ -68,9 +68,9 @@ public sealed class SftpTreePuller
             foreach (RemoteEntry entry in entries.OrderBy(e => e.Name, StringComparer.Ordinal))
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                // The remote name passes through SafeName before it is joined, so it is not used
-                // verbatim as a local path part.
-                string localPath = Path.Combine(localDir, OutputLayout.SafeName(entry.Name));
+                // The remote name is mapped as the mirror maps it, so the manifest's remote path
+                // finds the file again (ArchiveVerifier.VerifyTree).
+                string localPath = Path.Combine(localDir, MirrorPaths.LocalRelative(entry.Name));
 
                 switch (entry.Kind)
                 {

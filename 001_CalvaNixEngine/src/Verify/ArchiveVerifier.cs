@@ -84,9 +84,9 @@ public static class ArchiveVerifier
             if (tab <= 0 || !long.TryParse(line[..tab], out long bytes)) continue;
             listed++;
             string rel = line[(tab + 1)..];
-            // Manifest paths use forward slashes; convert them so the check also works where the
-            // separator differs.
-            string dest = Path.Combine(localRoot, rel.Replace('/', Path.DirectorySeparatorChar));
+            // Manifest paths are the server's, with forward slashes; the pull stored each under
+            // its mirror name.
+            string dest = CalvaNix.Engine.Pull.MirrorPaths.ToLocal(localRoot, rel);
             if (!File.Exists(dest)) missing.Add(rel);
             else if (new FileInfo(dest).Length != bytes) wrongSize.Add(rel);
         }
