@@ -74,13 +74,13 @@ public sealed class ExposedScanStage : IRunStage
             targets.Add(new ScanTarget(site.Id, site.Name, webRoot, UrlMapper.DomainFor(site.Name)));
         }
 
-        // Mirror items that belong to no site but write under www/ are web roots too; they are scanned under
-        // the server's id, or an empty id when the plan has no server.
+        // A server's mirror items that write under www/ are web roots too; each carries a stand-in site named
+        // after its folder. They are scanned under the server's id, or an empty id when the plan has no server.
         foreach (var item in plan.Items.Where(i =>
-                     i.Kind == BackupItemKind.SiteMirror && i.Site is null &&
+                     i.Kind == BackupItemKind.SiteMirror && i.Server is not null &&
                      i.State.OutputPath.StartsWith("www/", StringComparison.Ordinal)))
         {
-            var siteName = item.State.DisplayName;
+            var siteName = item.Site?.Name ?? item.State.DisplayName;
             // Guid.Empty stands in when the plan has no server, so several such targets can share
             // one id.
             targets.Add(new ScanTarget(plan.Server?.Id ?? Guid.Empty, siteName,
