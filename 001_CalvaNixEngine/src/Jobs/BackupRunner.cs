@@ -312,6 +312,7 @@ public sealed class BackupRunner(
             }
             : item.Site!;
         var manifest = run.LocalPath(StagingLayout.Manifest(item.Id));
+        Directory.CreateDirectory(Path.GetDirectoryName(manifest)!);
 
         if (CanStreamTar(plan.Profile) && session.Exec is { } exec)
         {

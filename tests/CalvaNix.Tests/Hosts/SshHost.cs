@@ -19,6 +19,8 @@ public sealed class SshHost : LoopbackHost
     public string Password => TestUser.Password;
     /// <summary>The host key's SHA256 as SSH.NET's FingerPrintSHA256 gives it: base64, no padding, no "SHA256:".</summary>
     public string HostKeyFingerprintSha256 { get; private set; } = "";
+    /// <summary>Variables every session gets (sshd SetEnv, "NAME=value ..."), e.g. where the database servers listen; set before InitializeAsync.</summary>
+    public string? SessionEnvironment { get; set; }
 
     public override async Task InitializeAsync()
     {
@@ -40,6 +42,7 @@ public sealed class SshHost : LoopbackHost
             MaxStartups 100
             MaxSessions 100
             Subsystem sftp internal-sftp
+            {(SessionEnvironment is null ? "" : "SetEnv " + SessionEnvironment)}
             """);
         await StartAsync();
     }
