@@ -25,7 +25,7 @@ public sealed class EngineCollection : ICollectionFixture<EngineHosts>;
 
 /// <summary>
 /// sshd, MariaDB and PostgreSQL side by side; every SSH session finds both database servers the
-/// way a server's own shell would (MYSQL_UNIX_PORT, PGHOST, PGPORT).
+/// way a server's own shell would (MYSQL_HOME's my.cnf, PGHOST, PGPORT).
 /// </summary>
 public sealed class EngineHosts : IAsyncLifetime
 {
@@ -40,7 +40,10 @@ public sealed class EngineHosts : IAsyncLifetime
     public async Task InitializeAsync()
     {
         await Task.WhenAll(MariaDb.InitializeAsync(), Postgres.InitializeAsync());
-        Ssh.SessionEnvironment = $"MYSQL_UNIX_PORT={MariaDb.SocketPath} PGHOST={Postgres.SocketDirectory} PGPORT={Postgres.Port}";
+        // The client reads MYSQL_HOME/my.cnf after the system's option files, so its socket wins.
+        var mysqlHome = Directory.CreateDirectory(Path.Combine(Folder, "mysql")).FullName;
+        File.WriteAllText(Path.Combine(mysqlHome, "my.cnf"), $"[client]\nsocket={MariaDb.SocketPath}\n");
+        Ssh.SessionEnvironment = $"MYSQL_HOME={mysqlHome} PGHOST={Postgres.SocketDirectory} PGPORT={Postgres.Port}";
         await Ssh.InitializeAsync();
     }
 

@@ -1,12 +1,14 @@
 using CalvaNix.Core.Model;
 using CalvaNix.Core.Paths;
+using CalvaNix.Engine.Discovery;
 using CalvaNix.Engine.Jobs;
 using CalvaNix.Tests.Hosts;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace CalvaNix.Tests.Engine;
 
 [Collection(EngineHosts.Name)]
-public sealed class BackupAccountTests(EngineHosts hosts)
+public sealed class AccountTests(EngineHosts hosts)
 {
     [Fact]
     public async Task Account_files_and_database_land_verified_and_a_second_run_fetches_only_what_changed()
@@ -101,5 +103,27 @@ public sealed class BackupAccountTests(EngineHosts hosts)
 
         Assert.Equal((RunStatus.Completed, 1), (state.Status, state.Reconnects));
         Assert.All(state.Items.Where(i => i.OutputPath.Length > 0), i => Assert.Equal(ItemStatus.Verified, i.Status));
+    }
+
+    [Fact]
+    public async Task Discovery_finds_the_sites_under_domains_and_their_databases_keeping_what_was_known()
+    {
+        var account = await hosts.AccountAsync("found");
+        Directory.CreateDirectory(Path.Combine(account.Home, "domains", "bare.test"));
+        var known = account.Site with { Enabled = false };
+        await using var fileSystem = await hosts.Connections().OpenFileSystemAsync(account.Profile);
+        await using var exec = await hosts.Connections().OpenExecAsync(account.Profile);
+
+        var result = await new SiteDiscovery(NullLogger<SiteDiscovery>.Instance)
+            .DiscoverAsync(account.Profile, fileSystem, exec, [known], CancellationToken.None);
+
+        Assert.Equal(["bare.test", "site.test"], result.Sites.Select(s => s.Name));
+        Assert.Equal((null, SiteSource.Detected), (result.Sites[0].DocRoot, result.Sites[0].Source));
+        var site = result.Sites[1];
+        Assert.Equal((known.Id, false, "public_html"), (site.Id, site.Enabled, site.DocRoot));
+        var database = Assert.Single(site.Databases);
+        Assert.Equal((known.Databases[0].Id, account.Database, 2), (database.Id, database.DatabaseName, database.LastTableCount));
+        Assert.Equal("2 websites and 1 database found.", result.Headline);
+        Assert.Contains(result.Notes, n => n.StartsWith("bare.test: no public_html"));
     }
 }
