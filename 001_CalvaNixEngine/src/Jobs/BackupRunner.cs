@@ -240,15 +240,18 @@ public sealed class BackupRunner(
     private static IRemoteExec RequireExec(RunSession session) =>
         session.Exec ?? throw new InvalidOperationException("This item needs a shell on the server, and the connection has none.");
 
-    private async Task<DumpTarget> DumpTargetAsync(BackupPlan plan, RunSession session, CancellationToken cancellationToken) =>
+    /// <summary>Only a site's config file is read from the home folder, so only it may open the file system to find it.</summary>
+    private static async Task<DumpTarget> DumpTargetAsync(BackupPlan plan, RunSession session, DatabaseSource database, CancellationToken cancellationToken) =>
         new(plan.Profile, session.Exec, session.GetFileSystemAsync,
-            await session.GetHomeDirectoryAsync(cancellationToken).ConfigureAwait(false) ?? RemotePath.Root);
+            (database.Access == DatabaseAccessKind.ConfigFile
+                ? await session.GetHomeDirectoryAsync(cancellationToken).ConfigureAwait(false)
+                : session.HomeDirectory) ?? RemotePath.Root);
 
     /// <summary>A MariaDB or PostgreSQL dump into one file, counted against the server's tables.</summary>
     private async Task<Copied> DumpAsync(BackupPlan plan, RunSession session, PlannedItem item, string target, IProgress<long> progress, CancellationToken cancellationToken)
     {
         var database = item.Database!;
-        var dumpTarget = await DumpTargetAsync(plan, session, cancellationToken).ConfigureAwait(false);
+        var dumpTarget = await DumpTargetAsync(plan, session, database, cancellationToken).ConfigureAwait(false);
         // A file, so the ladder can clear what a failed first rung wrote before the tunnel rung.
         var dumped = await WriteFileAsync(target, s => ladder.DumpAsync(dumpTarget, database, s, progress, cancellationToken)).ConfigureAwait(false);
         var verification = database.Engine == DatabaseEngine.Postgres
@@ -264,7 +267,7 @@ public sealed class BackupRunner(
     private async Task<Copied> SqliteAsync(BackupPlan plan, RunSession session, PlannedItem item, string folder, IProgress<long> progress, CancellationToken cancellationToken)
     {
         var database = item.Database!;
-        var dumpTarget = await DumpTargetAsync(plan, session, cancellationToken).ConfigureAwait(false);
+        var dumpTarget = await DumpTargetAsync(plan, session, database, cancellationToken).ConfigureAwait(false);
         // Last run's copies go first, so a file no longer listed is not counted as this run's.
         if (Directory.Exists(folder)) Directory.Delete(folder, recursive: true);
         var unpack = new PipedWriteStream<ExtractResult>(stream =>

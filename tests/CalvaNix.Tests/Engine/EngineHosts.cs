@@ -2,16 +2,12 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using CalvaNix.Core.Model;
-using CalvaNix.Core.Secrets;
 using CalvaNix.Engine.Dump;
 using CalvaNix.Engine.Jobs;
 using CalvaNix.Engine.Pull;
 using CalvaNix.Tests.Hosts;
 using CalvaNix.Transport;
 using CalvaNix.Transport.Abstractions;
-using CalvaNix.Transport.Ftp;
-using CalvaNix.Transport.HostKeys;
-using CalvaNix.Transport.Sessions;
 using CalvaNix.Transport.Sftp;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -30,6 +26,7 @@ public sealed class EngineCollection : ICollectionFixture<EngineHosts>;
 public sealed class EngineHosts : IAsyncLifetime
 {
     public const string Name = "engine hosts";
+    private readonly ConcurrentBag<Transport.Connections> _connections = [];
 
     public MariaDbHost MariaDb { get; } = new();
     public PostgresHost Postgres { get; } = new();
@@ -50,16 +47,16 @@ public sealed class EngineHosts : IAsyncLifetime
     public async Task DisposeAsync()
     {
         await Task.WhenAll(Ssh.DisposeAsync(), MariaDb.DisposeAsync(), Postgres.DisposeAsync());
+        foreach (var connections in _connections) connections.Dispose();
         Directory.Delete(Folder, recursive: true);
     }
 
+    /// <summary>A factory of its own (pool, known hosts) per call, as each program start has.</summary>
     public IConnectionFactory Connections()
     {
-        var keys = new HostKeyStore(Path.Combine(Folder, Guid.NewGuid().ToString("N") + "-known-hosts.json"));
-        var secrets = new InMemorySecretStore();
-        return new ConnectionFactory(new ConnectionPool(8),
-            new SshSessionFactory(secrets, keys, NullLogger<SshSessionFactory>.Instance),
-            new FtpSessionFactory(secrets, keys, NullLogger<FtpSessionFactory>.Instance));
+        var connections = new Transport.Connections();
+        _connections.Add(connections);
+        return connections.Factory;
     }
 
     /// <summary>The runner as the program registers it, without the storage and scan stages.</summary>
