@@ -494,7 +494,7 @@ public partial class App : System.Windows.Application
                     body,
                     "The details are also in the log (Help, About, Open log folder).",
                     "OK", destructive: false, cancelVisible: false,
-                    technical: error.Technical) { Owner = owner }.ShowDialog();
+                    error.Technical) { Owner = owner }.ShowDialog();
             }
             catch (System.Exception exception2) when (exception2 is not System.OutOfMemoryException)
             {
