@@ -7,7 +7,7 @@ public sealed record ExposedFile(
   string RelativePath,
   long Size,
   string Pattern,
-  string Url,
+  string? Url,
   ExposedVerdict Verdict,
   int? HttpStatus = null,
   string? ContentType = null,

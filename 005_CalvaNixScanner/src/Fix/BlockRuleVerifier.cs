@@ -37,7 +37,7 @@ public static class BlockRuleVerifier
     ///     The homepage, the way visitors get it: the same URLs the scan used, stopping at the first one that answered
     ///     at all.
     /// </summary>
-    public static async Task<int?> HomepageStatusAsync(HttpProbe probe, string domain, CancellationToken cancellationToken)
+    public static async Task<int?> HomepageStatusAsync(HttpProbe probe, string domain, CancellationToken cancellationToken = default)
     {
         // The empty path asks UrlMapper for the domain root; the order of the URLs it returns
         // decides which answer wins.
@@ -59,7 +59,7 @@ public static class BlockRuleVerifier
     ///     One request per file, through the same probe the scan used. 401, 403 and 404 mean blocked.
     /// </summary>
     /// <remarks>A file without a URL comes back with a null status and Blocked false.</remarks>
-    public static async Task<IReadOnlyList<RecheckResult>> RecheckAsync(HttpProbe probe, IReadOnlyList<ExposedFile> files, CancellationToken cancellationToken)
+    public static async Task<IReadOnlyList<RecheckResult>> RecheckAsync(HttpProbe probe, IReadOnlyList<ExposedFile> files, CancellationToken cancellationToken = default)
     {
         var results = new List<RecheckResult>();
         foreach (ExposedFile file in files)

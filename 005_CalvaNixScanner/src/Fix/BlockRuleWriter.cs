@@ -61,7 +61,7 @@ public static class BlockRuleWriter
         string runFolder,
         string? homeDirectory,
         DateOnly today,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         var path = RemotePath.Combine(webRootPath, HtaccessName);
         var existing = await ReadAsync(fileSystem, path, cancellationToken).ConfigureAwait(false);
@@ -113,7 +113,7 @@ public static class BlockRuleWriter
     /// <param name="fileSystem">The connection to the site's own host.</param>
     /// <param name="outcome">What <see cref="ApplyAsync" /> changed.</param>
     /// <param name="cancellationToken">Cancels the transfer.</param>
-    public static async Task RollbackAsync(IFileSystem fileSystem, BlockRuleOutcome outcome, CancellationToken cancellationToken)
+    public static async Task RollbackAsync(IFileSystem fileSystem, BlockRuleOutcome outcome, CancellationToken cancellationToken = default)
     {
         // Nothing was written when the rule was already present, so there is nothing to undo.
         if (outcome.AlreadyPresent)

@@ -32,7 +32,7 @@ public static class LeftoverDeleter
         string webRootPath,
         string mirrorWebRootFolder,
         string relativePath,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         // The mirror check runs before any server call, so a file without a local copy is never
         // touched even when the server cannot be reached.
