@@ -1,3 +1,5 @@
+using CalvaNix.Scanner.Patterns;
+
 namespace CalvaNix.Scanner.Fix;
 
 /// <summary>
@@ -13,11 +15,11 @@ public static class NginxSnippet
     /// <param name="domain">The site's domain.</param>
     public static string For(string domain)
     {
-        // The pattern is the regular expression form of LeftoverPatterns, one alternative each, and the matcher and this text are kept together by hand.
+        // The pattern is the .htaccess rule's own, so nginx and Apache refuse the same names.
         return $$"""
             # BugOut Backup: never serve backup, old, log, sql or env files on {{domain}}
             # Put this inside the server block for the site, then: nginx -t && systemctl reload nginx
-            location ~ "(\.bak($|\d+$|[-_.].*$)|\.iconbak$|\.old$|\.new$|\.tmp$|\.swp$|\.swo$|~$|\.php[A-Z][A-Z0-9_]*$|-backup-\d+\.php$|OLD$|\.sql$|\.log$|\.log\.gz$|\.env$)" {
+            location ~ "{{HtaccessBlockRule.FilesMatch}}" {
                 return 403;
             }
             """ + "\n";

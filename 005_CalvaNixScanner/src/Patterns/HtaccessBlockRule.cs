@@ -10,9 +10,12 @@ public static class HtaccessBlockRule
 {
     public const string Marker = "BugOut Backup block-leftovers";
 
-    /// <summary>The auditable FilesMatch pattern in full, as a readable constant.</summary>
+    /// <summary>
+    /// The auditable FilesMatch pattern in full, as a readable constant. It covers every name
+    /// <see cref="LeftoverPatterns" /> finds, case-insensitive like them, except the uppercase-only suffixes.
+    /// </summary>
     public const string FilesMatch =
-        @"(\.bak($|\d+$|[-_.].*$)|\.iconbak$|\.old$|\.new$|\.tmp$|\.swp$|\.swo$|~$|\.php[A-Z][A-Z0-9_]*$|-backup-\d+\.php$|OLD$|\.sql$|\.log$|\.log\.gz$|\.env$)";
+        @"(?i)(\.bak($|\d+$|[-_.].*$)|\.php\.bak|\.iconbak$|\.old$|\.orig$|\.save$|\.new$|\.tmp$|\.swp$|\.swo$|~$|(?-i:\.php[A-Z][A-Z0-9_]*$)|-backup-\d+\.php$|(?-i:OLD$)|\.sql$|\.sql\.gz$|\.tar\.gz$|\.tgz$|\.zip$|\.db$|\.sqlite$|^wp-config.*\.php\.|\.log$|\.log\.gz$|\.env$)";
 
     /// <summary>
     /// The BEGIN line must begin with "# BEGIN " plus Marker, or Contains and Strip will no longer
