@@ -1,0 +1,150 @@
+using System.Net.Sockets;
+using CalvaNix.Core.Model;
+using CalvaNix.Core.Secrets;
+using CalvaNix.Scanner.Check;
+using CalvaNix.Scanner.Find;
+using CalvaNix.Scanner.Fix;
+using CalvaNix.Tests.Hosts;
+using CalvaNix.Transport;
+using CalvaNix.Transport.Abstractions;
+using CalvaNix.Transport.Ftp;
+using CalvaNix.Transport.HostKeys;
+using CalvaNix.Transport.Sessions;
+using CalvaNix.Transport.Sftp;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace CalvaNix.Tests.Scanner;
+
+/// <summary>
+/// The site shop.test is Apache's document root, reached through CALVANIX_SCAN_HOSTS and written over SFTP; its
+/// mirror is a local folder. Tests of one class run one at a time, so each lays out the document root afresh.
+/// </summary>
+public sealed class ExposedFilesTests : IClassFixture<ApacheHost>, IClassFixture<SshHost>, IDisposable
+{
+    private const string Site = "shop.test";
+    private readonly ApacheHost _apache;
+    private readonly SshHost _ssh;
+    private readonly string _work = ServerProcess.TempFolder("scanner");
+
+    public ExposedFilesTests(ApacheHost apache, SshHost ssh)
+    {
+        (_apache, _ssh) = (apache, ssh);
+        Environment.SetEnvironmentVariable(UrlMapper.HostOverrideVariable, $"{Site}={apache.Host}:{apache.Port}");
+        foreach (var entry in new DirectoryInfo(apache.DocumentRoot).EnumerateFileSystemInfos())
+        {
+            if (entry is DirectoryInfo d) d.Delete(true); else entry.Delete();
+        }
+    }
+
+    public void Dispose() => Directory.Delete(_work, true);
+
+    private string Mirror => Path.Combine(_work, "mirror");
+
+    private static ExposedScanner Scanner() =>
+        new(() => new HttpProbe(TimeSpan.FromSeconds(5)), NullLogger<ExposedScanner>.Instance);
+
+    /// <summary>Writes each file into the mirror, and into the document root too when it is served.</summary>
+    private void Lay(params (string Path, string Text, bool Served)[] files)
+    {
+        foreach (var (path, text, served) in files)
+        {
+            foreach (var root in served ? [Mirror, _apache.DocumentRoot] : new[] { Mirror })
+            {
+                var full = Path.Combine(root, path);
+                Directory.CreateDirectory(Path.GetDirectoryName(full)!);
+                File.WriteAllText(full, text);
+            }
+        }
+    }
+
+    private Task<IFileSystem> OpenSftpAsync()
+    {
+        var keys = new HostKeyStore(Path.Combine(_work, "known_hosts.json"));
+        var secrets = new InMemorySecretStore();
+        return new ConnectionFactory(new ConnectionPool(),
+                new SshSessionFactory(secrets, keys, NullLogger<SshSessionFactory>.Instance),
+                new FtpSessionFactory(secrets, keys, NullLogger<FtpSessionFactory>.Instance))
+            .OpenFileSystemAsync(_ssh.Profile());
+    }
+
+    [Fact]
+    public async Task ScanChecksEachLeftoverOfTheMirrorOverHttp()
+    {
+        Lay(("index.html", "home", true), ("db.sql", "dump", true), ("old/site.zip", "zip", false),
+            ("shop/.htaccess", "RewriteEngine On\nRewriteCond %{REQUEST_FILENAME} !-f\nRewriteRule . index.html [L]\n", true),
+            ("shop/index.html", "catch-all page", true), ("shop/gone.bak", "was here", false),
+            ("shop/kept.bak", "still here", true), ("vendor/x.sql", "skipped", true));
+        File.CreateSymbolicLink(Path.Combine(Mirror, "link.sql"), Path.Combine(Mirror, "db.sql"));
+
+        var target = new ScanTarget(Guid.NewGuid(), Site, Mirror, Site);
+        var files = await Scanner().ScanAsync(target, checkOverHttp: true);
+
+        Assert.Equal(
+            ["db.sql Reachable 200", "old/site.zip NotFound 404", "shop/gone.bak SoftNotFound 200", "shop/kept.bak Reachable 200"],
+            files.Select(f => $"{f.RelativePath} {f.Verdict} {f.HttpStatus}"));
+        Assert.Equal($"http://{_apache.Host}:{_apache.Port}/db.sql", files[0].Url);
+
+        var off = await Scanner().ScanAsync(target with { Domain = null }, checkOverHttp: true);
+        Assert.All(off, f => Assert.True(f is { Verdict: ExposedVerdict.Unchecked, Url: null }));
+    }
+
+    [Fact]
+    public async Task ProbeAnswersNoAnswerForARefusedOrSilentServer()
+    {
+        using var silent = new TcpListener(System.Net.IPAddress.Loopback, 0);
+        silent.Start();
+        using var probe = new HttpProbe(TimeSpan.FromSeconds(1));
+        var refused = await probe.ProbeAsync(new Uri($"http://127.0.0.1:{Ports.Free()}/"));
+        var timedOut = await probe.ProbeAsync(new Uri($"http://127.0.0.1:{((System.Net.IPEndPoint)silent.LocalEndpoint).Port}/"));
+        Assert.False(refused.Answered || timedOut.Answered);
+        Assert.Contains("within 1 s", timedOut.Detail);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => probe.ProbeAsync(_apache.BaseUri, new CancellationToken(true)));
+    }
+
+    [Fact]
+    public async Task BlockRuleBlocksTheReachableFilesKeepsTheHomepageAndRollsBack()
+    {
+        const string original = "# the owner's rules\nOptions -Indexes\n";
+        Lay(("index.html", "home", true), (".htaccess", original, true), ("db.sql", "dump", true),
+            ("backup.zip", "zip", true), ("Dump.SQL.GZ", "gz", true), ("old/www.tar.gz", "tar", true));
+        var reachable = await Scanner().ScanAsync(new ScanTarget(Guid.NewGuid(), Site, Mirror, Site), true);
+        Assert.All(reachable, f => Assert.True(f.IsReachable, f.RelativePath));
+
+        using var probe = new HttpProbe(TimeSpan.FromSeconds(5));
+        await using var fs = await OpenSftpAsync();
+        var before = await BlockRuleVerifier.HomepageStatusAsync(probe, Site);
+        var run = Path.Combine(_work, "run");
+        var outcome = await BlockRuleWriter.ApplyAsync(fs, _apache.DocumentRoot, Site, run, _work, new DateOnly(2025, 3, 9));
+        var verification = new BlockRuleVerification(await BlockRuleVerifier.RecheckAsync(probe, reachable), before,
+            await BlockRuleVerifier.HomepageStatusAsync(probe, Site));
+
+        Assert.True(verification.Passed, string.Join(", ", verification.Rechecks.Select(r => $"{r.File.RelativePath} {r.Status}")));
+        Assert.Equal(200, verification.HomepageAfter);
+        Assert.Equal(original, File.ReadAllText(outcome.LocalCopy!));
+        Assert.Equal(original, File.ReadAllText(Path.Combine(_work, BlockRuleWriter.RetiredFolderName, "2025-03-09", "shop.test.htaccess")));
+
+        await BlockRuleWriter.RollbackAsync(fs, outcome);
+        Assert.Equal(original, File.ReadAllText(Path.Combine(_apache.DocumentRoot, ".htaccess")));
+        Assert.All(await BlockRuleVerifier.RecheckAsync(probe, reachable), r => Assert.Equal(200, r.Status));
+    }
+
+    [Fact]
+    public async Task DeleteRemovesOnlyALeftoverTheMirrorHoldsACopyOf()
+    {
+        Lay(("db.sql", "dump", true), ("old.bak", "old", true), ("dir.sql/a", "x", true));
+        File.Delete(Path.Combine(Mirror, "old.bak"));
+        Directory.Delete(Path.Combine(Mirror, "dir.sql"), true);
+        File.WriteAllText(Path.Combine(Mirror, "dir.sql"), "a file in the mirror, a folder on the server");
+        await using var fs = await OpenSftpAsync();
+
+        var deleted = await LeftoverDeleter.DeleteAsync(fs, _apache.DocumentRoot, Mirror, "db.sql");
+        var refused = await LeftoverDeleter.DeleteAsync(fs, _apache.DocumentRoot, Mirror, "old.bak");
+        var folder = await LeftoverDeleter.DeleteAsync(fs, _apache.DocumentRoot, Mirror, "dir.sql");
+
+        Assert.True(deleted.Deleted);
+        Assert.False(File.Exists(Path.Combine(_apache.DocumentRoot, "db.sql")));
+        Assert.False(refused.Deleted || folder.Deleted);
+        Assert.True(File.Exists(Path.Combine(_apache.DocumentRoot, "old.bak")));
+        Assert.True(Directory.Exists(Path.Combine(_apache.DocumentRoot, "dir.sql")));
+    }
+}
