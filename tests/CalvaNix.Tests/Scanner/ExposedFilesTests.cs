@@ -1,16 +1,14 @@
 using System.Net.Sockets;
 using CalvaNix.Core.Model;
-using CalvaNix.Core.Secrets;
+using CalvaNix.Core.Settings;
+using CalvaNix.Engine.Jobs;
 using CalvaNix.Scanner.Check;
 using CalvaNix.Scanner.Find;
 using CalvaNix.Scanner.Fix;
+using CalvaNix.Scanner.Stage;
+using CalvaNix.Tests.Engine;
 using CalvaNix.Tests.Hosts;
-using CalvaNix.Transport;
 using CalvaNix.Transport.Abstractions;
-using CalvaNix.Transport.Ftp;
-using CalvaNix.Transport.HostKeys;
-using CalvaNix.Transport.Sessions;
-using CalvaNix.Transport.Sftp;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace CalvaNix.Tests.Scanner;
@@ -21,22 +19,27 @@ namespace CalvaNix.Tests.Scanner;
 /// </summary>
 public sealed class ExposedFilesTests : IClassFixture<ApacheHost>, IClassFixture<SshHost>, IDisposable
 {
-    private const string Site = "shop.test";
+    private const string Domain = "shop.test";
     private readonly ApacheHost _apache;
     private readonly SshHost _ssh;
     private readonly string _work = ServerProcess.TempFolder("scanner");
+    private readonly Transport.Connections _connections = new();
 
     public ExposedFilesTests(ApacheHost apache, SshHost ssh)
     {
         (_apache, _ssh) = (apache, ssh);
-        Environment.SetEnvironmentVariable(UrlMapper.HostOverrideVariable, $"{Site}={apache.Host}:{apache.Port}");
+        Environment.SetEnvironmentVariable(UrlMapper.HostOverrideVariable, $"{Domain}={apache.Host}:{apache.Port}");
         foreach (var entry in new DirectoryInfo(apache.DocumentRoot).EnumerateFileSystemInfos())
         {
             if (entry is DirectoryInfo d) d.Delete(true); else entry.Delete();
         }
     }
 
-    public void Dispose() => Directory.Delete(_work, true);
+    public void Dispose()
+    {
+        _connections.Dispose();
+        Directory.Delete(_work, true);
+    }
 
     private string Mirror => Path.Combine(_work, "mirror");
 
@@ -57,15 +60,7 @@ public sealed class ExposedFilesTests : IClassFixture<ApacheHost>, IClassFixture
         }
     }
 
-    private Task<IFileSystem> OpenSftpAsync()
-    {
-        var keys = new HostKeyStore(Path.Combine(_work, "known_hosts.json"));
-        var secrets = new InMemorySecretStore();
-        return new ConnectionFactory(new ConnectionPool(),
-                new SshSessionFactory(secrets, keys, NullLogger<SshSessionFactory>.Instance),
-                new FtpSessionFactory(secrets, keys, NullLogger<FtpSessionFactory>.Instance))
-            .OpenFileSystemAsync(_ssh.Profile());
-    }
+    private Task<IFileSystem> OpenSftpAsync() => _connections.Factory.OpenFileSystemAsync(_ssh.Profile());
 
     [Fact]
     public async Task ScanChecksEachLeftoverOfTheMirrorOverHttp()
@@ -76,7 +71,7 @@ public sealed class ExposedFilesTests : IClassFixture<ApacheHost>, IClassFixture
             ("shop/kept.bak", "still here", true), ("vendor/x.sql", "skipped", true));
         File.CreateSymbolicLink(Path.Combine(Mirror, "link.sql"), Path.Combine(Mirror, "db.sql"));
 
-        var target = new ScanTarget(Guid.NewGuid(), Site, Mirror, Site);
+        var target = new ScanTarget(Guid.NewGuid(), Domain, Mirror, Domain);
         var files = await Scanner().ScanAsync(target, checkOverHttp: true);
 
         Assert.Equal(
@@ -86,6 +81,25 @@ public sealed class ExposedFilesTests : IClassFixture<ApacheHost>, IClassFixture
 
         var off = await Scanner().ScanAsync(target with { Domain = null }, checkOverHttp: true);
         Assert.All(off, f => Assert.True(f is { Verdict: ExposedVerdict.Unchecked, Url: null }));
+    }
+
+    [Fact]
+    public async Task BackupWithTheScanStageWritesTheReportsIntoTheRunFolder()
+    {
+        Lay(("index.html", "home", true), ("db.sql", "dump", true));
+        var profile = _ssh.Profile() with { Capabilities = new CapabilitySet { Sftp = true, Exec = true, Tools = ["tar", "gzip"] } };
+        var site = new Site { ConnectionId = profile.Id, Name = Domain, RootPath = _apache.DocumentRoot };
+        var plan = BackupPlanner.PlanAccount(profile, [site], Path.Combine(_work, "backups"), DateOnly.FromDateTime(DateTime.Now),
+            new PlanOptions(IncludeHome: false, Scan: true));
+        var stage = new ExposedScanStage(Scanner(), new SettingsStore(Path.Combine(_work, "settings.json")), NullLogger<ExposedScanStage>.Instance);
+
+        using var run = BackupRun.Open(plan, allowResume: false);
+        var state = await EngineHosts.Runner(_connections.Factory, stages: [stage]).RunAsync(plan, run, 1, CancellationToken.None);
+
+        Assert.Equal(ItemStatus.Warning, state.Find(BackupPlanner.ExposedScanId)!.Status);
+        var report = ExposedScanStage.Load(plan.RunFolder)!;
+        Assert.Equal(("db.sql", ExposedVerdict.Reachable, 1), (report.Files.Single().RelativePath, report.Files[0].Verdict, report.Reachable));
+        Assert.Contains("db.sql", File.ReadAllText(Path.Combine(plan.RunFolder, ExposedScanStage.ReportFile)));
     }
 
     [Fact]
@@ -107,16 +121,16 @@ public sealed class ExposedFilesTests : IClassFixture<ApacheHost>, IClassFixture
         const string original = "# the owner's rules\nOptions -Indexes\n";
         Lay(("index.html", "home", true), (".htaccess", original, true), ("db.sql", "dump", true),
             ("backup.zip", "zip", true), ("Dump.SQL.GZ", "gz", true), ("old/www.tar.gz", "tar", true));
-        var reachable = await Scanner().ScanAsync(new ScanTarget(Guid.NewGuid(), Site, Mirror, Site), true);
+        var reachable = await Scanner().ScanAsync(new ScanTarget(Guid.NewGuid(), Domain, Mirror, Domain), true);
         Assert.All(reachable, f => Assert.True(f.IsReachable, f.RelativePath));
 
         using var probe = new HttpProbe(TimeSpan.FromSeconds(5));
         await using var fs = await OpenSftpAsync();
-        var before = await BlockRuleVerifier.HomepageStatusAsync(probe, Site);
+        var before = await BlockRuleVerifier.HomepageStatusAsync(probe, Domain);
         var run = Path.Combine(_work, "run");
-        var outcome = await BlockRuleWriter.ApplyAsync(fs, _apache.DocumentRoot, Site, run, _work, new DateOnly(2025, 3, 9));
+        var outcome = await BlockRuleWriter.ApplyAsync(fs, _apache.DocumentRoot, Domain, run, _work, new DateOnly(2025, 3, 9));
         var verification = new BlockRuleVerification(await BlockRuleVerifier.RecheckAsync(probe, reachable), before,
-            await BlockRuleVerifier.HomepageStatusAsync(probe, Site));
+            await BlockRuleVerifier.HomepageStatusAsync(probe, Domain));
 
         Assert.True(verification.Passed, string.Join(", ", verification.Rechecks.Select(r => $"{r.File.RelativePath} {r.Status}")));
         Assert.Equal(200, verification.HomepageAfter);
