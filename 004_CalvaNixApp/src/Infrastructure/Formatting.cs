@@ -1,0 +1,21 @@
+using System.Globalization;
+
+namespace CalvaNix.App.Infrastructure;
+
+/// <summary>The few ways the screens write sizes and times, so every list and status line reads alike.</summary>
+public static class Formatting
+{
+    /// <summary>Binary units: under 1024 as plain bytes, then KB, MB (one decimal), GB (two).</summary>
+    public static string Bytes(long value)
+        => value >= 1024L * 1024 * 1024 ? $"{value / 1024.0 / 1024 / 1024:N2} GB"
+            : value >= 1024 * 1024 ? $"{value / 1024.0 / 1024:N1} MB"
+            : value >= 1024 ? $"{value / 1024.0:N0} KB" : $"{value} B";
+
+    /// <summary>Date and time in the machine's zone and culture; empty when there is no time to show.</summary>
+    public static string LocalTime(DateTimeOffset? value)
+        => value is { } time ? time.ToLocalTime().ToString("yyyy-MM-dd HH:mm", CultureInfo.CurrentCulture) : string.Empty;
+
+    /// <summary>The time of day only, for rows that all fall on the same day (log, activity).</summary>
+    public static string Clock(DateTimeOffset value)
+        => value.ToLocalTime().ToString("HH:mm:ss", CultureInfo.InvariantCulture);
+}
