@@ -104,4 +104,24 @@ public sealed class SetupStateReader
         _catalog = catalog;
         _repository = repository;
     }
+
+    /// <summary>Where this PC stands as of now, asked of every store afresh.</summary>
+    public SetupState Read()
+    {
+        var settings = _settings.Current;
+        return new SetupState(
+            Accounts: _profiles.All.Count,
+            Sites: _catalog.Sites.Count,
+            Servers: _catalog.Servers.Count,
+            BackupFolder: settings.BackupRoot,
+            HasRepository: _repository.Layout?.LocalRepoExists == true,
+            // The repository setup says Ready only with the repository there and its key stored.
+            PassphraseStored: _repository.State == RepositoryState.Ready,
+            SecondCopyFolder: settings.OffsiteFolder,
+            KitAcknowledged: settings.RecoveryKitAcknowledgedAt is not null,
+            NightlyOn: settings.Schedule.Enabled,
+            NightlyAt: settings.Schedule.At,
+            Completed: settings.SetupCompletedAt is not null,
+            SetupVersion: settings.SetupVersion);
+    }
 }
