@@ -7,7 +7,7 @@ using CalvaNix.Sync.Engine;
 using Microsoft.Extensions.Logging;
 using Drawing = System.Drawing;
 using Forms = System.Windows.Forms;
-using Windows = System.Windows;
+using Wpf = System.Windows;
 
 namespace CalvaNix.App.Services.Tray;
 
@@ -114,7 +114,7 @@ public sealed partial class TrayService : IDisposable
 		};
 		_animator = new TrayAnimator(
 			new DispatcherFrameClock(),
-			() => Windows.SystemParameters.ClientAreaAnimation,
+			() => Wpf.SystemParameters.ClientAreaAnimation,
 			ShowFrame
 		);
 		ApplyMenuTheme();
@@ -258,7 +258,7 @@ public sealed partial class TrayService : IDisposable
 	/// Close-to-tray: X does NOT Exit; it hides the window and leaves the watcher alive. Exit (the tray
 	/// menu, or the single-instance signal) closes for real. With the preference off, X exits as usual.
 	/// </summary>
-	public bool HandleWindowClosing(Windows.Window window)
+	public bool HandleWindowClosing(Wpf.Window window)
 	{
 		// Returning false lets the window close normally. That happens when Exit has begun, the
 		// preference is off, or there is no tray icon to reopen it from.
@@ -352,6 +352,26 @@ public sealed partial class TrayService : IDisposable
 		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
 		{
 			_logger.LogWarning(ex, "The tray's periodic refresh failed");
+		}
+	}
+
+	/// <summary>
+	/// Every <see cref="HeartbeatWatchInterval"/>: refreshes only when another process's backup has moved on,
+	/// started, ended or stopped beating; an unchanged frame costs one small read.
+	/// </summary>
+	private void OnHeartbeatWatch()
+	{
+		try
+		{
+			var key = WatchKey(_heartbeat.Read(), Environment.ProcessId, DateTimeOffset.Now);
+			if (key == _watchedBeat)
+				return;
+			_watchedBeat = key;
+			Refresh();
+		}
+		catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
+		{
+			_logger.LogWarning(ex, "The tray's heartbeat watch failed");
 		}
 	}
 
@@ -551,7 +571,7 @@ public sealed partial class TrayService : IDisposable
 	{
 		// Without a WPF application or dispatcher, the action runs on the calling thread. Off the
 		// UI thread it is queued asynchronously, so the caller never waits for it.
-		var dispatcher = Windows.Application.Current?.Dispatcher;
+		var dispatcher = Wpf.Application.Current?.Dispatcher;
 		if (dispatcher == null || dispatcher.CheckAccess())
 			action();
 		else

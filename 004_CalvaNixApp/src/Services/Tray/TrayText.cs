@@ -20,7 +20,7 @@ public static class TrayText
     public static ToastMessage CloseNote { get; } = new(
         "BugOut Backup keeps running here",
         "The window closed to the tray. Right-click the icon for Back up now, Pause Insta sync and Exit.",
-        Icon: TrayState.Idle);
+        Kind: TrayState.Idle);
 
     /// <summary>
     /// The icon for this moment. A run in progress or Insta sync pushing a change wins over everything;
@@ -137,7 +137,7 @@ public static class TrayText
 
         return state.Status switch
         {
-            RunStatus.Completed => new ToastMessage("Backup finished: " + state.ConnectionName, summary + "." + offsite),
+            RunStatus.Completed => new ToastMessage("Backup finished: " + state.ConnectionName, summary + "." + offsite, TrayState.Idle),
             RunStatus.CompletedWithProblems => new ToastMessage("Backup finished with problems: " + state.ConnectionName, summary + ". Open the Backups tab for the details." + offsite, TrayState.Warning),
             RunStatus.Interrupted => new ToastMessage("Backup interrupted: " + state.ConnectionName, summary + ". It resumes with the next Back up now.", TrayState.Error),
             _ => new ToastMessage("Backup failed: " + state.ConnectionName, summary + ". Open the Log tab for the reason.", TrayState.Error),
@@ -164,7 +164,7 @@ public static class TrayText
         return new ToastMessage(
             headline,
             when + ": " + (string.IsNullOrEmpty(detail) || outcome.Status == RunStatus.Running ? string.Empty : detail + ". ") + reason,
-            Icon: outcome.Status == RunStatus.CompletedWithProblems ? TrayState.Warning : TrayState.Error);
+            Kind: outcome.Status == RunStatus.CompletedWithProblems ? TrayState.Warning : TrayState.Error);
     }
 
     public static ToastMessage ForCatchUp(TimeSpan? age) => new(
