@@ -104,11 +104,11 @@ public sealed class CatchUpService : IDisposable
     /// </summary>
     private ConnectionNight Night(string name)
     {
-        // Names are matched case-insensitively; a name with no profile gets a default outcome
-        // rather than failing.
-        var id = _profiles.All.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase))?.Id;
+        // Names are matched case-insensitively; a name with no profile gets no outcome rather
+        // than failing.
+        var profile = _profiles.All.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
 
-        return new ConnectionNight(name, ExpectTime: _scheduler.ExpectTime(name), CalendarSkips: [], Outcome: id is { } key ? _outcomes.For(key) : default);
+        return new ConnectionNight(name, profile is null ? null : _outcomes.Newest(profile), profile?.LoginRefusedAt != null);
     }
 
     /// <summary>
