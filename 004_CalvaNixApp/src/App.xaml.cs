@@ -100,7 +100,7 @@ public partial class App : System.Windows.Application
                 // The running copy has ten seconds to answer. A null code stands for no answer.
                 var code = await SingleInstance.ForwardAsync(name, request,
                     System.TimeSpan.FromSeconds(10), System.Threading.CancellationToken.None);
-                switch (InstanceStartup.Decide(code, wasHeadless: headless.Count > 0, startInTray: startInTray))
+                switch (InstanceStartup.Decide(code, headlessRequest: headless.Count > 0, trayStart: startInTray))
                 {
                     case StartupAction.RunHeadlessHere:
                         // An old owner that predates forwarding: last resort only.

@@ -161,7 +161,7 @@ public sealed partial class InstaSyncViewModel : ObservableObject
             }
 
             var model = await ConflictDiffViewModel.LoadAsync(
-                conflict.Conflict, conflict.SiteName, localPath, serverCopy);
+                conflict.Conflict, conflict.SiteName, localPath, serverCopy, default);
 
             var choice = await _dialogs.ShowConflictAsync(model);
             // A null choice means the dialog closed without a decision, and the conflict stays

@@ -22,4 +22,4 @@ public sealed partial class ScheduleConnectionViewModel : ObservableObject
 
 public sealed record ConnectRequest(
     Core.Model.ConnectionProfile Profile,
-    string RemotePath);
+    string? RemotePath = null);

@@ -63,7 +63,7 @@ public sealed partial class SessionViewModel : ObservableObject, IAsyncDisposabl
 
         Local = new LocalPaneViewModel(dialogs, logger) { ShowHidden = settings.Current.ShowHiddenFiles, DropHandler = this, TransferLabel = "Upload ▸" };
         Remote = new RemotePaneViewModel(dialogs, logger) { ShowHidden = settings.Current.ShowHiddenFiles, DropHandler = this, Profile = profile, TransferLabel = "◂ Download",
-            EditHandler = (fs, entry) => _editor.EditAsync(Profile, fs, entry),
+            EditHandler = (fs, entry) => _editor.EditAsync(Profile, fs, entry, CancellationToken.None),
             HistoryActions = this, HistoryAvailable = history.IsAvailable, HasSecondCopy = history.HasSecondCopy };
         Local.TransferCommand = UploadSelectedCommand;
         Remote.TransferCommand = DownloadSelectedCommand;
@@ -585,7 +585,7 @@ public sealed partial class SessionViewModel : ObservableObject, IAsyncDisposabl
                 $"Put {what} from the snapshot of {Remote.SelectedSnapshot?.Label} back onto {Profile.Name} ({Profile.Host}) in {liveDirectory}?",
                 confirmText: "Restore to server",
                 detail: "Files already there with the same names are overwritten; nothing else on the server is touched. The upload goes through the transfer queue and every file is checked against the snapshot afterwards.",
-                isDestructive: true))
+                destructive: true))
         {
             return;
         }
@@ -752,7 +752,7 @@ public sealed partial class SessionViewModel : ObservableObject, IAsyncDisposabl
         // restores proceed without confirmation.
         if (existing > 0 && !await _dialogs.ConfirmAsync("Replace files?",
                 $"{existing:N0} file{(existing == 1 ? string.Empty : "s")} in {folder} already exist{(existing == 1 ? "s" : string.Empty)} and would be replaced by the snapshot's version{(existing == 1 ? string.Empty : "s")}.",
-                confirmText: "Replace", detail: "The other files are added beside them.", isDestructive: true))
+                confirmText: "Replace", detail: "The other files are added beside them.", destructive: true))
         {
             return;
         }
@@ -939,12 +939,12 @@ public sealed partial class SessionViewModel : ObservableObject, IAsyncDisposabl
     {
         try
         {
-            // Trailing backslashes are trimmed so a folder given with or without one compares
-            // equal.
-            var folder = Path.GetFullPath(path).TrimEnd('\\');
-            var parent = Path.GetFullPath(root).TrimEnd('\\');
+            // Trailing separators are trimmed so a folder given with or without one compares
+            // equal; GetFullPath turns either slash into the platform's separator.
+            var folder = Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            var parent = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             return folder.Equals(parent, StringComparison.OrdinalIgnoreCase)
-                || folder.StartsWith(parent + "\\", StringComparison.OrdinalIgnoreCase);
+                || folder.StartsWith(parent + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
         catch (ArgumentException)
         {

@@ -269,8 +269,8 @@ public sealed partial class SitesTreeViewModel : ObservableObject
         var forgetBackups = await _dialogs.ConfirmAsync(
             "Forget its backups too?",
             $"The backups of '{connection.Name}' stay in the repository and in the second copy, where the recovery sheet's commands can still reach them. Forget backups removes them from both; the space comes back with the next prune.",
-            yes: "Forget backups",
-            no: "Cancel keeps them.",
+            confirmText: "Forget backups",
+            detail: "Cancel keeps them.",
             destructive: true);
         // The account and its catalog entry are removed whatever the answer to the second question
         // was. If forgetting then fails, the account stays removed and its backups stay behind as
@@ -344,8 +344,8 @@ public sealed partial class SitesTreeViewModel : ObservableObject
                 $"{total} snapshot{(total == 1 ? string.Empty : "s")} of {orphans.Count} account" +
                 $"{(orphans.Count == 1 ? string.Empty : "s")} no longer in the list sit in the repository and in the second copy. " +
                 "Remove them from both? The space comes back with the next prune.",
-                yes: "Remove backups",
-                no: string.Join('\n', orphans.Select(o => $"{o.Name}: {o.Snapshots} snapshot{(o.Snapshots == 1 ? string.Empty : "s")}")) +
+                confirmText: "Remove backups",
+                detail: string.Join('\n', orphans.Select(o => $"{o.Name}: {o.Snapshots} snapshot{(o.Snapshots == 1 ? string.Empty : "s")}")) +
                     "\n\nCancel keeps them; the recovery sheet's commands can still reach them.",
                 destructive: true))
         {
