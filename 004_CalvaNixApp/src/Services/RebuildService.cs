@@ -47,7 +47,7 @@ public sealed class RebuildService : IRebuildService
         var saved = bundle.Settings?.BackupRoot;
         // An empty or missing saved location, or one the check finds a reason against, falls
         // through to the recommendation.
-        if (saved is { Length: > 0 } && RecommendedFolder.Check(saved, drives, syncRoots).Reason is null) return saved;
+        if (saved is { Length: > 0 } && RecommendedFolder.Check(saved, drives, syncRoots).Blocking is null) return saved;
         // Null when no drive is suitable, which ApplyAsync turns into an error.
         return RecommendedFolder.Choose(drives.List(), syncRoots)?.Path;
     }

@@ -186,8 +186,8 @@ public sealed class ConflictDiffViewModel
             // Padding pieces carry a null position and null text, so that side shows a blank cell
             // with no line number.
             rows.Add(new DiffRowViewModel(
-                oldLine.Position, oldLine.Text ?? string.Empty,
                 newLine.Position, newLine.Text ?? string.Empty,
+                oldLine.Position, oldLine.Text ?? string.Empty,
                 kind));
         }
 

@@ -135,12 +135,12 @@ namespace CalvaNix.App.ViewModels
                 FtpsMode = FtpsMode,
                 InitialRemotePath = string.IsNullOrWhiteSpace(InitialRemotePath) ? null : InitialRemotePath.Trim(),
                 InitialLocalPath = string.IsNullOrWhiteSpace(InitialLocalPath) ? null : InitialLocalPath.Trim(),
-                Capabilities = _lastProbe?.Capabilities ?? baseline.Capabilities
+                Capabilities = _lastProbe?.Capabilities ?? baseline.Capabilities,
+                Shortcuts = MergeShortcuts(baseline.Shortcuts, _lastProbe?.Shortcuts),
+                // A successful test this session clears the recorded login refusal. Otherwise the old
+                // value is carried over.
+                LoginRefusedAt = TestSucceeded ? null : baseline.LoginRefusedAt
             };
-            profile.Shortcuts = MergeShortcuts(baseline.Shortcuts, _lastProbe?.Shortcuts);
-            // A successful test this session clears the recorded login refusal. Otherwise the old
-            // value is carried over.
-            profile.LoginRefusedAt = TestSucceeded ? null : baseline.LoginRefusedAt;
             return profile;
         }
 

@@ -12,6 +12,7 @@ using CalvaNix.Core.Model;
 using CalvaNix.Core.Settings;
 using CalvaNix.Core.Update;
 using CalvaNix.Storage.Offsite;
+using CalvaNix.Transport.Cloud;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
@@ -121,7 +122,7 @@ public sealed partial class MainViewModel : ObservableObject
         _catalog = catalog;
 
         // A review asked for from the Backups tab opens here.
-        Backups.ReviewRequested += async (_, e) => await _review.OpenAsync(e.PointId, e.SitePath);
+        Backups.ReviewRequested += async (_, e) => await _review.OpenAsync(e.ConnectionId, e.Folder);
 
         _settings = settings;
         _dialogs = dialogs;
@@ -727,9 +728,9 @@ public sealed partial class MainViewModel : ObservableObject
         var state = _setup.Read();
         var snoozed = _setupBannerDismissed
             || FirstRun.Snoozed(_settings.Current.SetupBannerDismissedAt, DateTimeOffset.Now);
-        // firstRun is always passed true, so the banner follows only the setup state read from
+        // interactive is always passed true, so the banner follows only the setup state read from
         // disk and the snooze.
-        SetupBannerVisible = !snoozed && FirstRun.Decide(state, firstRun: true) != FirstRunMode.Nothing;
+        SetupBannerVisible = !snoozed && FirstRun.Decide(state, interactive: true) != FirstRun.Action.None;
         SetupBannerText = FirstRun.BannerText(state);
         SetupBannerButton = FirstRun.BannerButton(state);
     }
