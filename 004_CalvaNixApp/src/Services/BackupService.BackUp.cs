@@ -115,8 +115,10 @@ public sealed partial class BackupService
 
             BackupRunState state;
             RunOutcome outcome;
+            // The pulse timer is disposed asynchronously, which waits out a pulse in flight, so none
+            // lands after Clear.
             using (_keepAwake.Hold("Backing up " + plan.Name))
-            using (new Timer(_ => Pulse(profile, run, startedAt), null, TimeSpan.Zero, HeartbeatFile.Interval))
+            await using (new Timer(_ => Pulse(profile, run, startedAt), null, TimeSpan.Zero, HeartbeatFile.Interval))
             {
                 try
                 {

@@ -144,7 +144,9 @@ public sealed class WindowsTaskScheduler : ITaskScheduler
     {
         // A task with no argument string has no connections.
         if (arguments is null) return new List<string>();
-        // Turns an escaped quote back into a plain quote; other escapes are kept as written.
-        return BackupArgument.Matches(arguments).Select(m => m.Groups[1].Value.Replace("\\\"", "\"")).ToList();
+        // Undoes TaskDefinition.Quoted: the backslashes before an escaped quote, and those at the
+        // end, are halved and the quote unescaped; other backslashes are kept as written.
+        return BackupArgument.Matches(arguments).Select(m => Regex.Replace(m.Groups[1].Value, @"(\\*)\\""|(\\+)$",
+            e => new string('\\', (e.Groups[2].Success ? e.Groups[2].Length : e.Groups[1].Length) / 2) + (e.Groups[2].Success ? "" : "\""))).ToList();
     }
 }
