@@ -1,8 +1,6 @@
 using System.Globalization;
 using System.Text .Json;
 
-using CalvaNix.Engine;
-
 namespace CalvaNix.Storage .Restic;
 
 /// <summary>
@@ -462,27 +460,26 @@ public sealed partial class ResticRepository
 
         ResticResult result = await RunWithUnlockAsync( () => runner .RunAsync( arguments, Environment(), cancellationToken ), cancellationToken ).ConfigureAwait( false );
 
-        // A non-zero exit throws before parsing, so a CheckResult is only built from a check that
-        // exited 0.
-        if ( !result .Succeeded )
-            throw ResticException .From( "Check", result .ExitCode, result .StandardError );
-
-        long    errors = 0;
+        long?   errors = null;
 
         foreach ( JsonDocument document in ResticJson .Lines( result .StandardOutput ) )
         using ( document )
         {
-            // If several summary objects appear, the last one wins. With none, or none carrying
-            // num_errors, errors stays 0.
+            // If several summary objects appear, the last one wins.
             if ( ResticJson .MessageType( document .RootElement ) == "summary" && document .RootElement .TryGetProperty( "num_errors", out JsonElement num ) )
                 errors = num .GetInt64();
         }
+
+        // restic exits 1 when it found errors, with their count in the summary: that is the
+        // check's answer. Only a non-zero exit without a summary means the check did not run.
+        if ( !result .Succeeded && errors is null )
+            throw ResticException .From( "Check", result .ExitCode, result .StandardError );
 
         // JSON objects on stderr are dropped; the remaining non-blank, trimmed lines form the
         // human-readable report.
         List<string> report = [ .. result.StandardError.Split( '\n', StringSplitOptions .RemoveEmptyEntries | StringSplitOptions .TrimEntries ).Where( line => !line.StartsWith( '{' ) ) ];
 
-        return new CheckResult( errors, report );
+        return new CheckResult( errors ?? 0, report );
     }
 
 

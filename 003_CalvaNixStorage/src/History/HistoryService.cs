@@ -74,7 +74,7 @@ public sealed class HistoryService
 
 	/// <summary>Every snapshot of one connection's data, newest first, cached per location.</summary>
 	public async Task<IReadOnlyList<ResticSnapshot>> GetSnapshotsAsync(
-		ConnectionProfile profile, bool refresh, CancellationToken cancellationToken, bool secondCopy = false)
+		ConnectionProfile profile, bool refresh, CancellationToken cancellationToken = default, bool secondCopy = false)
 	{
 		lock (_gate)
 		{
@@ -88,7 +88,7 @@ public sealed class HistoryService
 		// The connection's history is its own snapshots and those of its syncs.
 		var found = await Repository(secondCopy)
 			.SnapshotsAsync(
-				tags: [SnapshotStage.ConnectionTag(profile.Id), SnapshotStage.SyncTag(profile.Id)], cancellationToken: cancellationToken)
+				host: null, tags: [SnapshotStage.ConnectionTag(profile.Id), SnapshotStage.SyncTag(profile.Id)], cancellationToken: cancellationToken)
 			.ConfigureAwait(false);
 		// Sorted newest first once here, so every cached reader sees the same order.
 		var list = found.OrderByDescending(s => s.Time).ToList();
@@ -104,7 +104,7 @@ public sealed class HistoryService
 
 	/// <summary>The file index for one snapshot, built once (one <c>restic ls</c>) and LRU-cached.</summary>
 	public async Task<SnapshotIndex> GetIndexAsync(
-		ResticSnapshot snapshot, CancellationToken cancellationToken, bool secondCopy = false)
+		ResticSnapshot snapshot, CancellationToken cancellationToken = default, bool secondCopy = false)
 	{
 		lock (_gate)
 		{
@@ -169,7 +169,7 @@ public sealed class HistoryService
 		// Throws on duplicate snapshot ids, so the cached list is assumed to hold each id once.
 		var snapshots = known.ToDictionary(s => s.Id, StringComparer.Ordinal);
 
-		var results = await Repository(secondCopy).FindAsync(resticPath, glob: null, tags: [SnapshotStage.ConnectionTag(profile.Id),
+		var results = await Repository(secondCopy).FindAsync(resticPath, host: null, tags: [SnapshotStage.ConnectionTag(profile.Id),
 			SnapshotStage.SyncTag(profile.Id)], cancellationToken: cancellationToken).ConfigureAwait(false);
 
 		// Only matches on the file's exact path count; restic also reports other objects.

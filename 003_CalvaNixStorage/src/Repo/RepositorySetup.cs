@@ -242,9 +242,9 @@ public sealed class RepositorySetup
     /// snapshots.
     /// </summary>
     public static RetentionPolicy ToPolicy(RetentionSettings settings)
-        => new(Last: 0,
-            Daily: settings.KeepDaily,
-            Weekly: settings.KeepWeekly,
-            Monthly: settings.KeepMonthly,
-            Yearly: settings.KeepYearly);
+        => new(KeepLast: 0,
+            KeepDaily: settings.KeepDaily,
+            KeepWeekly: settings.KeepWeekly,
+            KeepMonthly: settings.KeepMonthly,
+            KeepYearly: settings.KeepYearly);
 }

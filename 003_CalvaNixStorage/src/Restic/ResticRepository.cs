@@ -6,9 +6,9 @@ public sealed partial class ResticRepository
 {
     /// <summary>Two lowercase hex digits: restic's data/ shard folders.</summary>
     [GeneratedRegex("^[0-9a-f]{2}$")]
-    private static partial Regex TwoHexDigitsRegex();
+    internal static partial Regex TwoHexDigitsRegex();
 
     /// <summary>Sixty-four lowercase hex digits: restic's object ids.</summary>
     [GeneratedRegex("^[0-9a-f]{64}$")]
-    private static partial Regex SixtyFourHexDigitsRegex();
+    internal static partial Regex SixtyFourHexDigitsRegex();
 }

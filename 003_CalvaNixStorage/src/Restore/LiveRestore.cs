@@ -132,7 +132,7 @@ public static class LiveRestore
     /// (<c>sha256sum</c>), by size everywhere else. Either way a difference is a problem, not a
     /// warning.</summary>
     public static async Task<LiveRestoreVerification> VerifyAsync(
-        LiveRestorePlan plan, IRemoteExec? exec, IFileSystem fileSystem, CancellationToken cancellationToken)
+        LiveRestorePlan plan, IRemoteExec? exec, IFileSystem fileSystem, CancellationToken cancellationToken = default)
     {
         // The trailing slash is trimmed so that joined paths have exactly one separator, and so
         // that the prefix test on returned paths lines up.

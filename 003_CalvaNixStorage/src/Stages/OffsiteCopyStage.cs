@@ -82,11 +82,11 @@ public sealed class OffsiteCopyStage : IRunStage
             // Size and snapshot count are taken before the copy so that the growth and the number
             // copied can be reported.
             var before = FolderSize(offsiteFolder);
-            var alreadyThere = (await offsite.SnapshotsAsync(cancellationToken: cancellationToken).ConfigureAwait(false)).Count;
+            var alreadyThere = (await offsite.SnapshotsAsync(null, [], cancellationToken).ConfigureAwait(false)).Count;
             await offsite.CopyFromAsync(layout.LocalRepo, passphrase,
                 Array.Empty<string>(), _settings.Current.OffsitePackSizeMiB, cancellationToken).ConfigureAwait(false);
 
-            var after = (await offsite.SnapshotsAsync(cancellationToken: cancellationToken).ConfigureAwait(false)).Count;
+            var after = (await offsite.SnapshotsAsync(null, [], cancellationToken).ConfigureAwait(false)).Count;
             // Compare by the connection tag in both repositories.
             var tag = SnapshotStage.ConnectionTag(context.Plan.Profile.Id);
             var localShots = await _setup.OpenLocal().SnapshotsAsync(context.Plan.Name,

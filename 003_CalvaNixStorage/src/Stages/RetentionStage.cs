@@ -59,7 +59,7 @@ public sealed class RetentionStage : IRunStage
             // Confined to this plan's host and its connection tag, so forgetting here never thins
             // another connection's or account's snapshots. Pruning is left off; this only marks
             // snapshots, and the space comes back in a later stage.
-            var groups = await repo.ForgetAsync(policy, pruneAfter: false, plan.Name,
+            var groups = await repo.ForgetAsync(policy, prune: false, plan.Name,
                     new[] { SnapshotStage.ConnectionTag(plan.Profile.Id) }, cancellationToken)
                 .ConfigureAwait(false);
             // Keep and Remove can be null in a group, so each counts as zero; the totals are
@@ -77,14 +77,14 @@ public sealed class RetentionStage : IRunStage
                     ConfigBundlesToKeep, 0, 0, 0, 0);
                 // Bundles are grouped under the fixed "calvanix" host rather than the plan
                 // name, so this keeps the latest 14 bundles across every plan, not per plan.
-                await repo.ForgetAsync(configPolicy, pruneAfter: false, "calvanix",
+                await repo.ForgetAsync(configPolicy, prune: false, "calvanix",
                     new[] { "config" }, cancellationToken).ConfigureAwait(false);
                 // The undo snapshots keep the 200 most recent plus the daily slots of the backup
                 // policy; monthly and the other counts are zero, so the fixed count, not time, is
                 // the floor.
                 await repo.ForgetAsync(
                         new RetentionPolicy(SyncUndoToKeep, policy.KeepDaily, 0, 0, 0),
-                        pruneAfter: false, plan.Name, new[] { SnapshotStage.SyncTag(plan.Profile.Id) },
+                        prune: false, plan.Name, new[] { SnapshotStage.SyncTag(plan.Profile.Id) },
                         cancellationToken)
                     .ConfigureAwait(false);
             }

@@ -43,7 +43,7 @@ public sealed class RebuildService : IRebuildService
     {
         // A repository opened in place on its drive keeps its backups there, whatever the saved
         // settings say.
-        if (source.Kind == RebuildSourceKind.DirectRepository && source.BackupRootInPlace is { } root) return root;
+        if (source.Kind == RebuildSourceKind.LocalRepository && source.BackupRootInPlace is { } root) return root;
         var saved = bundle.Settings?.BackupRoot;
         // An empty or missing saved location, or one the check finds a reason against, falls
         // through to the recommendation.

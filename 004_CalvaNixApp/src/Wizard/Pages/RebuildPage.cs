@@ -104,7 +104,7 @@ public sealed partial class RebuildPage : WizardPage
             // Inspect runs before the key is used, so a wrong folder is reported as a wrong folder
             // rather than as a wrong key.
             var source = _rebuild.Inspect(Folder);
-            if (source.Kind == RebuildSourceKind.NotFound)
+            if (source.Kind == RebuildSourceKind.NotARepository)
             {
                 Problem =
                     "No backups made by BugOut Backup were found in that folder. The right folder " +
