@@ -103,8 +103,17 @@ public sealed class ResticRunner
         // The arguments carry paths and tags, never a secret, so they can be logged whole.
         _logger.LogDebug("restic {Arguments}", string.Join(' ', arguments));
 
-        using var process = Process.Start(start)
-            ?? throw new ResticNotFoundException($"restic could not be started from {_locator.Path}.");
+        Process? started;
+        try
+        {
+            started = Process.Start(start);
+        }
+        catch (System.ComponentModel.Win32Exception exception)
+        {
+            // Found once, gone (or not runnable) now: the same failure as not found at all.
+            throw new ResticNotFoundException($"restic could not be started from {_locator.Path}: {exception.Message}");
+        }
+        using var process = started ?? throw new ResticNotFoundException($"restic could not be started from {_locator.Path}.");
         try
         {
             var stderr = process.StandardError.ReadToEndAsync(cancellationToken);

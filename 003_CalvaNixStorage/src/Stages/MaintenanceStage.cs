@@ -49,8 +49,10 @@ public sealed class MaintenanceStage : IRunStage
         ResticRepository local; RepositoryLayout layout;
         // Layout is read only after OpenLocal returns, so it is not dereferenced while the setup
         // has failed.
-        try { local = _setup.OpenLocal(); layout = _setup.Layout!; }
-        catch (Exception ex) when (ex is PassphraseMissingException or InvalidOperationException)
+        // The passphrase is asked for here, where a missing one ends the stage, rather than in
+        // the first restic call, where only restic's own failures are caught.
+        try { local = _setup.OpenLocal(); layout = _setup.Layout!; _setup.RequirePassphrase(); }
+        catch (Exception ex) when (ex is PassphraseMissingException or InvalidOperationException or ResticNotFoundException)
         { return StageResult.Problem(ex.Message); }
 
         // The record is updated in memory step by step and saved in the finally block, so a

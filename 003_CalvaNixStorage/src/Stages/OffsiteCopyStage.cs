@@ -60,7 +60,7 @@ public sealed class OffsiteCopyStage : IRunStage
         // OpenOffsite is expected to return a repository here because OffsiteRepoExists was
         // checked just above.
         try { offsite = _setup.OpenOffsite()!; passphrase = _setup.RequirePassphrase(); }
-        catch (Exception ex) when (ex is PassphraseMissingException or InvalidOperationException)
+        catch (Exception ex) when (ex is PassphraseMissingException or InvalidOperationException or ResticNotFoundException)
         { return Failed(ex.Message); }
 
         var warnings = new List<string>();

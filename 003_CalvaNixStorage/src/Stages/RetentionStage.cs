@@ -47,8 +47,10 @@ public sealed class RetentionStage : IRunStage
         ResticRepository repo;
         // A missing passphrase or an unopenable repository ends the stage as a problem instead of
         // throwing; other exceptions still propagate.
-        try { repo = _setup.OpenLocal(); }
-        catch (Exception exception) when (exception is PassphraseMissingException or InvalidOperationException)
+        // The passphrase is asked for here rather than in the first restic call, where only
+        // restic's own failures are caught.
+        try { repo = _setup.OpenLocal(); _setup.RequirePassphrase(); }
+        catch (Exception exception) when (exception is PassphraseMissingException or InvalidOperationException or ResticNotFoundException)
         { return StageResult.Problem(exception.Message); }
 
         var plan = context.Plan;

@@ -91,8 +91,10 @@ public sealed class SnapshotStage : IRunStage
     public async Task<StageResult> RunAsync(StageContext context, CancellationToken cancellationToken)
     {
         ResticRepository repo;
-        try { repo = _setup.OpenLocal(); }
-        catch (Exception exception) when (exception is PassphraseMissingException or InvalidOperationException)
+        // The passphrase is asked for here rather than in the first restic call, where only
+        // restic's own failures are caught.
+        try { repo = _setup.OpenLocal(); _setup.RequirePassphrase(); }
+        catch (Exception exception) when (exception is PassphraseMissingException or InvalidOperationException or ResticNotFoundException)
         { return StageResult.Problem(exception.Message); }
 
         var plan = context.Plan;
@@ -121,7 +123,7 @@ public sealed class SnapshotStage : IRunStage
             all.AddRange(await SaveConfigAsync(repo, cancellationToken).ConfigureAwait(false));
 
             // Ids shorter than 8 characters are shown whole rather than throwing on the slice.
-            var idShort = summary.SnapshotId.Length >= 8 ? summary.SnapshotId[..8] : summary.SnapshotId;
+            var idShort = summary.SnapshotId is { Length: >= 8 } id ? id[..8] : summary.SnapshotId;
             var verification = new VerificationResult(VerificationStatus.Ok,
                 $"snapshot {idShort}: {summary.TotalFilesProcessed:N0} files, {summary.FilesNew:N0} new, "
                 + $"{summary.FilesChanged:N0} changed, {Bytes(summary.DataAdded)} added to the repository",
