@@ -59,13 +59,13 @@ public sealed class EngineHosts : IAsyncLifetime
         return connections.Factory;
     }
 
-    /// <summary>The runner as the program registers it, without the storage and scan stages.</summary>
-    public static BackupRunner Runner(IConnectionFactory connections, RetryPolicy? retry = null) => new(connections,
+    /// <summary>The runner as the program registers it, without the storage and scan stages unless given.</summary>
+    public static BackupRunner Runner(IConnectionFactory connections, RetryPolicy? retry = null, IEnumerable<IRunStage>? stages = null) => new(connections,
         new DumpLadder(new SshDumpRung(NullLogger<SshDumpRung>.Instance), new TunnelDumpRung(connections, NullLogger<TunnelDumpRung>.Instance),
             new PostgresDumper(NullLogger<PostgresDumper>.Instance), new SqliteDumper(NullLogger<SqliteDumper>.Instance), NullLogger<DumpLadder>.Instance),
         new SshDumpRung(NullLogger<SshDumpRung>.Instance), new PostgresDumper(NullLogger<PostgresDumper>.Instance), new SystemInfoCollector(),
         new TarStreamPuller(NullLogger<TarStreamPuller>.Instance), new MirrorPuller(NullLogger<MirrorPuller>.Instance),
-        new SftpTreePuller(NullLogger<SftpTreePuller>.Instance), retry ?? RetryPolicy.Fast, [], NullLogger<BackupRunner>.Instance);
+        new SftpTreePuller(NullLogger<SftpTreePuller>.Instance), retry ?? RetryPolicy.Fast, stages ?? [], NullLogger<BackupRunner>.Instance);
 
     public static async Task<BackupRunState> RunAsync(BackupPlan plan, IConnectionFactory connections, RetryPolicy? retry = null,
         Action<BackupRunState>? onChange = null)

@@ -14,12 +14,12 @@ public sealed class StorageRig : IDisposable
 {
     public const string Key = "correct horse battery";
 
-    public StorageRig()
+    public StorageRig(string? backupRoot = null)
     {
         Root = Directory.CreateTempSubdirectory("calvanix-storage-").FullName;
         Paths = new AppPaths(Path.Combine(Root, "data"), Path.Combine(Root, "temp"));
         Settings = new SettingsStore(Paths.SettingsFile);
-        Settings.Update(s => s with { BackupRoot = Path.Combine(Root, "backup") });
+        Settings.Update(s => s with { BackupRoot = backupRoot ?? Path.Combine(Root, "backup") });
         Passphrase = new PassphraseStore(Secrets);
         Setup = new RepositorySetup(() => new ResticLocator(), Settings, Passphrase, NullLoggerFactory.Instance);
     }
