@@ -38,7 +38,7 @@ public sealed class StageTests : IDisposable
         var result = await RunAsync(Retention, BackupPlanner.RetentionId);
 
         Assert.Equal((VerificationStatus.Ok, "kept 1, removed 2"), (result.Verification.Status, result.Verification.Summary));
-        Assert.Equal([newest, other], (await _rig.Setup.OpenLocal().SnapshotsAsync(null, [], default)).Select(s => s.Id).Order());
+        Assert.Equal(new[] { newest, other }.Order(), (await _rig.Setup.OpenLocal().SnapshotsAsync(null, [], default)).Select(s => s.Id).Order());
     }
 
     [Fact]
