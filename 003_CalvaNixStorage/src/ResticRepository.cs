@@ -1,6 +1,8 @@
 using System.Globalization;
 using System.Text .Json;
 
+using CalvaNix.Engine;
+
 namespace CalvaNix.Storage .Restic;
 
 /// <summary>
