@@ -6,6 +6,7 @@ using CalvaNix.Storage.Repo;
 using CalvaNix.Storage.Restic;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.Logging;
 
 namespace CalvaNix.App.Wizard.Pages;
 

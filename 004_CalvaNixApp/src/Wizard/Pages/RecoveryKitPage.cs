@@ -3,6 +3,7 @@ using CalvaNix.App.Services;
 using CalvaNix.App.ViewModels;
 using CalvaNix.Core.Settings;
 using CommunityToolkit.Mvvm.ComponentModel;
+using Microsoft.Extensions.Logging;
 
 namespace CalvaNix.App.Wizard.Pages;
 

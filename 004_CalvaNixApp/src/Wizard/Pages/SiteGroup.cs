@@ -57,8 +57,8 @@ public sealed partial class SiteGroup : ObservableObject
     public void AddByHand(Site site)
     {
         ByHand++;
-        Rows.Add(new DiscoveryRow(site.Name, "added by hand", PreSelected: true, Skip: false,
-            Tag: site.Id));
+        Rows.Add(new DiscoveryRow(site.Name, "added by hand", isChecked: true, isChild: false,
+            tag: site.Id));
         // Overwrites the discovery headline; ByHand counts every site added, e.g. the third gives
         // a count of 3.
         Headline = $"{SiteDiscoveryResult.Count(ByHand, "website")} added by hand.";
@@ -83,7 +83,7 @@ public sealed partial class SiteGroup : ObservableObject
     {
         Notes.Clear();
         // With no result the notes end up empty rather than failing.
-        foreach (var note in Result?.ViewModel.Notes ?? Array.Empty<string>())
+        foreach (var note in Result?.ViewModel.Notes ?? [])
             Notes.Add(note);
         OnPropertyChanged(nameof(HasNotes));
     }
