@@ -31,7 +31,7 @@ public sealed partial class FinishPage : WizardPage
 
     public override string Lead =>
         "Here is what the app will do from now on. Everything can be changed later in Settings, and " +
-        "this wizard can be opened again from the Help menu.";
+        "this wizard can be opened again from the Backup menu.";
 
     public bool HasMissing => Missing.Count > 0;
 
