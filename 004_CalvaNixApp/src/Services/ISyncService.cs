@@ -52,7 +52,7 @@ public interface ISyncService
     string? ErrorFor(Guid siteId);
 
     /// <summary>One profile's counts as they stand.</summary>
-    (long Pushed, long Pulled) TotalsFor(Guid profileId);
+    (long Pushed, long Bytes) TotalsFor(Guid profileId);
 
     /// <summary>Edits the sync profile of <paramref name="site"/>.</summary>
     Task EditProfileAsync(ConnectionProfile connection, Site site);

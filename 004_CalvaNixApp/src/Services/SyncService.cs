@@ -114,7 +114,7 @@ public sealed partial class SyncService : ISyncService
 
 	public string? ErrorFor(Guid siteId) => EngineForSite(siteId)?.Error;
 
-	public (long Files, long Bytes) TotalsFor(Guid profileId)
+	public (long Pushed, long Bytes) TotalsFor(Guid profileId)
 	{
 		SyncEngine? engine;
 		lock (_gate)
@@ -269,6 +269,31 @@ public sealed partial class SyncService : ISyncService
 		{
 			await EnableAsync(existing);
 		}
+	}
+
+	/// <summary>
+	/// Saves the profile enabled and starts its engine. Refused while the backup repository is not
+	/// ready: every push first saves the server's copy of what it replaces there, as the undo record.
+	/// </summary>
+	public async Task EnableAsync(SyncProfile profile)
+	{
+		if (_setup.State != RepositoryState.Ready)
+		{
+			_logger.LogWarning("Insta sync for {Folder} not turned on: the backup repository is not set up", profile.LocalFolder);
+			await _dialogs.ShowErrorAsync("Insta sync stays off",
+				"Set up the backup repository first: Insta sync keeps the server's copy of every file it replaces there, so a push can be undone.");
+			return;
+		}
+
+		_store.Upsert(profile with { Enabled = true });
+		// The engine runs on the stored, normalised form.
+		var engine = CreateEngine(_store.Find(profile.Id)!);
+		if (engine is not null)
+		{
+			StartEngine(engine);
+		}
+
+		ProfilesChanged?.Invoke(this, EventArgs.Empty);
 	}
 
 	public async Task DisableAsync(Guid profileId)

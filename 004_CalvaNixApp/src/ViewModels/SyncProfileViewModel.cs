@@ -1,7 +1,7 @@
 using System.Globalization;
 using System.IO;
 using CalvaNix.Core.Model;
-using CalvaNix.Sync;
+using CalvaNix.Sync.Ignore;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace CalvaNix.App.ViewModels;
@@ -40,7 +40,7 @@ public sealed partial class SyncProfileViewModel : ObservableObject
 
     public string Title => "Insta sync: " + Site.Name;
     public string ServerHint => $"Absolute path on {Connection.Name} ({Connection.Host})";
-    public string DefaultsText => "Always ignored: " + string.Join("  ", Ignore.DefaultIgnores.Patterns);
+    public string DefaultsText => "Always ignored: " + string.Join("  ", DefaultIgnores.Patterns);
     public bool HasShell => Connection.UsesSsh;
 
     public string BaselineHint => HasShell

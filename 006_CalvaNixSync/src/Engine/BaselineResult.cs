@@ -21,7 +21,7 @@ public sealed record BaselineResult(
     /// changes not yet pushed, or whose local copy could not be read.
     /// </summary>
     public IEnumerable<SyncFileState> UnpushedStates() => Entries
-        .Where(e => e.Verdict is BaselineVerdict.LocalAhead or BaselineVerdict.Diverged
+        .Where(e => e.Verdict is BaselineVerdict.LocalOnly or BaselineVerdict.Differs
             or BaselineVerdict.LocalUnreadable)
         .Where(e => e.Local != null)
         .Select(e => new SyncFileState
@@ -41,7 +41,7 @@ public sealed record BaselineResult(
     /// on both sides.
     /// </summary>
     public IEnumerable<SyncFileState> InSyncStates() => Entries
-        .Where(e => e.Verdict == BaselineVerdict.InSync && e.Local != null && e.Remote != null)
+        .Where(e => e.Verdict == BaselineVerdict.Identical && e.Local != null && e.Remote != null)
         .Select(e => new SyncFileState
         {
             RelativePath   = e.RelativePath,

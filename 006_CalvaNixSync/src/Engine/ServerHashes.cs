@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.RegularExpressions;
 using CalvaNix.Core.Paths;
 using CalvaNix.Transport.Abstractions;
 
@@ -91,9 +92,9 @@ public static class ServerHashes
             var path = line[66..];
             if (escaped)
             {
-                // "\\n" is replaced before "\\\\", so an escaped backslash followed by the letter
-                // n comes out as a newline.
-                path = path.Replace("\\n", "\n", StringComparison.Ordinal).Replace("\\\\", "\\", StringComparison.Ordinal);
+                // One left-to-right pass, so an escaped backslash followed by the letter n stays
+                // a backslash and an n.
+                path = Regex.Replace(path, @"\\[\\n]", m => m.Value == "\\n" ? "\n" : "\\");
             }
             if (path.StartsWith("./", StringComparison.Ordinal))
             {
