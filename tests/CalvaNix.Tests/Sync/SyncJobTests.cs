@@ -1,0 +1,114 @@
+using CalvaNix.Core.Model;
+using CalvaNix.Sync.Engine;
+using CalvaNix.Tests.Hosts;
+using CalvaNix.Transport.Abstractions;
+
+namespace CalvaNix.Tests.Sync;
+
+/// <summary>Insta sync's jobs, run by the engine against loopback SFTP and FTP sites.</summary>
+public sealed class SyncJobTests(SshHost ssh, FtpHost ftp) : IClassFixture<SshHost>, IClassFixture<FtpHost>
+{
+    [Fact]
+    public async Task Pushes_what_changes_in_the_folder_and_keeps_ignored_files_home()
+    {
+        await using var site = new SyncSite(ssh.Profile());
+        SyncSite.Write(site.Local, ".gitignore", "*.env\n");
+        SyncSite.Write(site.Local, "keep.txt", "one");
+        SyncSite.Write(site.Local, "old.txt", "old");
+        SyncSite.Write(site.Local, "node_modules/lib.js", "x");
+        var engine = site.Engine();
+        engine.Start();
+        await UntilAsync(() => engine.State == SiteSyncState.InSync && site.RemoteFiles().Count() == 3);
+
+        SyncSite.Write(site.Local, "app/new.txt", "new");
+        SyncSite.Write(site.Local, "app/secret.env", "x");
+        SyncSite.Write(site.Local, "keep.txt", "two!");
+        SyncSite.Write(site.Local, "edit.swp", "x");
+        File.Delete(Path.Combine(site.Local, "old.txt"));
+        string[] expected = [".gitignore=*.env\n", "app/new.txt=new", "keep.txt=two!"];
+        await UntilAsync(() => site.RemoteFiles().SequenceEqual(expected));
+
+        var state = engine.Context.State;
+        Assert.Equal([".gitignore", "app/new.txt", "keep.txt"], state.Files.Keys.Order());
+        Assert.Equal((5L, 19L), (state.TotalPushed, state.TotalBytes));
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task First_connection_sends_only_what_the_server_lacks(bool overFtp)
+    {
+        await using var site = overFtp ? new SyncSite(ftp.Profile(tls: false), ftp.Password, ftp.RootFolder) : new SyncSite(ssh.Profile());
+        if (overFtp) await ServerProcess.RunAsync("chown", [$"{ftp.UserName}:", site.RemoteFolder]);
+        SyncSite.Write(site.Local, "same.txt", "same");
+        SyncSite.Write(site.RemoteFolder, "same.txt", "same");
+        SyncSite.Write(site.Local, "size.txt", "local");
+        SyncSite.Write(site.RemoteFolder, "size.txt", "SERVR");
+        SyncSite.Write(site.Local, "new.txt", "new");
+        var engine = site.Engine();
+        await engine.FlushAsync(default);
+
+        Assert.Equal(["new.txt"], site.Activity.Where(a => a.Action == SyncAction.Pushed).Select(a => a.RelativePath));
+        // Over SSH the bytes are compared, so the file of equal size is a conflict; over FTP only sizes are.
+        Assert.Equal(overFtp ? [] : ["size.txt"], engine.Conflicts.Select(c => c.RelativePath));
+        Assert.EndsWith(overFtp ? "(same size), 1 only here, 0 differ" : "(same SHA-256), 1 only here, 1 differ",
+            site.Activity.Single(a => a.Action == SyncAction.Baseline).Detail);
+
+        // The records outlive the engine: started again, it finds nothing to send and nothing in doubt.
+        var again = site.Engine();
+        await again.FlushAsync(default);
+        Assert.Equal((1, 0), (site.Activity.Count(a => a.Action == SyncAction.Pushed), again.Conflicts.Count()));
+    }
+
+    [Fact]
+    public async Task A_file_changed_on_the_server_waits_for_overwrite_or_skip()
+    {
+        await using var site = new SyncSite(ssh.Profile());
+        SyncSite.Write(site.Local, "a.txt", "a");
+        SyncSite.Write(site.Local, "b.txt", "b");
+        var engine = site.Engine();
+        await engine.FlushAsync(default);
+        foreach (var name in new[] { "a.txt", "b.txt" })
+        {
+            SyncSite.Write(site.RemoteFolder, name, "server edit");
+            SyncSite.Write(site.Local, name, "local edit");
+        }
+
+        engine.RequestRescan();
+        await engine.FlushAsync(default);
+        Assert.Equal(["a.txt=server edit", "b.txt=server edit"], site.RemoteFiles());
+        var conflicts = engine.Conflicts.OrderBy(c => c.RelativePath).ToList();
+        Assert.Equal([ConflictReason.ChangedOnServer, ConflictReason.ChangedOnServer], conflicts.Select(c => c.Reason));
+
+        engine.Resolve(conflicts[0], ConflictResolution.Overwrite);
+        engine.Resolve(conflicts[1], ConflictResolution.Skip);
+        await engine.FlushAsync(default);
+        Assert.Equal(["a.txt=local edit", "b.txt=server edit"], site.RemoteFiles());
+        Assert.Empty(engine.Conflicts);
+    }
+
+    [Fact]
+    public async Task A_push_cut_off_midway_finishes_after_reconnecting()
+    {
+        using var relay = new Relay(ssh.Port);
+        await using var site = new SyncSite(ssh.Profile() with { Port = relay.Port });
+        foreach (var name in new[] { "a.txt", "b.txt", "c.txt" }) SyncSite.Write(site.Local, name, name);
+        var engine = site.Engine();
+        var sent = 0;
+        engine.Pushing += (_, _) => { if (++sent == 2) relay.Cut(); };
+
+        await Assert.ThrowsAsync<TransientTransportException>(() => engine.FlushAsync(default));
+        Assert.Equal(["a.txt=a.txt"], site.RemoteFiles());
+        await engine.FlushAsync(default);
+        Assert.Equal(["a.txt=a.txt", "b.txt=b.txt", "c.txt=c.txt"], site.RemoteFiles());
+    }
+
+    private static async Task UntilAsync(Func<bool> condition)
+    {
+        for (var waited = 0; !condition(); waited += 100)
+        {
+            Assert.True(waited < 30_000, "timed out");
+            await Task.Delay(100);
+        }
+    }
+}

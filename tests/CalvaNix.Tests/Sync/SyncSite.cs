@@ -1,0 +1,131 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using CalvaNix.Core.Model;
+using CalvaNix.Core.Secrets;
+using CalvaNix.Storage.History;
+using CalvaNix.Sync.Engine;
+using CalvaNix.Sync.State;
+using CalvaNix.Transport;
+using CalvaNix.Transport.Ftp;
+using CalvaNix.Transport.HostKeys;
+using CalvaNix.Transport.Sessions;
+using CalvaNix.Transport.Sftp;
+using Microsoft.Extensions.Logging.Abstractions;
+
+namespace CalvaNix.Tests.Sync;
+
+/// <summary>
+/// One Insta sync as the App's SyncService builds it (connection factory, path maps, state store,
+/// pusher with its undo record), between a local temp folder and a folder on a loopback host.
+/// Over SSH the remote folder is a temp folder of this machine; over FTP it lies under the FTP root.
+/// </summary>
+internal sealed class SyncSite : IAsyncDisposable
+{
+    private readonly string _temp = Directory.CreateTempSubdirectory("calvanix-sync-").FullName;
+    private readonly List<SyncEngine> _engines = [];
+
+    public SyncSite(ConnectionProfile connection, string? password = null, string? ftpRoot = null)
+    {
+        var secrets = new InMemorySecretStore();
+        if (password is not null) secrets.Set(connection.PasswordRef, password);
+        var hostKeys = new HostKeyStore(Path.Combine(_temp, "known_hosts.json"));
+        Factory = new ConnectionFactory(new ConnectionPool(),
+            new SshSessionFactory(secrets, hostKeys, NullLogger<SshSessionFactory>.Instance),
+            new FtpSessionFactory(secrets, hostKeys, NullLogger<FtpSessionFactory>.Instance));
+        Connection = connection;
+        RemotePath = ftpRoot is null ? Path.Combine(_temp, "remote") : "/sync-" + Path.GetFileName(_temp);
+        RemoteFolder = ftpRoot is null ? RemotePath : ftpRoot + RemotePath;
+        Site = new Site { ConnectionId = connection.Id, Name = "site.test", RootPath = RemotePath };
+        Profile = new SyncProfile
+        {
+            ConnectionId = connection.Id, SiteId = Site.Id, LocalFolder = Local, RemotePath = RemotePath,
+            MirrorDeletions = true, QuietPeriodMs = SyncProfile.MinQuietPeriodMs,
+        }.Normalized();
+        Directory.CreateDirectory(Local);
+        Directory.CreateDirectory(RemoteFolder);
+    }
+
+    public SyncProfile Profile { get; }
+
+    public ConnectionFactory Factory { get; }
+    public ConnectionProfile Connection { get; }
+    public Site Site { get; }
+    public string Local => Path.Combine(_temp, "local");
+    /// <summary>The remote folder as the server names it.</summary>
+    public string RemotePath { get; }
+    /// <summary>The same folder on this machine's disk.</summary>
+    public string RemoteFolder { get; }
+    public ConcurrentQueue<SyncActivity> Activity { get; } = new();
+
+    /// <summary>An engine for the profile, not started; a second one is the same profile after a restart.</summary>
+    public SyncEngine Engine()
+    {
+        var profile = Profile;
+        var context = new PushContext(profile, Connection, Site, new PathMap(profile), new StagingPathMap([Site], null, null),
+            new SyncStateStore(Path.Combine(_temp, "state"), profile.Id));
+        var engine = new SyncEngine(context, Factory, new Pusher(new UndoSnapshot(), NullLogger<Pusher>.Instance), NullLogger<SyncEngine>.Instance)
+        {
+            ConfirmDeletions = _ => Task.FromResult(true),
+        };
+        engine.Activity += (_, activity) => Activity.Enqueue(activity);
+        _engines.Add(engine);
+        return engine;
+    }
+
+    public static void Write(string root, string relativePath, string text)
+    {
+        var path = Path.Combine(root, relativePath);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, text);
+    }
+
+    /// <summary>The files on the server, by relative path, with their text.</summary>
+    public IEnumerable<string> RemoteFiles() => Directory.GetFiles(RemoteFolder, "*", SearchOption.AllDirectories)
+        .Select(f => Path.GetRelativePath(RemoteFolder, f) + "=" + File.ReadAllText(f)).Order();
+
+    public async ValueTask DisposeAsync()
+    {
+        foreach (var engine in _engines) await engine.DisposeAsync();
+        Directory.Delete(_temp, recursive: true);
+        if (RemoteFolder != RemotePath) Directory.Delete(RemoteFolder, recursive: true);
+    }
+}
+
+/// <summary>A loopback TCP relay to a host, whose open connections a test cuts as a dropped line would.</summary>
+internal sealed class Relay : IDisposable
+{
+    private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+    private readonly ConcurrentBag<TcpClient> _open = [];
+
+    public Relay(int targetPort)
+    {
+        _listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var client = await _listener.AcceptTcpClientAsync();
+                var server = new TcpClient();
+                await server.ConnectAsync(IPAddress.Loopback, targetPort);
+                _open.Add(client);
+                _open.Add(server);
+                _ = client.GetStream().CopyToAsync(server.GetStream()).ContinueWith(_ => server.Close());
+                _ = server.GetStream().CopyToAsync(client.GetStream()).ContinueWith(_ => client.Close());
+            }
+        });
+    }
+
+    public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+
+    public void Cut()
+    {
+        while (_open.TryTake(out var connection)) connection.Close();
+    }
+
+    public void Dispose()
+    {
+        _listener.Stop();
+        Cut();
+    }
+}
