@@ -2,15 +2,10 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using CalvaNix.Core.Model;
-using CalvaNix.Core.Secrets;
 using CalvaNix.Storage.History;
 using CalvaNix.Sync.Engine;
 using CalvaNix.Sync.State;
-using CalvaNix.Transport;
-using CalvaNix.Transport.Ftp;
-using CalvaNix.Transport.HostKeys;
-using CalvaNix.Transport.Sessions;
-using CalvaNix.Transport.Sftp;
+using CalvaNix.Tests.Transport;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace CalvaNix.Tests.Sync;
@@ -24,16 +19,11 @@ internal sealed class SyncSite : IAsyncDisposable
 {
     private readonly string _temp = Directory.CreateTempSubdirectory("calvanix-sync-").FullName;
     private readonly List<SyncEngine> _engines = [];
+    private readonly Connections _connections = new();
 
     public SyncSite(ConnectionProfile connection, string? password = null, string? ftpRoot = null)
     {
-        var secrets = new InMemorySecretStore();
-        if (password is not null) secrets.Set(connection.PasswordRef, password);
-        var hostKeys = new HostKeyStore(Path.Combine(_temp, "known_hosts.json"));
-        Factory = new ConnectionFactory(new ConnectionPool(),
-            new SshSessionFactory(secrets, hostKeys, NullLogger<SshSessionFactory>.Instance),
-            new FtpSessionFactory(secrets, hostKeys, NullLogger<FtpSessionFactory>.Instance));
-        Connection = connection;
+        Connection = password is null ? connection : _connections.WithPassword(connection, password);
         RemotePath = ftpRoot is null ? Path.Combine(_temp, "remote") : "/sync-" + Path.GetFileName(_temp);
         RemoteFolder = ftpRoot is null ? RemotePath : ftpRoot + RemotePath;
         Site = new Site { ConnectionId = connection.Id, Name = "site.test", RootPath = RemotePath };
@@ -46,9 +36,6 @@ internal sealed class SyncSite : IAsyncDisposable
         Directory.CreateDirectory(RemoteFolder);
     }
 
-    public SyncProfile Profile { get; }
-
-    public ConnectionFactory Factory { get; }
     public ConnectionProfile Connection { get; }
     public Site Site { get; }
     public string Local => Path.Combine(_temp, "local");
@@ -56,15 +43,15 @@ internal sealed class SyncSite : IAsyncDisposable
     public string RemotePath { get; }
     /// <summary>The same folder on this machine's disk.</summary>
     public string RemoteFolder { get; }
+    public SyncProfile Profile { get; }
     public ConcurrentQueue<SyncActivity> Activity { get; } = new();
 
     /// <summary>An engine for the profile, not started; a second one is the same profile after a restart.</summary>
     public SyncEngine Engine()
     {
-        var profile = Profile;
-        var context = new PushContext(profile, Connection, Site, new PathMap(profile), new StagingPathMap([Site], null, null),
-            new SyncStateStore(Path.Combine(_temp, "state"), profile.Id));
-        var engine = new SyncEngine(context, Factory, new Pusher(new UndoSnapshot(), NullLogger<Pusher>.Instance), NullLogger<SyncEngine>.Instance)
+        var context = new PushContext(Profile, Connection, Site, new PathMap(Profile), new StagingPathMap([Site], null, null),
+            new SyncStateStore(Path.Combine(_temp, "state"), Profile.Id));
+        var engine = new SyncEngine(context, _connections.Factory, new Pusher(new UndoSnapshot(), NullLogger<Pusher>.Instance), NullLogger<SyncEngine>.Instance)
         {
             ConfirmDeletions = _ => Task.FromResult(true),
         };
@@ -87,6 +74,7 @@ internal sealed class SyncSite : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         foreach (var engine in _engines) await engine.DisposeAsync();
+        _connections.Dispose();
         Directory.Delete(_temp, recursive: true);
         if (RemoteFolder != RemotePath) Directory.Delete(RemoteFolder, recursive: true);
     }
