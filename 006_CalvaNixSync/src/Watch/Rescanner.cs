@@ -36,7 +36,9 @@ public static class Rescanner
             var (dir, relative) = pending.Pop();
             FileSystemInfo[] entries;
             try { entries = dir.GetFileSystemInfos(); }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { continue; }
+            // A folder inside that cannot be read is skipped; the root itself missing is an error, not
+            // an empty tree, or every recorded file would count as deleted.
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException && relative.Length > 0) { continue; }
 
             foreach (var entry in entries)
             {
