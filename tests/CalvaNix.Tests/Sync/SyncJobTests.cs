@@ -1,4 +1,6 @@
+using System.Text;
 using CalvaNix.Core.Model;
+using CalvaNix.Storage.Stages;
 using CalvaNix.Sync.Engine;
 using CalvaNix.Tests.Hosts;
 using CalvaNix.Transport.Abstractions;
@@ -11,7 +13,7 @@ public sealed class SyncJobTests(SshHost ssh, FtpHost ftp) : IClassFixture<SshHo
     [Fact]
     public async Task Pushes_what_changes_in_the_folder_and_keeps_ignored_files_home()
     {
-        await using var site = new SyncSite(ssh.Profile());
+        await using var site = await SyncSite.CreateAsync(ssh.Profile());
         SyncSite.Write(site.Local, ".gitignore", "*.env\n");
         SyncSite.Write(site.Local, "keep.txt", "one");
         SyncSite.Write(site.Local, "old.txt", "old");
@@ -38,7 +40,7 @@ public sealed class SyncJobTests(SshHost ssh, FtpHost ftp) : IClassFixture<SshHo
     [InlineData(true)]
     public async Task First_connection_sends_only_what_the_server_lacks(bool overFtp)
     {
-        await using var site = overFtp ? new SyncSite(ftp.Profile(tls: false), ftp.Password, ftp.RootFolder) : new SyncSite(ssh.Profile());
+        await using var site = overFtp ? await SyncSite.CreateAsync(ftp.Profile(tls: false), ftp.Password, ftp.RootFolder) : await SyncSite.CreateAsync(ssh.Profile());
         if (overFtp) await ServerProcess.RunAsync("chown", [$"{ftp.UserName}:", site.RemoteFolder]);
         SyncSite.Write(site.Local, "same.txt", "same");
         SyncSite.Write(site.RemoteFolder, "same.txt", "same");
@@ -63,7 +65,7 @@ public sealed class SyncJobTests(SshHost ssh, FtpHost ftp) : IClassFixture<SshHo
     [Fact]
     public async Task A_file_changed_on_the_server_waits_for_overwrite_or_skip()
     {
-        await using var site = new SyncSite(ssh.Profile());
+        await using var site = await SyncSite.CreateAsync(ssh.Profile());
         SyncSite.Write(site.Local, "a.txt", "a");
         SyncSite.Write(site.Local, "b.txt", "b");
         var engine = site.Engine();
@@ -88,10 +90,32 @@ public sealed class SyncJobTests(SshHost ssh, FtpHost ftp) : IClassFixture<SshHo
     }
 
     [Fact]
+    public async Task The_server_copy_a_push_replaces_can_be_restored_from_history()
+    {
+        await using var site = await SyncSite.CreateAsync(ssh.Profile());
+        SyncSite.Write(site.Local, "index.html", "v1");
+        var engine = site.Engine();
+        await engine.FlushAsync(default);
+        SyncSite.Write(site.Local, "index.html", "v2 here");
+        engine.RequestRescan();
+        await engine.FlushAsync(default);
+        Assert.Equal(["index.html=v2 here"], site.RemoteFiles());
+
+        // Tagged and hosted as the retention stage thins sync snapshots, and listed with the connection's history.
+        var snapshot = Assert.Single(await site.History.GetSnapshotsAsync(site.Connection, true, default));
+        Assert.Equal((true, site.Connection.Name), (snapshot.HasTag(SnapshotStage.SyncTag(site.Connection.Id)), snapshot.Hostname));
+        var index = await site.History.GetIndexAsync(snapshot, default);
+        using var copy = new MemoryStream();
+        var virtualPath = site.History.MapFor(site.Connection).ToVirtual(site.RemotePath + "/index.html")!;
+        await site.History.Open(index).DownloadAsync(virtualPath, copy, null);
+        Assert.Equal("v1", Encoding.UTF8.GetString(copy.ToArray()));
+    }
+
+    [Fact]
     public async Task A_push_cut_off_midway_finishes_after_reconnecting()
     {
         using var relay = new Relay(ssh.Port);
-        await using var site = new SyncSite(ssh.Profile() with { Port = relay.Port });
+        await using var site = await SyncSite.CreateAsync(ssh.Profile() with { Port = relay.Port });
         foreach (var name in new[] { "a.txt", "b.txt", "c.txt" }) SyncSite.Write(site.Local, name, name);
         var engine = site.Engine();
         var sent = 0;
