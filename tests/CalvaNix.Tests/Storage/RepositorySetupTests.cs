@@ -49,6 +49,8 @@ public sealed class RepositorySetupTests
         using (var restic = Process.Start(start)!)
         {
             while (!RepositorySetup.HasLockFiles(rig.Layout.LocalRepo)) await Task.Delay(50);
+            // The lock file is written through a temporary name first: let it land whole.
+            await Task.Delay(1000);
             restic.Kill();
             await restic.WaitForExitAsync();
         }
