@@ -70,12 +70,25 @@ public sealed class BackupRunner(
             }
             foreach (var batch in batches)
             {
-                await Parallel.ForEachAsync(batch, new ParallelOptions { MaxDegreeOfParallelism = lanes, CancellationToken = cancellationToken },
+                // Without a dump tool on the host, a site's database goes through an SSH tunnel, a
+                // connection beyond the lane's own: one lane at a time, the others closed and each
+                // closed again after its item, keeps the run within the host's connection slots.
+                var width = batch.Any(i => i.Database?.Access == DatabaseAccessKind.ConfigFile) && plan.Profile.Capabilities?.CanDumpMariaDb != true ? 1 : lanes;
+                for (var i = width; i < lanes && sessions.Reader.TryRead(out var idle); i++)
+                {
+                    await idle.ResetAsync().ConfigureAwait(false);
+                    sessions.Writer.TryWrite(idle);
+                }
+                await Parallel.ForEachAsync(batch, new ParallelOptions { MaxDegreeOfParallelism = width, CancellationToken = cancellationToken },
                     async (item, token) =>
                     {
                         var session = await sessions.Reader.ReadAsync(token).ConfigureAwait(false);
                         try { await CopyWithReconnectsAsync(plan, run, session, item, token).ConfigureAwait(false); }
-                        finally { sessions.Writer.TryWrite(session); }
+                        finally
+                        {
+                            if (width < lanes) await session.ResetAsync().ConfigureAwait(false);
+                            sessions.Writer.TryWrite(session);
+                        }
                     }).ConfigureAwait(false);
             }
 

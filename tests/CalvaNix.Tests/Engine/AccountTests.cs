@@ -49,14 +49,17 @@ public sealed class AccountTests(EngineHosts hosts)
     {
         var account = await hosts.AccountAsync("walk", tar: false);
         File.WriteAllText(Path.Combine(account.Site.RootPath, "public_html", "a:b.txt"), "not a Windows name");
-        var plan = BackupPlanner.PlanAccount(account.Profile, [account.Site], account.BackupRoot, EngineHosts.Today,
+        // A second site on the account: two tunnels beside two lanes' shells and file systems would outrun the host's four slots.
+        var other = (await hosts.AccountAsync("walk2", tar: false)).Site;
+        other = other with { Id = Guid.NewGuid(), ConnectionId = account.Profile.Id, Name = "two.test", Databases = [other.Databases[0] with { Id = Guid.NewGuid() }] };
+        var plan = BackupPlanner.PlanAccount(account.Profile, [account.Site, other], account.BackupRoot, EngineHosts.Today,
             PlanOptions.OneSite(offsite: false));
 
         var state = await EngineHosts.RunAsync(plan, new CountingConnections(hosts.Connections(), toolMissing: true));
 
         Assert.Equal(RunStatus.Completed, state.Status);
-        var database = state.Find(BackupPlanner.DatabaseId(account.Site.Databases[0]))!;
-        Assert.Equal((ItemStatus.Verified, DumpRung.SshTunnel), (database.Status, database.Rung));
+        foreach (var database in new[] { account.Site, other }.Select(s => state.Find(BackupPlanner.DatabaseId(s.Databases[0]))!))
+            Assert.Equal((ItemStatus.Verified, DumpRung.SshTunnel), (database.Status, database.Rung));
         Assert.Equal(ItemStatus.Verified, state.Find(BackupPlanner.SiteId(account.Site))!.Status);
         Assert.True(File.Exists(Path.Combine(plan.StagingRoot, "site.test", "files", "public_html", "a_b.txt")));
 

@@ -134,18 +134,20 @@ public sealed class CountingConnections(IConnectionFactory inner, bool toolMissi
     public async Task<IRemoteExec?> OpenExecAsync(ConnectionProfile profile, CancellationToken cancellationToken = default)
     {
         Interlocked.Increment(ref _execOpens);
-        return toolMissing ? new ToolMissingExec() : await inner.OpenExecAsync(profile, cancellationToken);
+        var shell = await inner.OpenExecAsync(profile, cancellationToken);
+        // The stand-in keeps the real login open, so it holds its connection slot as the host's shell would.
+        return toolMissing ? new ToolMissingExec(shell!) : shell;
     }
 
     public Task<SshTunnel> OpenTunnelAsync(ConnectionProfile profile, string remoteHost, int remotePort, CancellationToken cancellationToken = default) =>
         inner.OpenTunnelAsync(profile, remoteHost, remotePort, cancellationToken);
 
-    private sealed class ToolMissingExec : IRemoteExec
+    private sealed class ToolMissingExec(IRemoteExec shell) : IRemoteExec
     {
         public Task<ExecResult> RunAsync(string command, Stream? standardInput, Stream standardOutput, CancellationToken cancellationToken = default) =>
             Task.FromResult(new ExecResult(4, "no mariadb or mysql client on this host\n", null));
 
-        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+        public ValueTask DisposeAsync() => shell.DisposeAsync();
     }
 }
 
