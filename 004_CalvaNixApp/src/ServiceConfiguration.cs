@@ -39,7 +39,7 @@ namespace CalvaNix.App;
 public static class ServiceConfiguration
 {
     /// <param name="headless">
-    /// True for --run-profile/--run: the dialog service answers by policy instead of
+    /// True for --backup NAME: the dialog service answers by policy instead of
     /// blocking on a window.
     /// </param>
     /// <param name="dataPaths">
