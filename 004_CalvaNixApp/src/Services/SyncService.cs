@@ -166,7 +166,8 @@ public sealed partial class SyncService : ISyncService
 
 		foreach (var engine in stopped)
 		{
-			await engine.DisposeAsync();
+			// App.OnExit waits for this on the UI thread, so the rest must not need that thread.
+			await engine.DisposeAsync().ConfigureAwait(false);
 		}
 	}
 
