@@ -7,5 +7,5 @@ public sealed record HostKeyRecord(string Host, int Port, string Algorithm, stri
     [System.Text.Json.Serialization.JsonIgnore]
     public string Key => MakeKey(Host, Port);
 
-    public static string MakeKey(string host, int port) => $"{host.ToLowerInvariant()}:{port}";
+    public static string MakeKey(string host, int port) => Sessions.ConnectionPool.KeyFor(host, port);
 }
