@@ -1,3 +1,4 @@
+using CalvaNix.Core.Licensing;
 using System.Text.RegularExpressions;
 
 namespace CalvaNix.Core.Logging;
@@ -26,7 +27,7 @@ public static partial class LogRedactor
     [GeneratedRegex(@"-----BEGIN [A-Z ]*PRIVATE KEY-----.*?(-----END [A-Z ]*PRIVATE KEY-----|$)", RegexOptions.Singleline)]
     private static partial Regex PrivateKeyBlock();
 
-    [GeneratedRegex(@"\bBOB1(-?[0-9A-Za-z]{8}){4,}", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"\b" + LicenseKey.Prefix + @"(-?[0-9A-Za-z]{8}){4,}", RegexOptions.IgnoreCase)]
     private static partial Regex LicenceKey();
 
     [GeneratedRegex(@"([a-z][a-z0-9+.-]*://[^/\s:@]+):[^@\s/]+@", RegexOptions.IgnoreCase)]
