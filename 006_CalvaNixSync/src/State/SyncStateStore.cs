@@ -42,11 +42,14 @@ public sealed class SyncStateStore
         }
     }
 
-    public void Remove(string path)
+    /// <summary>Forgets the paths, with one write of the file however many they are.</summary>
+    public void Remove(params IEnumerable<string> paths)
     {
         lock (_gate)
         {
-            if (_data.Files.Remove(path)) _store.Save(_data);
+            var removed = false;
+            foreach (var path in paths) removed |= _data.Files.Remove(path);
+            if (removed) _store.Save(_data);
         }
     }
 
