@@ -199,9 +199,7 @@ public sealed class HistoryService
 
 	/// <summary>The local repository, or the offsite one when the user chose that copy.</summary>
 	public ResticRepository Repository(bool secondCopy) =>
-		secondCopy
-			? _setup.OpenOffsite() ?? throw new InvalidOperationException("No second copy is set up.")
-			: _setup.OpenLocal();
+		_setup.Open(secondCopy);
 
 	/// <summary>The served-path map for one connection (site aliases, name collisions, redirects).</summary>
 	public StagingPathMap MapFor(ConnectionProfile profile) =>

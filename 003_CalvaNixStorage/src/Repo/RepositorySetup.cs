@@ -83,6 +83,12 @@ public sealed class RepositorySetup
         return layout?.OffsiteRepo is null ? null : new ResticRepository(Runner(layout), layout.OffsiteRepo, _passphrase.Require);
     }
 
+    /// <summary>The local repository, or the offsite one when the user chose that copy.</summary>
+    public ResticRepository Open(bool secondCopy)
+        => secondCopy
+            ? OpenOffsite() ?? throw new InvalidOperationException("No second copy is set up.")
+            : OpenLocal();
+
     public string RequirePassphrase() => _passphrase.Require();
 
     /// <summary>

@@ -29,7 +29,7 @@ public sealed class RestoreService
         string folder, IProgress<string>? progress = null, CancellationToken ct = default)
     {
         var watch = Stopwatch.StartNew();
-        var repository = Repository(index);
+        var repository = _setup.Open(index.FromSecondCopy);
         // restic restores "snapshot:folder" with that folder as the root, so the items of one
         // parent folder come back at the top of the target, picked out by name.
         foreach (var group in paths.Select(RemotePath.Normalize).GroupBy(RemotePath.GetParent, StringComparer.Ordinal))
@@ -76,7 +76,7 @@ public sealed class RestoreService
         await using (var file = File.Create(destination))
         await using (Stream target = gzip ? new GZipStream(file, CompressionLevel.Optimal) : file)
         {
-            await Repository(index).DumpAsync(index.SnapshotId, index.ToRestic(path), null, target, ct).ConfigureAwait(false);
+            await _setup.Open(index.FromSecondCopy).DumpAsync(index.SnapshotId, index.ToRestic(path), null, target, ct).ConfigureAwait(false);
         }
 
         return new RestoreResult(1, new FileInfo(destination).Length, destination, [], watch.Elapsed);
@@ -99,9 +99,4 @@ public sealed class RestoreService
             index.Below(selected).Where(n => n.node.IsFile).Select(n =>
                 (Path.Combine(RemotePath.GetFileName(selected), Path.Combine(RemotePath.Segments(n.path).Skip(RemotePath.Segments(selected).Count).ToArray())),
                  n.node.Size ?? 0)));
-
-    private ResticRepository Repository(SnapshotIndex index)
-        => index.FromSecondCopy
-            ? _setup.OpenOffsite() ?? throw new InvalidOperationException("No second copy is set up.")
-            : _setup.OpenLocal();
 }
