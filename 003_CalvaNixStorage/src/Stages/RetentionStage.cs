@@ -79,7 +79,7 @@ public sealed class RetentionStage : IRunStage
                     ConfigBundlesToKeep, 0, 0, 0, 0);
                 // Bundles are grouped under the fixed "calvanix" host rather than the plan
                 // name, so this keeps the latest 14 bundles across every plan, not per plan.
-                await repo.ForgetAsync(configPolicy, prune: false, "calvanix",
+                await repo.ForgetAsync(configPolicy, prune: false, ConfigBundle.Host,
                     new[] { "config" }, cancellationToken).ConfigureAwait(false);
                 // The undo snapshots keep the 200 most recent plus the daily slots of the backup
                 // policy; monthly and the other counts are zero, so the fixed count, not time, is
