@@ -114,12 +114,12 @@ public sealed class SyncJobTests(SshHost ssh, FtpHost ftp) : IClassFixture<SshHo
     [Fact]
     public async Task A_push_cut_off_midway_finishes_after_reconnecting()
     {
-        using var relay = new Relay(ssh.Port);
+        using var relay = new TcpProxy(ssh.Port);
         await using var site = await SyncSite.CreateAsync(ssh.Profile() with { Port = relay.Port });
         foreach (var name in new[] { "a.txt", "b.txt", "c.txt" }) SyncSite.Write(site.Local, name, name);
         var engine = site.Engine();
         var sent = 0;
-        engine.Pushing += (_, _) => { if (++sent == 2) relay.Cut(); };
+        engine.Pushing += (_, _) => { if (++sent == 2) relay.DropAll(); };
 
         await Assert.ThrowsAsync<TransientTransportException>(() => engine.FlushAsync(default));
         Assert.Equal(["a.txt=a.txt"], site.RemoteFiles());

@@ -1,6 +1,4 @@
 using System.Collections.Concurrent;
-using System.Net;
-using System.Net.Sockets;
 using CalvaNix.Core.Model;
 using CalvaNix.Core.Settings;
 using CalvaNix.Storage.History;
@@ -93,43 +91,5 @@ internal sealed class SyncSite : IAsyncDisposable
         Storage.Dispose();
         Directory.Delete(_temp, recursive: true);
         if (RemoteFolder != RemotePath) Directory.Delete(RemoteFolder, recursive: true);
-    }
-}
-
-/// <summary>A loopback TCP relay to a host, whose open connections a test cuts as a dropped line would.</summary>
-internal sealed class Relay : IDisposable
-{
-    private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
-    private readonly ConcurrentBag<TcpClient> _open = [];
-
-    public Relay(int targetPort)
-    {
-        _listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (true)
-            {
-                var client = await _listener.AcceptTcpClientAsync();
-                var server = new TcpClient();
-                await server.ConnectAsync(IPAddress.Loopback, targetPort);
-                _open.Add(client);
-                _open.Add(server);
-                _ = client.GetStream().CopyToAsync(server.GetStream()).ContinueWith(_ => server.Close());
-                _ = server.GetStream().CopyToAsync(client.GetStream()).ContinueWith(_ => client.Close());
-            }
-        });
-    }
-
-    public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
-
-    public void Cut()
-    {
-        while (_open.TryTake(out var connection)) connection.Close();
-    }
-
-    public void Dispose()
-    {
-        _listener.Stop();
-        Cut();
     }
 }
