@@ -1,14 +1,9 @@
 using CalvaNix.Core.Model;
-using CalvaNix.Core.Secrets;
 using CalvaNix.Storage.History;
 using CalvaNix.Storage.Restic;
 using CalvaNix.Storage.Restore;
 using CalvaNix.Tests.Hosts;
-using CalvaNix.Transport;
-using CalvaNix.Transport.Ftp;
-using CalvaNix.Transport.HostKeys;
-using CalvaNix.Transport.Sessions;
-using CalvaNix.Transport.Sftp;
+using CalvaNix.Tests.Transport;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace CalvaNix.Tests.Storage;
@@ -35,13 +30,9 @@ public sealed class LiveRestoreTests(SshHost host) : IClassFixture<SshHost>
         Assert.Equal(["css", "index.php"], plan.LocalEntries.Select(e => e.Name).Order());
 
         // The upload, as the transfer queue makes it.
-        var secrets = new InMemorySecretStore();
-        var hostKeys = new HostKeyStore(Path.Combine(rig.Root, "known_hosts.json"));
-        var connections = new ConnectionFactory(new ConnectionPool(),
-            new SshSessionFactory(secrets, hostKeys, NullLogger<SshSessionFactory>.Instance),
-            new FtpSessionFactory(secrets, hostKeys, NullLogger<FtpSessionFactory>.Instance));
-        await using var fs = await connections.OpenFileSystemAsync(host.Profile());
-        await using var exec = await connections.OpenExecAsync(host.Profile());
+        using var connections = new Connections();
+        await using var fs = await connections.Factory.OpenFileSystemAsync(host.Profile());
+        await using var exec = await connections.Factory.OpenExecAsync(host.Profile());
         await fs.CreateDirectoryAsync(live + "/css");
         foreach (var file in plan.Files)
         {
