@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Builds and tests the whole solution on a clean Linux machine: installs the servers and tools
-# the tests start when they are missing, puts restic in place, then runs dotnet test.
+# the tests start when they are missing, puts restic in place, builds every part (the App included)
+# and runs dotnet test on that build.
 set -euo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
 cd "$root"
@@ -25,7 +26,8 @@ bash tools/restic/fetch.sh >/dev/null
 log="$(mktemp)"
 trap 'rm -f "$log"' EXIT
 status=0
-dotnet test CalvaNix.sln --nologo -v q "$@" 2>&1 | tee "$log" || status=$?
+dotnet build CalvaNix.sln --nologo -v q
+dotnet test CalvaNix.sln --no-build --nologo -v q "$@" 2>&1 | tee "$log" || status=$?
 # One closing line for the whole run, summed over the test assemblies.
 grep -oE 'Failed: +[0-9]+, Passed: +[0-9]+' "$log" \
   | awk '{f+=$2; p+=$4} END {printf "%d passed, %d failed\n", p, f}'
