@@ -33,6 +33,6 @@ public static partial class LogRedactor
     [GeneratedRegex(@"([a-z][a-z0-9+.-]*://[^/\s:@]+):[^@\s/]+@", RegexOptions.IgnoreCase)]
     private static partial Regex UrlCredentials();
 
-    [GeneratedRegex(@"((?:password|passwd|passphrase|pwd|secret|token|RESTIC_PASSWORD)\s*[=:]\s*|--password[= ]|(?<!\S)-p)(?:'[^']*'|""[^""]*""|[^\s;,&]+)", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"((?:password|passwd|passphrase|pwd|secret|token|RESTIC_PASSWORD)\s*[=:]\s*|--password[= ]|(?<!\S)-p)(?:'[^']*'|""[^""]*""|\S+)", RegexOptions.IgnoreCase)]
     private static partial Regex NamedSecret();
 }

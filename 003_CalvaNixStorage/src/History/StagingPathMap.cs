@@ -46,7 +46,7 @@ public sealed class StagingPathMap
     public string? ToVirtual(string livePath)
     {
         var path = RemotePath.Normalize(livePath);
-        var root = _roots.Where(r => RemotePath.IsWithin(r.Live, path)).MaxBy(r => r.Live.Length);
+        var root = _roots.Where(r => RemotePath.IsWithin(r.Live, path)).OrderByDescending(r => r.Live.Length).FirstOrDefault();
         return root.Live is null ? null : RemotePath.Combine(root.Virtual, "./" + path[root.Live.Length..]);
     }
 

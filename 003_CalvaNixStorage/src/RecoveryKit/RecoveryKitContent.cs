@@ -1,4 +1,5 @@
 using System.Text;
+using CalvaNix.Storage.Repo;
 
 namespace CalvaNix.Storage.RecoveryKit;
 
@@ -51,7 +52,8 @@ public static class RecoveryKitContent
         [
             "The backups are ordinary restic repositories (restic.net). With restic and the key:",
             $"$ restic -r \"{localRepo}\" snapshots",
-            $"$ restic -r \"{(offsiteRepo is { Length: > 0 } ? offsiteRepo : localRepo)}\" restore latest --target restored",
+            $"Each website's or server's backups carry its name as their host; host {ConfigBundle.Host} (tag {ConfigBundle.Tag}) holds only this program's settings. To restore the newest backup of one, with its name for NAME:",
+            $"$ restic -r \"{(offsiteRepo is { Length: > 0 } ? offsiteRepo : localRepo)}\" restore latest --host \"NAME\" --target restored",
         ]));
 
         return sections;

@@ -36,6 +36,8 @@ public sealed class HistoryTests
         var map = history.MapFor(Shop);
         Assert.Equal("/srv/shop/index.php", map.ToLive("/shop.test/files/index.php"));
         Assert.Equal((true, false), (map.IsAboveARoot("/srv"), map.IsAboveARoot("/srv/shop")));
+        // Where a remote pane can stand with History on: outside every backed-up root.
+        Assert.Null(map.ToVirtual("/"));
     }
 
     [Theory]

@@ -1,4 +1,9 @@
+using System.Diagnostics;
+using CalvaNix.Core.Secrets;
+using CalvaNix.Core.Settings;
 using CalvaNix.Storage.RecoveryKit;
+using CalvaNix.Storage.Repo;
+using CalvaNix.Storage.Restic;
 
 namespace CalvaNix.Tests.Storage;
 
@@ -18,5 +23,30 @@ public sealed class RecoveryKitTests
             Assert.Contains(expected, text);
         }
         Assert.Contains("Second copy: none set up", RecoveryKitContent.ToText(RecoveryKitContent.Build("/b/repo", "", "1", DateTimeOffset.Now)));
+    }
+
+    [Fact]
+    public async Task TheSheetsByHandRestoreBringsBackAWebsiteEvenThoughTheSettingsSnapshotIsNewer()
+    {
+        using var rig = await new StorageRig().CreateAsync();
+        await rig.BackupAsync("blog", [], ("blog/files/index.php", "blog home"));
+        await ConfigBundle.SaveAsync(rig.Setup.OpenLocal(), ConfigBundle.Build(new ProfileStore(rig.Paths.ProfilesFile, new InMemorySecretStore()),
+            new BackupCatalogStore(rig.Paths.CatalogFile), rig.Settings, "1"), default);
+        var line = RecoveryKitContent.Build(rig.Layout.LocalRepo, null, "1", DateTimeOffset.Now).SelectMany(s => s.Lines).Single(l => l.StartsWith("$ ") && l.Contains(" restore "));
+
+        // Typed as the sheet says, in a new folder, with restic on the PATH and the key given.
+        var start = new ProcessStartInfo("bash", ["-c", "restic() { \"$RESTIC\" \"$@\"; }; " + line[2..].Replace("NAME", "blog")])
+        {
+            WorkingDirectory = Directory.CreateDirectory(Path.Combine(rig.Root, "by-hand")).FullName,
+            RedirectStandardOutput = true, RedirectStandardError = true,
+            Environment = { ["RESTIC"] = new ResticLocator().Path, ["RESTIC_PASSWORD"] = StorageRig.Key },
+        };
+        using var restic = Process.Start(start)!;
+        var error = restic.StandardError.ReadToEndAsync();
+        await restic.StandardOutput.ReadToEndAsync();
+        await restic.WaitForExitAsync();
+        Assert.True(restic.ExitCode == 0, await error);
+        var restored = Assert.Single(Directory.GetFiles(Path.Combine(start.WorkingDirectory, "restored"), "index.php", SearchOption.AllDirectories));
+        Assert.Equal("blog home", File.ReadAllText(restored));
     }
 }
