@@ -33,12 +33,14 @@ public sealed class DialogService : IDialogService
     public DialogService(IServiceProvider services) => _services = services;
 
     /// <summary>
-    /// The active window, or the main window when none is active. Every dialog
+    /// The active window, or the main window when none is active and it has been shown (a window
+    /// never shown, as after a tray start, can't own one; the dialog then has none). Every dialog
     /// is modal on it.
     /// </summary>
     private static WpfWindow? Owner
         => System.Windows.Application.Current?.Windows.OfType<WpfWindow>().FirstOrDefault(w => w.IsActive)
-           ?? System.Windows.Application.Current?.MainWindow;
+           ?? (System.Windows.Application.Current?.MainWindow is { } main
+               && new System.Windows.Interop.WindowInteropHelper(main).Handle != IntPtr.Zero ? main : null);
 
     /// <summary>Runs on the UI thread, since that is where every answer is read.</summary>
     public Task<ConnectionProfile?> EditConnectionAsync(ConnectionProfile? existing) => OnUiAsync(() =>

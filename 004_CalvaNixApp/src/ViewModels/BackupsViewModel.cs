@@ -168,7 +168,8 @@ public sealed partial class BackupItemViewModel : ObservableObject
     private string? _verification;
     [ObservableProperty, NotifyPropertyChangedFor(nameof(Details))]
     private string? _message;
-    [ObservableProperty] private int _attempts;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(StatusText))]
+    private int _attempts;
     [ObservableProperty] private bool _canReview;
 
     public BackupItemViewModel(BackupItemState state)

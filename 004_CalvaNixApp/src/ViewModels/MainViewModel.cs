@@ -466,6 +466,7 @@ public sealed partial class MainViewModel : ObservableObject
     internal void UpdateBackupStatus(BackupRunState? state)
     {
         StatusBar.LocalRepoText = _settings.Current.BackupRoot is { } root ? $"Local: {root}" : "Local: not set up";
+        StatusBar.OffsiteText = _settings.Current.OffsiteFolder is { } folder ? $"Offsite: {folder}" : "Offsite: not set up";
 
         // The next scheduled back-up, if there is one.
         var next = _scheduler.NextRunText(DateTime.Now);
