@@ -39,8 +39,7 @@ public sealed class DialogService : IDialogService
     /// </summary>
     private static WpfWindow? Owner
         => System.Windows.Application.Current?.Windows.OfType<WpfWindow>().FirstOrDefault(w => w.IsActive)
-           ?? (System.Windows.Application.Current?.MainWindow is { } main
-               && new System.Windows.Interop.WindowInteropHelper(main).Handle != IntPtr.Zero ? main : null);
+           ?? (System.Windows.Application.Current?.MainWindow is { IsLoaded: true } main ? main : null);
 
     /// <summary>Runs on the UI thread, since that is where every answer is read.</summary>
     public Task<ConnectionProfile?> EditConnectionAsync(ConnectionProfile? existing) => OnUiAsync(() =>

@@ -1,9 +1,9 @@
-using System.Diagnostics;
 using CalvaNix.Core.Secrets;
 using CalvaNix.Core.Settings;
 using CalvaNix.Storage.RecoveryKit;
 using CalvaNix.Storage.Repo;
 using CalvaNix.Storage.Restic;
+using CalvaNix.Tests.Hosts;
 
 namespace CalvaNix.Tests.Storage;
 
@@ -35,18 +35,10 @@ public sealed class RecoveryKitTests
         var line = RecoveryKitContent.Build(rig.Layout.LocalRepo, null, "1", DateTimeOffset.Now).SelectMany(s => s.Lines).Single(l => l.StartsWith("$ ") && l.Contains(" restore "));
 
         // Typed as the sheet says, in a new folder, with restic on the PATH and the key given.
-        var start = new ProcessStartInfo("bash", ["-c", "restic() { \"$RESTIC\" \"$@\"; }; " + line[2..].Replace("NAME", "blog")])
-        {
-            WorkingDirectory = Directory.CreateDirectory(Path.Combine(rig.Root, "by-hand")).FullName,
-            RedirectStandardOutput = true, RedirectStandardError = true,
-            Environment = { ["RESTIC"] = new ResticLocator().Path, ["RESTIC_PASSWORD"] = StorageRig.Key },
-        };
-        using var restic = Process.Start(start)!;
-        var error = restic.StandardError.ReadToEndAsync();
-        await restic.StandardOutput.ReadToEndAsync();
-        await restic.WaitForExitAsync();
-        Assert.True(restic.ExitCode == 0, await error);
-        var restored = Assert.Single(Directory.GetFiles(Path.Combine(start.WorkingDirectory, "restored"), "index.php", SearchOption.AllDirectories));
+        var folder = Directory.CreateDirectory(Path.Combine(rig.Root, "by-hand")).FullName;
+        await ServerProcess.RunAsync("bash", ["-c", "cd \"$0\" && export RESTIC_PASSWORD=\"$1\" RESTIC=\"$2\" && restic() { \"$RESTIC\" \"$@\"; } && "
+            + line[2..].Replace("NAME", "blog"), folder, StorageRig.Key, new ResticLocator().Path]);
+        var restored = Assert.Single(Directory.GetFiles(Path.Combine(folder, "restored"), "index.php", SearchOption.AllDirectories));
         Assert.Equal("blog home", File.ReadAllText(restored));
     }
 }
