@@ -208,7 +208,7 @@ public sealed class SnapshotStage : IRunStage
     /// Binary units: 1536 gives "2 KB" (N0 rounds 1.5 up), 5,242,880 gives "5.0 MB", and
     /// 1,073,741,824 gives "1.00 GB". Values under 1024, including negatives, print as plain bytes.
     /// </summary>
-    internal static string Bytes(long value)
+    public static string Bytes(long value)
         => value >= 1024L * 1024 * 1024 ? $"{value / 1024.0 / 1024 / 1024:N2} GB"
             : value >= 1024 * 1024 ? $"{value / 1024.0 / 1024:N1} MB"
             : value >= 1024 ? $"{value / 1024.0:N0} KB" : $"{value} B";

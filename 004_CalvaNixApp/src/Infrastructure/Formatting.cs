@@ -1,15 +1,13 @@
 using System.Globalization;
+using CalvaNix.Storage.Stages;
 
 namespace CalvaNix.App.Infrastructure;
 
 /// <summary>The few ways the screens write sizes and times, so every list and status line reads alike.</summary>
 public static class Formatting
 {
-    /// <summary>Binary units: under 1024 as plain bytes, then KB, MB (one decimal), GB (two).</summary>
-    public static string Bytes(long value)
-        => value >= 1024L * 1024 * 1024 ? $"{value / 1024.0 / 1024 / 1024:N2} GB"
-            : value >= 1024 * 1024 ? $"{value / 1024.0 / 1024:N1} MB"
-            : value >= 1024 ? $"{value / 1024.0:N0} KB" : $"{value} B";
+    /// <summary>Binary units, as the snapshot stage writes them in its verification line.</summary>
+    public static string Bytes(long value) => SnapshotStage.Bytes(value);
 
     /// <summary>Date and time in the machine's zone and culture; empty when there is no time to show.</summary>
     public static string LocalTime(DateTimeOffset? value)
