@@ -209,8 +209,7 @@ public sealed class BackupRunner(
 
     private async Task CopyAsync(BackupPlan plan, BackupRun run, RunSession session, PlannedItem item, CancellationToken cancellationToken)
     {
-        run.UpdateItem(item.Id, s => s with { Status = ItemStatus.Running, Attempts = s.Attempts + 1, StartedAt = DateTimeOffset.UtcNow, Message = null });
-        var progress = new InlineProgress<long>(bytes => Progress?.Invoke(this, new ItemProgress(item.Id, bytes)));
+        var progress = Start(run, item);
         var target = plan.StagingPath(item.State);
 
         var copied = item.Kind switch
@@ -236,6 +235,13 @@ public sealed class BackupRunner(
             Status = status, Verification = copied.Verification, Bytes = copied.Bytes, Rung = copied.Rung,
             Message = copied.Warnings.Count > 0 ? string.Join("; ", copied.Warnings) : null, FinishedAt = DateTimeOffset.UtcNow,
         });
+    }
+
+    /// <summary>Marks an item running for one more attempt; the progress it reports raises <see cref="Progress"/>.</summary>
+    private InlineProgress<long> Start(BackupRun run, PlannedItem item)
+    {
+        run.UpdateItem(item.Id, s => s with { Status = ItemStatus.Running, Attempts = s.Attempts + 1, StartedAt = DateTimeOffset.UtcNow, Message = null });
+        return new InlineProgress<long>(bytes => Progress?.Invoke(this, new ItemProgress(item.Id, bytes)));
     }
 
     /// <summary>
@@ -380,8 +386,7 @@ public sealed class BackupRunner(
     /// </summary>
     private async Task<bool> RunStageAsync(BackupPlan plan, BackupRun run, PlannedItem item, CancellationToken cancellationToken)
     {
-        run.UpdateItem(item.Id, s => s with { Status = ItemStatus.Running, Attempts = s.Attempts + 1, StartedAt = DateTimeOffset.UtcNow, Message = null });
-        var progress = new InlineProgress<long>(bytes => Progress?.Invoke(this, new ItemProgress(item.Id, bytes)));
+        var progress = Start(run, item);
         StageResult result;
         try
         {
