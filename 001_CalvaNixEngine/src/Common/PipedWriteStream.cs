@@ -161,7 +161,7 @@ public sealed class PipedWriteStream<TResult> : Stream
             {
                 _consumer.GetAwaiter().GetResult();
             }
-            catch (Exception) when (!disposing)
+            catch (Exception)
             {
             }
         }
