@@ -194,6 +194,8 @@ public sealed class RepositoryRebuild
         var locks = Path.Combine(from, "locks") + Path.DirectorySeparatorChar;
         var files = Directory.EnumerateFiles(from, "*", SearchOption.AllDirectories)
             .Where(f => !f.StartsWith(locks, StringComparison.OrdinalIgnoreCase))
+            // The top-level "config" file goes last, so a copy cut short does not look complete.
+            .OrderBy(f => string.Equals(f, Path.Combine(from, "config"), StringComparison.OrdinalIgnoreCase))
             .ToList();
 
         var copied = 0;

@@ -66,6 +66,32 @@ public sealed class RebuildTests
     }
 
     [Fact]
+    public async Task ASecondCopyWhoseCopyingWasCutShortIsCopiedWholeTheNextTime()
+    {
+        using var rig = await new StorageRig().CreateAsync(offsite: true);
+        var old = new Pc(rig.Paths);
+        await ConfigBundle.SaveAsync(rig.Setup.OpenLocal(), ConfigBundle.Build(old.Profiles, old.Catalog, rig.Settings, "1.0.0", old.SyncProfiles, old.HostKeys.All), default);
+        // Enough snapshots for the copy to report progress, and be cut there, before its last file.
+        for (var i = 0; i < 8; i++) await rig.BackupAsync("web1", [], ($"f{i}.txt", $"{i}"));
+        await rig.Setup.OpenOffsite()!.CopyFromAsync(rig.Layout.LocalRepo, StorageRig.Key, [], null, default);
+        var pc = new Pc(new AppPaths(Path.Combine(rig.Root, "new-pc"), Path.Combine(rig.Root, "new-temp")));
+        var rebuild = new RepositoryRebuild(pc.Settings, pc.Profiles, pc.Catalog, pc.SyncProfiles, pc.HostKeys, pc.Passphrase,
+            () => new ResticLocator(), NullLoggerFactory.Instance);
+        var source = RepositoryRebuild.Inspect(rig.OffsiteFolder, []);
+        var bundle = await rebuild.ReadAsync(source, StorageRig.Key, default);
+        var backupRoot = Path.Combine(rig.Root, "new-backup");
+
+        using var cut = new CancellationTokenSource();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => rebuild.ApplyAsync(source, StorageRig.Key, bundle, backupRoot,
+            line => { if (line.EndsWith(" files")) cut.Cancel(); }, cut.Token));
+        var report = await rebuild.ApplyAsync(source, StorageRig.Key, bundle, backupRoot, _ => { }, default);
+
+        Assert.True(report.Copied);
+        Assert.Equal(Directory.GetFiles(rig.OffsiteFolder, "*", SearchOption.AllDirectories).Length,
+            Directory.GetFiles(new RepositoryLayout(backupRoot, null).LocalRepo, "*", SearchOption.AllDirectories).Length);
+    }
+
+    [Fact]
     public async Task ARepositoryWithoutABundleOrAFolderWithoutARepositoryIsSaidSo()
     {
         using var rig = await new StorageRig().CreateAsync();
