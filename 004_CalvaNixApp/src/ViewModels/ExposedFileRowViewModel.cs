@@ -14,7 +14,7 @@ public sealed partial class ExposedFileRowViewModel : ObservableObject
     public partial bool IsChecked { get; set; }
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(VerdictText), nameof(IsReachable))]
+    [NotifyPropertyChangedFor(nameof(VerdictText), nameof(IsReachable), nameof(StatusText), nameof(Name))]
     public partial ExposedFile File { get; set; }
 
     [ObservableProperty]
