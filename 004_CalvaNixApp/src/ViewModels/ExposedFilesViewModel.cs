@@ -337,13 +337,17 @@ public sealed partial class ExposedFilesViewModel : ObservableObject
 		try
 		{
 			var files = new List<ExposedFile>();
-			// One scan per site, using the first file's site name; sites without a mirror are left
-			// out, so their files vanish from the reloaded list.
+			// One scan per site, using the first file's site name; sites without a mirror are not
+			// scanned and keep their earlier files in the reloaded list.
 			foreach (var siteId in _report.Files.Select(f => f.SiteId).Distinct())
 			{
 				var existing = _report.Files.First(f => f.SiteId == siteId);
 				var mirrorRoot = PathsFor(existing).mirrorRoot;
-				if (mirrorRoot is null) continue;
+				if (mirrorRoot is null)
+				{
+					files.AddRange(_report.Files.Where(f => f.SiteId == siteId));
+					continue;
+				}
 				Status = "Re-checking " + existing.SiteName + "…";
 				var target = new ScanTarget(siteId, existing.SiteName, mirrorRoot,
 					CalvaNix.Scanner.Find.UrlMapper.DomainFor(existing.SiteName));
