@@ -599,6 +599,11 @@ public sealed partial class SessionViewModel : ObservableObject, IAsyncDisposabl
 
         try
         {
+            lock (_liveRestores)
+            {
+                _pendingLiveEnqueues++;
+            }
+
             var batch = await _transfers.EnqueueAsync(
                 new TransferRequest(Profile, TransferDirection.Upload, plan.LocalEntries, plan.LiveDirectory),
                 _ => Task.FromResult(OverwriteDecision.Overwrite));
@@ -612,9 +617,19 @@ public sealed partial class SessionViewModel : ObservableObject, IAsyncDisposabl
 
             // Keyed by batch id so OnBatchFinished can tell a live restore's upload from an
             // ordinary transfer of the same connection.
+            // A batch that already finished before this point was held back by OnBatchFinished.
+            TransferBatch? finishedEarly;
             lock (_liveRestores)
             {
-                _liveRestores[batch.Id] = plan;
+                if (!_finishedEarly.Remove(batch.Id, out finishedEarly))
+                {
+                    _liveRestores[batch.Id] = plan;
+                }
+            }
+
+            if (finishedEarly is not null)
+            {
+                _ = VerifyLiveRestoreAsync(plan, finishedEarly);
             }
 
             _logger.LogWarning("Restoring {Count} item(s) from snapshot {Id} onto {Name} in {Directory}",
@@ -627,6 +642,16 @@ public sealed partial class SessionViewModel : ObservableObject, IAsyncDisposabl
             // cleaned up here.
             LiveRestore.Cleanup(plan);
             await _dialogs.ShowErrorAsync("Restore to server", ex);
+        }
+        finally
+        {
+            lock (_liveRestores)
+            {
+                if (--_pendingLiveEnqueues == 0)
+                {
+                    _finishedEarly.Clear();
+                }
+            }
         }
     }
 
@@ -1039,14 +1064,17 @@ public sealed partial class SessionViewModel : ObservableObject, IAsyncDisposabl
                 await LoadSnapshotsAsync();
             }
 
-            if (Remote.Snapshots.FirstOrDefault() is not { } newest)
+            var newestSnapshot = _secondCopy
+                ? (await _history.GetSnapshotsAsync(Profile, false, secondCopy: false)).FirstOrDefault()
+                : Remote.Snapshots.FirstOrDefault()?.Snapshot;
+            if (newestSnapshot is not { } newest)
             {
                 return;
             }
 
             // The live status column always compares against the local repository's newest
             // snapshot, whichever source the history tree shows.
-            var newestIndex = await _history.GetIndexAsync(newest.Snapshot, secondCopy: false);
+            var newestIndex = await _history.GetIndexAsync(newest, secondCopy: false);
             Apply(path, rows, row =>
             {
                 var historicalPath = mapped[row];
@@ -1171,7 +1199,10 @@ public sealed partial class SessionViewModel : ObservableObject, IAsyncDisposabl
         // once and then dropped.
         lock (_liveRestores)
         {
-            _liveRestores.Remove(batch.Id, out restored);
+            if (!_liveRestores.Remove(batch.Id, out restored) && _pendingLiveEnqueues > 0)
+            {
+                _finishedEarly[batch.Id] = batch;
+            }
         }
 
         if (restored is not null)
@@ -1202,6 +1233,10 @@ public sealed partial class SessionViewModel : ObservableObject, IAsyncDisposabl
     /// entry by entry and says (in the status bar) what made it there.
     /// </summary>
     private readonly Dictionary<Guid, LiveRestorePlan> _liveRestores = new();
+
+    // Batches that finished while a live restore was still being enqueued; guarded by _liveRestores.
+    private readonly Dictionary<Guid, TransferBatch> _finishedEarly = new();
+    private int _pendingLiveEnqueues;
 
     private async Task<IFileSystem?> OpenWithHostKeyPromptAsync()
     {
