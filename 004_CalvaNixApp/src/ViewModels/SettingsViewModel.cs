@@ -166,7 +166,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         // zero rows and the list is also written empty.
         return new ScheduleSettings
         {
-            Enabled = ScheduleEnabled,
+            Enabled = ScheduleEnabled && (picked.Count > 0 || ScheduleConnections.Count == 0),
             At = at,
             Connections = picked.Count == ScheduleConnections.Count ? [] : picked,
             CatchUp = CatchUp,
