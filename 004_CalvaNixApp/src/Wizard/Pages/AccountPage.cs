@@ -253,25 +253,37 @@ public sealed partial class AccountPage : WizardPage
         {
             foreach (var candidate in ticked)
             {
-                var profile = candidate.Profile;
+                try
+                {
+                    var profile = candidate.Profile;
 
-                // A host the config left passphrase-protected: the key file itself is on disk, but
-                // ssh-config.md promises no passphrase is ever read or managed, so the one the user
-                // supplies here is stored like any other account's--on this machine only.
-                if (candidate.NeedsPassword && candidate.Password.Length > 0)
-                    _secrets.Set(profile.PasswordRef, candidate.Password);
+                    // A host the config left passphrase-protected: the key file itself is on disk, but
+                    // ssh-config.md promises no passphrase is ever read or managed, so the one the user
+                    // supplies here is stored like any other account's--on this machine only.
+                    if (candidate.NeedsPassword && candidate.Password.Length > 0)
+                        _secrets.Set(profile.PasswordRef, candidate.Password);
 
-                profile = await AdoptAsync(profile);
-                // Saved before testing so the account is kept even when its test fails; the row
-                // shows the failure instead.
-                _profiles.Upsert(profile);
-                var row = new AccountRow(profile);
-                Accounts.Add(row);
-                // Hosts are tested one after another; a failure is caught inside the row test, so
-                // the loop goes on to the next host.
-                await TestRowCoreAsync(row);
-                // Cleared after each host so the typed password does not stay in the candidate.
-                candidate.Password = string.Empty;
+                    profile = await AdoptAsync(profile);
+                    // Saved before testing so the account is kept even when its test fails; the row
+                    // shows the failure instead.
+                    _profiles.Upsert(profile);
+                    var row = new AccountRow(profile);
+                    Accounts.Add(row);
+                    // Hosts are tested one after another; a failure is caught inside the row test, so
+                    // the loop goes on to the next host.
+                    await TestRowCoreAsync(row);
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    var error = PlainError.From(ex);
+                    ImportResult = error.Line;
+                    _logger.LogWarning("Wizard: import of {Host} failed: {Technical}", candidate.Profile.Host, error.Technical);
+                }
+                finally
+                {
+                    // Cleared after each host so the typed password does not stay in the candidate.
+                    candidate.Password = string.Empty;
+                }
             }
 
             // Reloaded so newly imported hosts come back marked as imported and drop out of the
@@ -328,6 +340,8 @@ public sealed partial class AccountPage : WizardPage
         try
         {
             var tested = await _discovery.TestAsync(row.Profile, CancellationToken.None);
+            if (!Accounts.Contains(row))
+                return;
             _profiles.Upsert(tested);
             row.Update(tested);
             row.Status = Describe(tested.Capabilities);
