@@ -80,7 +80,7 @@ public static class BlockRuleWriter
         Directory.CreateDirectory(Path.GetDirectoryName(localCopy)!);
         // The local copy is written before anything on the server changes, so a failure later in
         // this method still leaves the original on disk for rollback.
-        await File.WriteAllTextAsync(localCopy, existing ?? string.Empty, cancellationToken).ConfigureAwait(false);
+        await File.WriteAllBytesAsync(localCopy, Encoding.Latin1.GetBytes(existing ?? string.Empty), cancellationToken).ConfigureAwait(false);
 
         string? serverCopy = null;
         // With no original there is nothing to keep on the server, and with no home directory
@@ -125,7 +125,7 @@ public static class BlockRuleWriter
         // the run folder was cleared.
         if (outcome.HadFile && outcome.LocalCopy != null && File.Exists(outcome.LocalCopy))
         {
-            var original = await File.ReadAllTextAsync(outcome.LocalCopy, cancellationToken).ConfigureAwait(false);
+            var original = Encoding.Latin1.GetString(await File.ReadAllBytesAsync(outcome.LocalCopy, cancellationToken).ConfigureAwait(false));
             await WriteAsync(fileSystem, outcome.HtaccessPath, original, cancellationToken).ConfigureAwait(false);
             return;
         }
@@ -166,7 +166,8 @@ public static class BlockRuleWriter
         using var buffer = new MemoryStream();
         await fileSystem.DownloadAsync(path, buffer, progress: null, cancellationToken).ConfigureAwait(false);
         // The whole file is held in memory; .htaccess files are small enough for this.
-        return Encoding.UTF8.GetString(buffer.ToArray());
+        // Latin-1 maps each byte to one character, so the original bytes survive the round trip.
+        return Encoding.Latin1.GetString(buffer.ToArray());
     }
 
     internal static async Task WriteAsync(IFileSystem fileSystem, string path, string content, CancellationToken cancellationToken)
@@ -174,7 +175,7 @@ public static class BlockRuleWriter
         // Uploading beside the target keeps the temporary file on the same file system, so the
         // rename replaces it in one step.
         var partial = path + PartialSuffix;
-        using (var source = new MemoryStream(Encoding.UTF8.GetBytes(content), writable: false))
+        using (var source = new MemoryStream(Encoding.Latin1.GetBytes(content), writable: false))
         {
             await fileSystem.UploadAsync(source, partial, overwrite: true, progress: null, cancellationToken)
                 .ConfigureAwait(false);

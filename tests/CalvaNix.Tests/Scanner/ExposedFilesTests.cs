@@ -1,4 +1,5 @@
 using System.Net.Sockets;
+using System.Text;
 using CalvaNix.Core.Model;
 using CalvaNix.Core.Settings;
 using CalvaNix.Engine.Jobs;
@@ -140,6 +141,20 @@ public sealed class ExposedFilesTests : IClassFixture<ApacheHost>, IClassFixture
         await BlockRuleWriter.RollbackAsync(fs, outcome);
         Assert.Equal(original, File.ReadAllText(Path.Combine(_apache.DocumentRoot, ".htaccess")));
         Assert.All(await BlockRuleVerifier.RecheckAsync(probe, reachable), r => Assert.Equal(200, r.Status));
+    }
+
+    [Fact]
+    public async Task RollbackPutsBackTheBytesOfAnHtaccessThatIsNotUtf8()
+    {
+        var original = Encoding.Latin1.GetBytes("# règles du propriétaire\nOptions -Indexes\n");
+        var htaccess = Path.Combine(_apache.DocumentRoot, ".htaccess");
+        File.WriteAllBytes(htaccess, original);
+        await using var fs = await OpenSftpAsync();
+
+        var outcome = await BlockRuleWriter.ApplyAsync(fs, _apache.DocumentRoot, Domain, Path.Combine(_work, "run"), null, new DateOnly(2025, 3, 9));
+        await BlockRuleWriter.RollbackAsync(fs, outcome);
+
+        Assert.Equal(original, File.ReadAllBytes(htaccess));
     }
 
     [Fact]
