@@ -127,9 +127,10 @@ public sealed class Pusher
             }
             catch (TransientTransportException)
             {
-                // Lost the connection while checking a file: the rest of the changes are owed a retry, so
+                // Lost the connection while checking a file: the changes not yet sent are owed a retry, so
                 // the watcher is left carrying them rather than the event disappearing with the pass.
-                pending.AddRange(plan.Uploads.SkipWhile(u => u != upload)
+                pending.AddRange(toUpload.Select(t => t.Upload)
+                                 .Concat(plan.Uploads.SkipWhile(u => u != upload))
                                  .Select(u => new PendingChange(u.RelativePath, ChangeKind.Modified, now)));
                 // Deletions are all still owed here, because the delete loop runs only after every
                 // upload has been classified.
@@ -167,9 +168,21 @@ public sealed class Pusher
             cancellationToken.ThrowIfCancellationRequested();
 
             var remotePath = context.Map.ToRemote(path);
-            // Unlike the upload loop, a transient failure here propagates without setting
-            // Remaining, so it stays empty for this run.
-            var atServer = await fileSystem.StatAsync(remotePath, cancellationToken).ConfigureAwait(false);
+            // A transient failure here leaves every classified upload and every deletion not yet
+            // sent in Remaining for a retry.
+            RemoteEntry? atServer;
+            try
+            {
+                atServer = await fileSystem.StatAsync(remotePath, cancellationToken).ConfigureAwait(false);
+            }
+            catch (TransientTransportException)
+            {
+                Remaining = toUpload.Select(u => new PendingChange(u.Upload.RelativePath, ChangeKind.Modified, now))
+                                    .Concat(toDelete.Concat(plan.Deletions.SkipWhile(d => d != path))
+                                                    .Select(d => new PendingChange(d, ChangeKind.Deleted, now)))
+                                    .ToList();
+                throw;
+            }
             if (atServer is null)
             {
                 // Already gone: nothing to delete.

@@ -127,6 +127,28 @@ public sealed class SyncJobTests(SshHost ssh, FtpHost ftp) : IClassFixture<SshHo
         Assert.Equal(["a.txt=a.txt", "b.txt=b.txt", "c.txt=c.txt"], site.RemoteFiles());
     }
 
+    [Fact]
+    public async Task A_deletion_cut_off_while_being_checked_is_sent_after_reconnecting()
+    {
+        using var relay = new TcpProxy(ssh.Port);
+        await using var site = await SyncSite.CreateAsync(ssh.Profile() with { Port = relay.Port });
+        SyncSite.Write(site.Local, "a.txt", "a");
+        SyncSite.Write(site.Local, "gone.txt", "gone");
+        var engine = site.Engine();
+        await engine.FlushAsync(default);
+        SyncSite.Write(site.RemoteFolder, "a.txt", "server edit");
+        SyncSite.Write(site.Local, "a.txt", "local edit");
+        File.Delete(Path.Combine(site.Local, "gone.txt"));
+        // The uploads are all checked before any deletion, so the drop comes while gone.txt is checked.
+        var dropped = false;
+        engine.Activity += (_, a) => { if (a.Action == SyncAction.Conflict && !dropped) { dropped = true; relay.DropAll(); } };
+
+        engine.RequestRescan();
+        await Assert.ThrowsAsync<TransientTransportException>(() => engine.FlushAsync(default));
+        await engine.FlushAsync(default);
+        Assert.Equal(["a.txt=server edit"], site.RemoteFiles());
+    }
+
     private static async Task UntilAsync(Func<bool> condition)
     {
         for (var waited = 0; !condition(); waited += 100)
