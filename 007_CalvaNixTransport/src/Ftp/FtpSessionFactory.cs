@@ -66,10 +66,12 @@ public sealed class FtpSessionFactory
         HostKeyVerification? verification = null;
         client.ValidateCertificate += (_, e) =>
         {
-            // A certificate that validates normally is accepted without consulting or updating the
-            // pin store.
+            // A certificate that validates normally is always accepted, but it is still pinned on
+            // first use so that a later certificate with policy errors is compared against it.
             if (e.PolicyErrors == SslPolicyErrors.None)
             {
+                HostKeyVerifier.Verify(_hostKeys, new HostKeyRecord(profile.Host, profile.Port, CertificateAlgorithm,
+                    Fingerprint(e.Certificate), DateTimeOffset.UtcNow));
                 e.Accept = true;
                 return;
             }
