@@ -183,9 +183,9 @@ public sealed class BackupRun : IDisposable
             Items = fresh,
         };
 
-        var opened2 = new BackupRun(plan.RunFolder, plan.StagingRoot, run, resumed: false);
-        opened2._store.Save(run);
-        return opened2;
+        var created = new BackupRun(plan.RunFolder, plan.StagingRoot, run, resumed: false);
+        created._store.Save(run);
+        return created;
     }
 
     /// <summary>Mutate the state, then persist it; write failures are recorded, never thrown.</summary>

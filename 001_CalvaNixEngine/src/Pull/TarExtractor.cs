@@ -85,21 +85,20 @@ public static class TarExtractor
             string part = destination + ".bugout-part";
             using (var output = new FileStream(part, FileMode.Create, FileAccess.Write, FileShare.None, BufferSize))
             {
-                int read2;
-                while ((read2 = read(buffer)) > 0)
+                int bytesRead;
+                while ((bytesRead = read(buffer)) > 0)
                 {
-                    output.Write(buffer, 0, read2);
-                    bytes += read2;
+                    output.Write(buffer, 0, bytesRead);
+                    bytes += bytesRead;
                 }
             }
 
-            string target = part;
             // An outside time wins when it is non-null; otherwise the archived mtime is used. It
             // is set before the move so the final file never carries the extraction time.
-            SetMtime(target, mtimeFor?.Invoke(relative) is { } fromOutside ? fromOutside : entry.Mtime);
+            SetMtime(part, mtimeFor?.Invoke(relative) is { } fromOutside ? fromOutside : entry.Mtime);
 
             // File.Move overwrites a file already at the destination.
-            File.Move(target, destination, overwrite: true);
+            File.Move(part, destination, overwrite: true);
             files++;
         });
 

@@ -41,8 +41,7 @@ public sealed class TarStreamPuller
         }
 
         // A successful run that still wrote to stderr is surfaced as a warning.
-        bool hasUnsafeLeadingSlash = result.ExitCode == 0 && stderr.Length > 0;
-        if (hasUnsafeLeadingSlash)
+        if (result.ExitCode == 0 && stderr.Length > 0)
             warnings.Add($"{what}: {Tail(stderr)}");
 
         return new PullResult(bytes, expectedFiles, warnings);

@@ -89,9 +89,9 @@ public static class DumpVerifier
                 "not a pg_dump custom-format file", expectedTables, null);
 
         // Empty when the server gave no table count, so the message just ends after the size.
-        string servers = expectedTables == null ? "" : $"; server reports {expectedTables} tables";
+        string serverNote = expectedTables == null ? "" : $"; server reports {expectedTables} tables";
         return new VerificationResult(VerificationStatus.Ok,
-            $"pg_dump custom format, {size:N0} bytes{servers}", expectedTables, null);
+            $"pg_dump custom format, {size:N0} bytes{serverNote}", expectedTables, null);
     }
 
     // A plain or gzipped text dump with no table count worth checking; what it does offer is a

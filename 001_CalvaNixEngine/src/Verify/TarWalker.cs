@@ -85,32 +85,32 @@ public static class TarWalker
             var typeflag = (char)header[156];
             // Data rounded up to whole blocks, e.g. size 1000 gives 2 blocks, 1024 bytes on the
             // stream.
-            var nextBlock = ((long)size + BlockSize - 1) / BlockSize;
+            var dataBlocks = (size + BlockSize - 1) / BlockSize;
 
             switch (typeflag)
             {
                 case 'L':                                           // long name for the entry after
-                    pendingName = ReadText(tar, (long)size, nextBlock * BlockSize, skipBuffer);
+                    pendingName = ReadText(tar, size, dataBlocks * BlockSize, skipBuffer);
                     continue;
                 case 'K':                                           // long link for the entry after
                     // The long link target is not used, so its data is only skipped.
-                    Skip(tar, nextBlock * BlockSize, skipBuffer, index);
+                    Skip(tar, dataBlocks * BlockSize, skipBuffer, index);
                     continue;
                 case 'x':                                           // pax extended header for the next entry
-                    ParsePax(ReadText(tar, (long)size, nextBlock * BlockSize, skipBuffer),
+                    ParsePax(ReadText(tar, size, dataBlocks * BlockSize, skipBuffer),
                         ref pendingPath, ref pendingSize, ref pendingMtime);
                     continue;
                 case 'g':                                           // global — whole-archive metadata
-                    Skip(tar, nextBlock * BlockSize, skipBuffer, index);
+                    Skip(tar, dataBlocks * BlockSize, skipBuffer, index);
                     continue;
             }
 
             // Pax path wins over a GNU long name, which wins over the header's own name fields.
             var name = pendingPath ?? pendingName ?? HeaderName(header);
             // A pax size replaces the header size, which may be 0 or truncated for large files.
-            var realSize = (long)(pendingSize ?? (long)size);
+            var realSize = pendingSize ?? size;
             var mtime = pendingMtime ?? SafeNumber(header, 136, 12);
-            var paddedSize = (realSize + BlockSize - 1) / BlockSize;
+            var entryBlocks = (realSize + BlockSize - 1) / BlockSize;
             // Pending metadata applies to one entry only; cleared before the visit so it cannot
             // leak to the next entry.
             pendingName = null;
@@ -133,7 +133,7 @@ public static class TarWalker
             });
 
             // Skip whatever the visitor left unread, plus the padding to the next block.
-            Skip(tar, paddedSize * BlockSize - (realSize - remaining), skipBuffer, index);
+            Skip(tar, entryBlocks * BlockSize - (realSize - remaining), skipBuffer, index);
         }
     }
 

@@ -40,11 +40,11 @@ public static class UrlMapper
         var escaped = string.Join('/', relativePath.Replace('\\', '/').Trim('/').Split('/')
             .Select(Uri.EscapeDataString));
 
-        var over = OverrideFor(domain);
-        if (over != null)
+        var overrideHost = OverrideFor(domain);
+        if (overrideHost != null)
         {
             // A test host answers on its own, so there is nothing to fall back to.
-            return new[] { new Uri($"http://{over}/{escaped}") };
+            return new[] { new Uri($"http://{overrideHost}/{escaped}") };
         }
 
         // HTTPS is tried first and plain HTTP second, so a site without a certificate can still be

@@ -75,8 +75,8 @@ public static class BlockRuleWriter
 
         // The file name records whether an original existed: ".absent" marks an empty placeholder,
         // so an empty local copy is never mistaken for an empty original.
-        var localFolder = OutputLayout.SafeName(siteName) + (existing == null ? ".htaccess.absent" : ".htaccess");
-        var localCopy = Path.Combine(runFolder, LocalCopyFolder, localFolder);
+        var localFileName = OutputLayout.SafeName(siteName) + (existing == null ? ".htaccess.absent" : ".htaccess");
+        var localCopy = Path.Combine(runFolder, LocalCopyFolder, localFileName);
         Directory.CreateDirectory(Path.GetDirectoryName(localCopy)!);
         // The local copy is written before anything on the server changes, so a failure later in
         // this method still leaves the original on disk for rollback.
@@ -157,8 +157,8 @@ public static class BlockRuleWriter
     {
         // A null stat means the file does not exist, which callers read as "no original" rather
         // than as an empty file.
-        var exists = await fileSystem.StatAsync(path, cancellationToken).ConfigureAwait(false);
-        if (exists == null)
+        var entry = await fileSystem.StatAsync(path, cancellationToken).ConfigureAwait(false);
+        if (entry == null)
         {
             return null;
         }
