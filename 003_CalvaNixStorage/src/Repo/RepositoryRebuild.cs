@@ -203,10 +203,10 @@ public sealed class RepositoryRebuild
         {
             cancellationToken.ThrowIfCancellationRequested();
 
-            var to1 = Path.Combine(to, Path.GetRelativePath(from, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(to1)!);
+            var target = Path.Combine(to, Path.GetRelativePath(from, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             // Overwriting lets a cancelled, half-finished copy be rerun.
-            File.Copy(file, to1, overwrite: true);
+            File.Copy(file, target, overwrite: true);
 
             copied++;
             // Progress is reported every 25 files and once at the end, e.g. 60 files gives reports

@@ -116,8 +116,7 @@ public sealed class RepositorySetup
         else
         {
             // Prove the passphrase actually unlocks what is there.
-            var repo = new ResticRepository(Runner(layout), layout.LocalRepo, () => passphrase);
-            await repo.CatConfigAsync(cancellationToken).ConfigureAwait(false);
+            await new ResticRepository(Runner(layout), layout.LocalRepo, () => passphrase).CatConfigAsync(cancellationToken).ConfigureAwait(false);
         }
 
         // The passphrase is stored only after init or the config read succeeded with it.

@@ -113,10 +113,10 @@ public sealed class OffsiteCopyStage : IRunStage
                 removed = forgotten.Sum(group => group.Remove?.Count ?? 0);
                 // The config and sync tagged snapshots have their own fixed limits, apart from the
                 // plan's retention.
-                await offsite.ForgetAsync(new RetentionPolicy(14, 0, 0, 0, 0), false,
+                await offsite.ForgetAsync(new RetentionPolicy(RetentionStage.ConfigBundlesToKeep, 0, 0, 0, 0), false,
                     "calvanix", ["config"], cancellationToken).ConfigureAwait(false);
                 // The sync tag keeps the last 200 snapshots plus the plan's daily count.
-                await offsite.ForgetAsync(new RetentionPolicy(200, policy.KeepDaily, 0, 0, 0), false, context.Plan.Name,
+                await offsite.ForgetAsync(new RetentionPolicy(RetentionStage.SyncUndoToKeep, policy.KeepDaily, 0, 0, 0), false, context.Plan.Name,
                     [SnapshotStage.SyncTag(context.Plan.Profile.Id)], cancellationToken).ConfigureAwait(false);
             }
             catch (ResticException ex)

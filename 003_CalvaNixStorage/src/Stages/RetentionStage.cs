@@ -11,7 +11,7 @@ namespace CalvaNix.Storage.Stages;
 /// Retention: restic forget --keep-daily/--keep-monthly, confined to this plan's host and
 /// connection tag so accounts do not thin each other's snapshots. Also thins the tagged
 /// config bundles and the sync undo snapshots. Thinning only schedules deletion - getting
-/// the size back is Compacting's job.
+/// the size back is the job of MaintenanceStage's prune.
 /// </summary>
 public sealed class RetentionStage : IRunStage
 {
@@ -75,11 +75,9 @@ public sealed class RetentionStage : IRunStage
             {
                 // Config bundles are kept by count alone under their own host; the sync undo
                 // snapshots keep a fixed count plus the daily policy.
-                var configPolicy = new RetentionPolicy(
-                    ConfigBundlesToKeep, 0, 0, 0, 0);
                 // Bundles are grouped under the fixed "calvanix" host rather than the plan
                 // name, so this keeps the latest 14 bundles across every plan, not per plan.
-                await repo.ForgetAsync(configPolicy, prune: false, ConfigBundle.Host,
+                await repo.ForgetAsync(new RetentionPolicy(ConfigBundlesToKeep, 0, 0, 0, 0), prune: false, ConfigBundle.Host,
                     new[] { "config" }, cancellationToken).ConfigureAwait(false);
                 // The undo snapshots keep the 200 most recent plus the daily slots of the backup
                 // policy; monthly and the other counts are zero, so the fixed count, not time, is

@@ -200,7 +200,7 @@ public sealed class Pusher
                 conflicts++;
                 ConflictFound?.Invoke(this, new Conflict(Guid.NewGuid(), context.Profile.Id, path, remotePath,
                     ConflictReason.ChangedBeforeDelete, true,
-                    (LocalStamp?)null, RemoteStamp.From(atServer), RemoteStamp.From(lastSynced),
+                    null, RemoteStamp.From(atServer), RemoteStamp.From(lastSynced),
                     now));
                 Report(context, path, SyncAction.Conflict, 0, "changed on the server; not deleted", now);
                 continue;

@@ -58,8 +58,8 @@ public sealed partial class ResticRepository
     /// This is static, so it cannot use Common or the instance Path, and init carries no
     /// --retry-lock.
     /// </summary>
-    internal static IReadOnlyList< string > InitArguments( string? from_repo_path_unused_guard, string? from_repo, int? pack_size_mib )
-        => InitArgumentsCore( from_repo_path_unused_guard, from_repo, pack_size_mib );
+    internal static IReadOnlyList< string > InitArguments( string? path, string? from_repo, int? pack_size_mib )
+        => InitArgumentsCore( path, from_repo, pack_size_mib );
 
     private static IReadOnlyList< string > InitArgumentsCore( string? path, string? from_repo, int? pack_size_mib )
     {
@@ -241,9 +241,9 @@ public sealed partial class ResticRepository
             result = await Command().ConfigureAwait( false );
 
         Task< ResticResult > Command()
-            => runner .RunLinesAsync( BackupArguments( paths, options ), Environment(), standardInput, WrapLine, cancellationToken, true );
+            => runner .RunLinesAsync( BackupArguments( paths, options ), Environment(), standardInput, OnStdoutLine, cancellationToken, true );
 
-        void WrapLine( string line )
+        void OnStdoutLine( string line )
         {
             foreach ( JsonDocument document in ResticJson .Lines( line ) )
             using ( document )
@@ -317,9 +317,9 @@ public sealed partial class ResticRepository
             // nodes would be duplicated.
             entries .Clear();
 
-            return runner .RunLinesAsync( arguments, Environment(), null, WrapLine, cancellationToken, false );
+            return runner .RunLinesAsync( arguments, Environment(), null, OnStdoutLine, cancellationToken, false );
 
-            void WrapLine( string line )
+            void OnStdoutLine( string line )
             {
                 foreach ( JsonDocument document in ResticJson .Lines( line ) )
                 using ( document )
@@ -380,11 +380,11 @@ public sealed partial class ResticRepository
 
         Task< ResticResult > Command()
             => runner .RunLinesAsync( RestoreArguments( snapshotId, target, options ), Environment(), null,
-                                      WrapLine, cancellationToken, true );
+                                      OnStdoutLine, cancellationToken, true );
 
         // Progress goes to stdout, one object per line; with `--json` the final
         // object is the summary.
-        void WrapLine( string line )
+        void OnStdoutLine( string line )
         {
             foreach ( JsonDocument document in ResticJson .Lines( line ) )
             using ( document )
@@ -524,11 +524,11 @@ public sealed partial class ResticRepository
             return result;
 
         // `unlock` removes only locks that are not actually held.
-        ResticResult _ = await runner .RunAsync( [ "--repo", Path, "--json", "unlock" ], new( passphrase(), null ), cancellation_token ) .ConfigureAwait( false );
+        ResticResult unlock = await runner .RunAsync( [ "--repo", Path, "--json", "unlock" ], new( passphrase(), null ), cancellation_token ) .ConfigureAwait( false );
 
         // The command is retried only if unlock itself succeeded. Otherwise the caller gets the
         // first result, with its lock error, rather than the unlock error.
-        return _ .Succeeded
+        return unlock .Succeeded
                    ? await command() .ConfigureAwait( false )
                    : result;
     }
