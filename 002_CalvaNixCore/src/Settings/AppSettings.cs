@@ -34,7 +34,7 @@ public sealed record AppSettings
     public string? BackupRoot { get; init; }
     public int SiteParallelism { get; init; } = DefaultSiteParallelism;
     public string? OffsiteFolder { get; init; }
-    // Compressed pack size. The default (128 MiB) matches the design propna
+    // Compressed pack size. The default (128 MiB) matches the design proposal
     // v0.2 settled; the floor (16 MiB) prevents thousands of tiny remote
     // files, the ceiling (256 MiB) keeps one pack inside a flaky link's
     // comfortable upload window.

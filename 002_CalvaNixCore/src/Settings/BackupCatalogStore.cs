@@ -17,7 +17,7 @@ public sealed class BackupCatalogStore
         /// Defaults to 1 so a freshly created catalog carries a version the migrations recognise on
         /// its next load.
         /// </summary>
-        public int SchemaVersion { get; set; } = 1;
+        public int SchemaVersion { get; set; } = Migrations.Current;
 
         public List<Site> Sites { get; set; } = [];
 

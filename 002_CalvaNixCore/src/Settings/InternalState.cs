@@ -75,8 +75,7 @@ public sealed class JsonFileStore<T> where T : class
                 // Documents without an int SchemaVersion skip migration and bind directly.
                 if (!Versioned)
                 {
-                    var plain = JsonSerializer.Deserialize<T>(json, SerializerOptions);
-                    return plain ?? _createDefault();
+                    return JsonSerializer.Deserialize<T>(json, SerializerOptions) ?? _createDefault();
                 }
 
                 JsonNode? node = JsonNode.Parse(json);

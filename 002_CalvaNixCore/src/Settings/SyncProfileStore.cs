@@ -89,7 +89,7 @@ public sealed class SyncProfileStore
         /// <summary>
         /// Stored in the file so later versions can tell which layout they are reading.
         /// </summary>
-        public int SchemaVersion { get; set; } = 1;
+        public int SchemaVersion { get; set; } = Migrations.Current;
         public List<SyncProfile> Profiles { get; set; } = [];
     }
 }

@@ -16,11 +16,11 @@ public sealed class ConnectionPool
         = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, int> _waiting = new(StringComparer.Ordinal);
 
-    public ConnectionPool(int maxPerHost = 4)
+    public ConnectionPool(int maxPerHost = TransportLimits.MaxConnectionsPerHost)
     {
         // Values outside 1 to 4 are clamped; 0 would otherwise create a semaphore that never
         // admits anyone.
-        MaxPerHost = Math.Clamp(maxPerHost, 1, 4);
+        MaxPerHost = Math.Clamp(maxPerHost, 1, TransportLimits.MaxConnectionsPerHost);
     }
 
     public int MaxPerHost { get; }

@@ -33,7 +33,7 @@ public sealed class TransferEngine : IAsyncDisposable
     public TransferEngine(IConnectionFactory connections, int workersPerHost, ILogger<TransferEngine> logger)
     {
         _connections = connections;
-        _workersPerHost = Math.Clamp(workersPerHost, 1, 4);
+        _workersPerHost = Math.Clamp(workersPerHost, 1, TransportLimits.MaxConnectionsPerHost);
         _logger = logger;
     }
 
@@ -96,12 +96,12 @@ public sealed class TransferEngine : IAsyncDisposable
         {
             // The new end is where files are written, the old end is where sources are listed.
             var newEndIsRemote = request.Direction == TransferDirection.Upload;
-            var oldEnd = newEndIsRemote ? local : (IFileSystem)remote;
+            var oldEnd = newEndIsRemote ? local : remote;
             plan = await TransferPlanner.PlanAsync(
                 request.Sources, request.TargetDirectory, newEndIsRemote, oldEnd, cancellationToken)
                 .ConfigureAwait(false);
 
-            var newEnd = newEndIsRemote ? remote : (IFileSystem)local;
+            var newEnd = newEndIsRemote ? remote : local;
             existing = await TransferPlanner.FindExistingAsync(plan.Items, newEndIsRemote, newEnd, cancellationToken)
                 .ConfigureAwait(false);
         }
@@ -259,8 +259,7 @@ public sealed class TransferEngine : IAsyncDisposable
             {
                 running++;
                 _workers[profile.Id] = running;
-                var task = Task.Run(() => RunWorkerAsync(profile));
-                _workerTasks.Add(task);
+                _workerTasks.Add(Task.Run(() => RunWorkerAsync(profile)));
                 // Completed worker tasks are pruned here so the list kept for DisposeAsync does
                 // not grow with every batch.
                 _workerTasks.RemoveAll(t => t.IsCompleted);
