@@ -55,13 +55,13 @@ public partial class App : System.Windows.Application
         System.Windows.FrameworkElement.StyleProperty.OverrideMetadata(
             typeof(System.Windows.Window),
             new System.Windows.FrameworkPropertyMetadata(FindResource(typeof(System.Windows.Window))));
-        var headless = HeadlessRunner.ParseArguments(e.Args);
+        var backupNames = HeadlessRunner.ParseArguments(e.Args);
         // The tray switch is matched without regard to case. It is not consumed by ParseArguments.
         var startInTray = System.Linq.Enumerable.Any(e.Args, a =>
             string.Equals(a, "--tray", System.StringComparison.OrdinalIgnoreCase));
         // This is set before the host is built because the crash handlers read it. A failure
         // inside host start-up must already know whether a box may be shown.
-        _headless = headless.Count > 0;
+        _headless = backupNames.Count > 0;
         var builder = Microsoft.Extensions.Hosting.Host.CreateApplicationBuilder(new Microsoft.Extensions.Hosting.HostApplicationBuilderSettings
         {
             ContentRootPath = System.AppContext.BaseDirectory,
@@ -72,11 +72,11 @@ public partial class App : System.Windows.Application
         _host.Start();
         // The task is not awaited. StartAsync catches its own failures and shuts down itself, so
         // OnStartup returns and the dispatcher starts pumping the dialogs it awaits.
-        _ = StartAsync(headless, startInTray);
+        _ = StartAsync(backupNames, startInTray);
     }
 
     private async System.Threading.Tasks.Task StartAsync(
-        System.Collections.Generic.IReadOnlyList<string> headless, bool startInTray)
+        System.Collections.Generic.IReadOnlyList<string> backupNames, bool startInTray)
     {
         try
         {
@@ -94,13 +94,13 @@ public partial class App : System.Windows.Application
                 // Someone holds the data folder - before settling for a second copy,
                 // hand the request over (a visible window comes forward; a tray
                 // start finds the same scheduled backup running and steps aside).
-                var request = headless.Count > 0
-                    ? new InstanceRequest("backup", headless)
+                var request = backupNames.Count > 0
+                    ? new InstanceRequest("backup", backupNames)
                     : new InstanceRequest("show", System.Array.Empty<string>());
                 // The running copy has ten seconds to answer. A null code stands for no answer.
                 var code = await SingleInstance.ForwardAsync(name, request,
                     System.TimeSpan.FromSeconds(10), System.Threading.CancellationToken.None);
-                switch (InstanceStartup.Decide(code, headlessRequest: headless.Count > 0, trayStart: startInTray))
+                switch (InstanceStartup.Decide(code, headlessRequest: backupNames.Count > 0, trayStart: startInTray))
                 {
                     case StartupAction.RunHeadlessHere:
                         // An old owner that predates forwarding: last resort only.
@@ -108,7 +108,7 @@ public partial class App : System.Windows.Application
                             "Another instance holds the data folder but did not answer; running here");
                         // RunHeadlessAsync calls Shutdown itself, so there is nothing left to do
                         // here.
-                        await RunHeadlessAsync(headless);
+                        await RunHeadlessAsync(backupNames);
                         return;
                     case StartupAction.ExitWithCode:
                         Logger?.LogInformation(
@@ -135,7 +135,7 @@ public partial class App : System.Windows.Application
                             Logger?.LogWarning(
                                 "The scheduled backup has owned the data folder for {Hours} hours; giving up the tray start",
                                 InstanceStartup.RetryLimit.TotalHours);
-                            Shutdown(2);
+                            Shutdown(HeadlessRunner.ExitFailed);
                             return;
                         }
                         Logger?.LogInformation(
@@ -155,17 +155,17 @@ public partial class App : System.Windows.Application
                             "BugOut Backup is already running",
                             "The running copy did not answer. Find its icon in the tray and choose Exit, "
                             + "or end CalvaNix.exe in Task Manager, then try again.");
-                        Shutdown(2);
+                        Shutdown(HeadlessRunner.ExitFailed);
                         return;
                 }
             }
 
-            if (headless.Count > 0)
+            if (backupNames.Count > 0)
             {
                 // The scheduled task (or a hand-written one) with words: the GUI
                 // runs the same engine the wizard would, then exits with its code.
                 _instance.Serve(HandleForwardedAsync);
-                await RunHeadlessAsync(headless);
+                await RunHeadlessAsync(backupNames);
                 return;
             }
 
@@ -179,7 +179,7 @@ public partial class App : System.Windows.Application
                 // A start-up failure must never end in a silent exit.
                 ShowCrashBox(exception);
             }
-            Shutdown(2);
+            Shutdown(HeadlessRunner.ExitFailed);
         }
     }
 
@@ -233,7 +233,7 @@ public partial class App : System.Windows.Application
                 // ApplicationIdle waits until layout and rendering are done, so the wizard opens
                 // over a drawn window.
                 window.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.ApplicationIdle,
-                    new System.Action(() => mainViewModel.RunSetupWizardCommand.Execute(null)));
+                    () => mainViewModel.RunSetupWizardCommand.Execute(null));
             }
         }
 
@@ -324,7 +324,7 @@ public partial class App : System.Windows.Application
             case "show":
                 // A headless instance has no window to bring forward, so it answers "show" with 4
                 // and the caller decides what to tell the person.
-                if (_headless) return 4;
+                if (_headless) return HeadlessRunner.ExitBusy;
 
                 await Dispatcher.InvokeAsync(() =>
                     (MainWindow as Views.MainWindow)?.BringToFront());
@@ -339,7 +339,7 @@ public partial class App : System.Windows.Application
                     () => runner.RunAsync(request.Names, 1));
             default:
                 // Any command this version does not know gets 2.
-                return 2;
+                return HeadlessRunner.ExitFailed;
         }
     }
 
@@ -347,7 +347,7 @@ public partial class App : System.Windows.Application
         System.Collections.Generic.IReadOnlyList<string> names)
     {
         // If the runner throws, the process still exits, with 2 instead of a success code.
-        int code = 2;
+        int code = HeadlessRunner.ExitFailed;
         try
         {
             code = await _host!.Services.GetRequiredService<HeadlessRunner>().RunAsync(names, 1);
@@ -419,12 +419,12 @@ public partial class App : System.Windows.Application
         e.Handled = true;
         if (_headless)
         {
-            Shutdown(2);
+            Shutdown(HeadlessRunner.ExitFailed);
             return;
         }
         ShowCrashBox(e.Exception);
         // A crash while the app is still coming up takes the app with it.
-        if (!_started) Shutdown(2);
+        if (!_started) Shutdown(HeadlessRunner.ExitFailed);
     }
 
     private void OnUnobservedTaskException(object? sender,
@@ -461,13 +461,13 @@ public partial class App : System.Windows.Application
                     error.Line + "\n\nThe details are in the log folder (%LOCALAPPDATA%\\CalvaNix\\logs).\n\n" + error.Technical,
                     "BugOut Backup stopped", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
             }
-            catch (System.Exception exception2) when (exception2 is not System.OutOfMemoryException)
+            catch (System.Exception boxFailure) when (boxFailure is not System.OutOfMemoryException)
             {
             }
         }
         // When the runtime is terminating anyway, this exits with the app's own failure code 2,
         // after the log and the box have had their turn.
-        if (e.IsTerminating) Environment.Exit(2);
+        if (e.IsTerminating) Environment.Exit(HeadlessRunner.ExitFailed);
     }
 
     /// <summary>The crash box itself cannot fail the way the thing it reports did:
@@ -496,7 +496,7 @@ public partial class App : System.Windows.Application
                     "OK", destructive: false, cancelVisible: false,
                     error.Technical) { Owner = owner }.ShowDialog();
             }
-            catch (System.Exception exception2) when (exception2 is not System.OutOfMemoryException)
+            catch (System.Exception dialogFailure) when (dialogFailure is not System.OutOfMemoryException)
             {
                 // This fallback shows only the short line and the technical text, so it depends on
                 // nothing from the themed dialog that just failed.

@@ -74,12 +74,12 @@ public sealed record PlainError(string What, string Next, string Technical)
             RemoteEntryExistsException exists => (
                 $"{exists.Path} already exists.",
                 "Choose another name, or delete the existing one first."),
-            TransportException t when t.Message.Contains("connections to", StringComparison.Ordinal)
-                && t.Message.Contains("in use", StringComparison.Ordinal) =>
+            TransportException transport when transport.Message.Contains("connections to", StringComparison.Ordinal)
+                && transport.Message.Contains("in use", StringComparison.Ordinal) =>
                 (
                     "Every allowed connection to this host is busy.",
                     "Wait for a transfer or a backup to finish, or close a session tab, then try again."),
-            TransportException t => (SentenceOf(t.Message),
+            TransportException transport => (SentenceOf(transport.Message),
                 "Try again. If it keeps failing, the Details below and the log say more."),
             ResticPasswordException => (
                 "The key to your backups was not accepted.",

@@ -130,7 +130,7 @@ public sealed class ConflictDiffViewModel
         // only local or only server.
         var rows = isText
             ? DiffLines(server?.Text ?? string.Empty, local?.Text ?? string.Empty)
-            : (IReadOnlyList<DiffRowViewModel>)Array.Empty<DiffRowViewModel>();
+            : Array.Empty<DiffRowViewModel>();
 
         // With no fetched copy, the caption falls back to the size and time the conflict recorded
         // for the server, or says "missing" when there is none.

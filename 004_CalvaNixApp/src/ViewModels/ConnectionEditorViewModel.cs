@@ -123,7 +123,7 @@ namespace CalvaNix.App.ViewModels
             // Editing starts from the loaded profile, so any field not set below (the secret refs,
             // for example) carries over through the with-copy.
             var baseline = _original ?? new ConnectionProfile { Name = string.Empty, Host = string.Empty, Username = string.Empty };
-            var profile = baseline with
+            return baseline with
             {
                 Name = string.IsNullOrWhiteSpace(Name) ? Host.Trim() : Name.Trim(),
                 Kind = Kind,
@@ -141,7 +141,6 @@ namespace CalvaNix.App.ViewModels
                 // value is carried over.
                 LoginRefusedAt = TestSucceeded ? null : baseline.LoginRefusedAt
             };
-            return profile;
         }
 
         public void StoreSecrets(ConnectionProfile profile)

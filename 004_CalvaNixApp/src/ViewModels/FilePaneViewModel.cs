@@ -364,7 +364,7 @@ public abstract partial class FilePaneViewModel : ObservableObject
         // "report.tar.gz" that is "report.tar", 10 characters.
         int selectLength = entry.IsDirectory ? entry.Name.Length : System.IO.Path.GetFileNameWithoutExtension(entry.Name).Length;
         string? name = await _dialogs.PromptTextAsync("Rename", $"New name for '{entry.Name}':", entry.Name, "Rename",
-            name2 => EntryNames.Validate(name2, IsRemote), selectLength);
+            typed => EntryNames.Validate(typed, IsRemote), selectLength);
         // Null means the dialog was cancelled; an unchanged name skips a rename that would do
         // nothing.
         if (name == null || name == entry.Name)
@@ -620,12 +620,12 @@ public abstract partial class FilePaneViewModel : ObservableObject
                 truncated |= counted.Truncated;
             }
 
-            string count = truncated ? "more than " : string.Empty;
+            string prefix = truncated ? "more than " : string.Empty;
 
             // With folders involved the sentence names them; plain files are only counted.
             return directories > 0
-                ? $"That is {count}{files} files in {directories} folders, {Formatting.Bytes(bytes)}."
-                : $"{count}{files} file(s), {Formatting.Bytes(bytes)}.";
+                ? $"That is {prefix}{files} files in {directories} folders, {Formatting.Bytes(bytes)}."
+                : $"{prefix}{files} file(s), {Formatting.Bytes(bytes)}.";
         }
         catch (TransportException)
         {

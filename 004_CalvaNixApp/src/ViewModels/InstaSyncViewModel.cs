@@ -137,19 +137,18 @@ public sealed partial class InstaSyncViewModel : ObservableObject
 
         // A fresh GUID per comparison keeps two open comparisons from sharing a temp file; the
         // original extension is kept so the file type stays recognisable.
-        string temp = Path.Combine(Path.GetTempPath(), "CalvaNix", "conflicts",
+        string serverCopy = Path.Combine(Path.GetTempPath(), "CalvaNix", "conflicts",
                                    Guid.NewGuid().ToString("N") + Path.GetExtension(conflict.Path));
         // The conflicts folder may not exist yet on first use.
-        Directory.CreateDirectory(Path.GetDirectoryName(temp)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(serverCopy)!);
 
         try
         {
-            string serverCopy = temp;
             try
             {
                 // The server copy must be on disk before the diff model loads, since the dialog
                 // compares two local files.
-                await _sync.DownloadServerCopyAsync(conflict.Conflict, temp, default);
+                await _sync.DownloadServerCopyAsync(conflict.Conflict, serverCopy, default);
             }
             catch (Exception e) when (e is TransportException or IOException)
             {
@@ -173,7 +172,7 @@ public sealed partial class InstaSyncViewModel : ObservableObject
         {
             // Only an IO fault is expected here. Anything else is a real bug and must
             // not be swallowed as a successful cleanup.
-            try { File.Delete(temp); }
+            try { File.Delete(serverCopy); }
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }
         }

@@ -455,8 +455,7 @@ public sealed partial class MainViewModel : ObservableObject
             return remembered.Words;
         var owner = SyncRoots.Owning(folder, null);
         var client = owner?.Client ?? "the sync folder";
-        var agent = CloudFiles.Inspect(folder);
-        var words = agent.Words(client);
+        var words = CloudFiles.Inspect(folder).Words(client);
         _secondCopyWords = (folder, now, words);
         return words;
     }
@@ -474,7 +473,7 @@ public sealed partial class MainViewModel : ObservableObject
 
         if (state is not null)
         {
-            var age = Formatting.Clock(state.FinishedAt ?? state.StartedAt);
+            var clock = Formatting.Clock(state.FinishedAt ?? state.StartedAt);
             // Only snapshot ids of at least eight characters are shown, as their first eight; a
             // shorter or null id leaves the part out rather than throwing on the slice.
             var snapshot = state.SnapshotId is { Length: >= 8 }
@@ -487,7 +486,7 @@ public sealed partial class MainViewModel : ObservableObject
             };
             StatusBar.BackupText = (state.Status == RunStatus.Running
                 ? $"Backing up {state.ConnectionName} · {state.Summary()}"
-                : $"Last backup {age} · {state.Summary()} ({state.Status}){snapshot}{offsite}") + nextSuffix;
+                : $"Last backup {clock} · {state.Summary()} ({state.Status}){snapshot}{offsite}") + nextSuffix;
             // The tray's tooltip repeats the status-bar line on every path, so the two never
             // differ.
             _tray.Refresh(StatusBar.BackupText);

@@ -66,7 +66,7 @@ public sealed partial class ProbeReportViewModel : ObservableObject
             if (Profile.Capabilities is not { } caps)
                 return Array.Empty<ProbeFact>();
 
-            var facts = new List<ProbeFact>
+            return new List<ProbeFact>
             {
                 new("Endpoint", Profile.Endpoint),
                 new("Protocol", Profile.Kind.ToString().ToUpperInvariant()),
@@ -79,7 +79,6 @@ public sealed partial class ProbeReportViewModel : ObservableObject
                 new("Archive streaming", caps.CanStreamTar ? "tar + gzip available" : "no tar/gzip; per-file download"),
                 new("Site layout", caps.HasDomainsLayout ? $"~/domains detected, {Profile.Shortcuts.Count(s => s.Source == ShortcutSource.Detected)} sites" : "no ~/domains layout"),
             };
-            return facts;
         }
     }
 
@@ -93,8 +92,8 @@ public sealed partial class ProbeReportViewModel : ObservableObject
             // Both sessions are disposed when the try block exits, including when the probe
             // throws.
             await using var fs = await _connections.OpenFileSystemAsync(Profile, CancellationToken.None);
-            await using var ex = await _connections.OpenExecAsync(Profile, CancellationToken.None);
-            var report = await _probe.ProbeAsync(fs, ex, CancellationToken.None);
+            await using var exec = await _connections.OpenExecAsync(Profile, CancellationToken.None);
+            var report = await _probe.ProbeAsync(fs, exec, CancellationToken.None);
 
             // Manual shortcuts always survive a re-probe; discovered ones are replaced by this
             // probe's findings, and a discovered path that matches a manual one is dropped so the

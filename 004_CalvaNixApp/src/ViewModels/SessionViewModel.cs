@@ -712,13 +712,13 @@ public sealed partial class SessionViewModel : ObservableObject, IAsyncDisposabl
                 _logger.LogInformation("Restore onto {Name} finished: {Line}", Profile.Name, line);
                 // This method runs off the UI thread, so the status line is posted to the
                 // dispatcher.
-                Application.Current?.Dispatcher.BeginInvoke(new Action(() => Remote.SetStatusLine(line)));
+                Application.Current?.Dispatcher.BeginInvoke(() => Remote.SetStatusLine(line));
             }
             catch (Exception ex) when (ex is TransportException or IOException or InvalidOperationException)
             {
                 _logger.LogWarning(ex, "The files restored onto {Name} could not be checked", Profile.Name);
-                Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
-                    Remote.SetStatusLine($"Restored to {plan.LiveDirectory}; the check on the server did not run (see the log).")));
+                Application.Current?.Dispatcher.BeginInvoke(() =>
+                    Remote.SetStatusLine($"Restored to {plan.LiveDirectory}; the check on the server did not run (see the log)."));
             }
         }
         finally

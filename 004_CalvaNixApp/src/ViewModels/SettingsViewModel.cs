@@ -44,8 +44,8 @@ public sealed partial class SettingsViewModel : ObservableObject
     /// The fixed choices offered in the UI: 1 to 4 connections per host and 1 to 2 sites in
     /// parallel. Loaded values are copied as they are, even outside these ranges.
     /// </summary>
-    public static IReadOnlyList<int> ConnectionCaps { get; } = Enumerable.Range(1, 4).ToList();
-    public static IReadOnlyList<int> ParallelismOptions { get; } = Enumerable.Range(1, 2).ToList();
+    public static IReadOnlyList<int> ConnectionCaps { get; } = Enumerable.Range(1, AppSettings.HardMaxConnectionsPerHost).ToList();
+    public static IReadOnlyList<int> ParallelismOptions { get; } = Enumerable.Range(1, AppSettings.MaxSiteParallelism).ToList();
 
     // ----- Background -----
     [ObservableProperty] private bool _scheduleEnabled;

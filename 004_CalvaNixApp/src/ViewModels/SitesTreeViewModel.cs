@@ -137,8 +137,7 @@ public sealed partial class SitesTreeViewModel : ObservableObject
     [RelayCommand]
     private void Connect(object? node)
     {
-        var n = node ?? SelectedNode;
-        switch (n)
+        switch (node ?? SelectedNode)
         {
             case ConnectionNodeViewModel c: ConnectRequested?.Invoke(this, new ConnectRequest(c.Profile)); break;
             case ShortcutNodeViewModel f: ConnectRequested?.Invoke(this, new ConnectRequest(f.Parent.Profile, f.Path)); break;

@@ -12,7 +12,7 @@ public sealed class SyncActivityViewModel
         SiteName = siteName;
 
         // A digest line already holds the whole batch. "and 4 more" on top makes five.
-        int more = 1;
+        int standsFor = 1;
 
         // Only an ignored row whose detail reads "and N …" is a digest; its second word is parsed
         // with thousands commas dropped, so "and 1,204 more" counts 1205. Any other row, or a word
@@ -25,10 +25,10 @@ public sealed class SyncActivityViewModel
         )
         {
             // The digest line stands for itself as well as the N it mentions, hence the extra one.
-            more = count + 1;
+            standsFor = count + 1;
         }
 
-        Count = more;
+        Count = standsFor;
     }
 
     /// <summary>The row this view wraps.</summary>
