@@ -30,8 +30,7 @@ public partial class HelpWindow : Window
     {
         // ShowDialog blocks until the window closes; Owner keeps it centred over and above the
         // caller.
-        var window = new HelpWindow(key) { Owner = owner };
-        window.ShowDialog();
+        new HelpWindow(key) { Owner = owner }.ShowDialog();
     }
 
     /// <summary>The explanations shown for <paramref name="filter"/>; empty for all, grouped in section order.</summary>

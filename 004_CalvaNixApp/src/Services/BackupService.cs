@@ -188,12 +188,12 @@ public sealed partial class BackupService : IBackupService
             var mine = state.Items.Where(i => i.OwnerId == site.Id).ToList();
             // A site whose record is gone from the catalog is skipped as well.
             if (mine.Count == 0) continue;                      // never started: keep the last outcome it had
-            if (_catalog.FindSite(site.Id) is not { } code) continue;
+            if (_catalog.FindSite(site.Id) is not { } stored) continue;
             // Copies count both clean and warned successes; the denominator leaves out skipped
             // items, e.g. 3 succeeded of 5 items with 1 skipped gives "3/4 OK".
             var copies = mine.Count(i => i.Status is ItemStatus.Verified or ItemStatus.Warning);
             var status = OutcomeFor(state, [.. mine, .. shared]);
-            updated.Add(code with
+            updated.Add(stored with
             {
                 LastOutcome = new BackupOutcome(at, status, folder,
                     $"{copies}/{mine.Count(i => i.Status != ItemStatus.Skipped)} OK", state.SnapshotId)

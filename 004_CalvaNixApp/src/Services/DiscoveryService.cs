@@ -71,9 +71,8 @@ public sealed class DiscoveryService : IDiscoveryService
         if (profile.Capabilities is null)
         {
             report?.Invoke($"Checking what {profile.Name} can do…");
-            var baseProfile = profile;
             var probe = await _probe.ProbeAsync(fileSystem, exec, cancellationToken);
-            profile = WithProbe(baseProfile, probe);
+            profile = WithProbe(profile, probe);
             _profiles.Upsert(profile);
         }
 

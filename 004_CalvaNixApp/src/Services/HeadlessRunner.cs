@@ -28,9 +28,6 @@ public sealed class HeadlessRunner
     public const int ExitProblems = 1;
     public const int ExitFailed = 2;
     public const int ExitUnknownConnection = 3;
-    /// <summary>
-    /// InstanceStartup.Decide tests for the literal 4, so this value has to stay in step with it.
-    /// </summary>
     public const int ExitBusy = 4;
 
     private readonly IBackupService _backups;

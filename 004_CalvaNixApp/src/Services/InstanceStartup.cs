@@ -35,9 +35,9 @@ public static class InstanceStartup
         // No answer means no instance replied: a headless request does the work itself, an
         // interactive start reports it as not responding.
         if (code is null) return headlessRequest ? StartupAction.RunHeadlessHere : StartupAction.NotResponding;
-        // 4 is HeadlessRunner.ExitBusy. A headless request passes the code straight through as its
+        // A headless request passes the code straight through as its
         // own exit code; a tray start retries, any other start shows the busy text.
-        if (code == 4 && !headlessRequest) return trayStart ? StartupAction.WaitAndRetry : StartupAction.ShowBusy;
+        if (code == HeadlessRunner.ExitBusy && !headlessRequest) return trayStart ? StartupAction.WaitAndRetry : StartupAction.ShowBusy;
 
         return StartupAction.ExitWithCode;
     }

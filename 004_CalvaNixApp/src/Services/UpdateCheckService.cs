@@ -5,11 +5,11 @@ using Microsoft.Extensions.Logging;
 namespace CalvaNix.App.Services;
 
 /// <summary>
-/// Checks version.json on the website for a newer app (CR-0049).
+/// Checks version.json on the website for a newer app.
 ///
 /// The check is silent. A request goes out to the website over HTTPS, and that is all it is allowed to say about the
 /// user: there is no cookie, no header that identifies anyone, and the answer is never logged with anything attached to it
-/// (CR-0039). It can be switched off in Settings -> Updates.
+/// It can be switched off in Settings -> Updates.
 ///
 /// Nothing here downloads, replaces the app, or restarts it.
 /// </summary>

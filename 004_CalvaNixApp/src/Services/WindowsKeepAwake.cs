@@ -41,7 +41,7 @@ public sealed class WindowsKeepAwake(ILogger<WindowsKeepAwake> logger) : IKeepAw
         try
         {
             _request = CreateRequest(reason);
-            // Both zero and -1 are treated as an invalid handle; storing zero makes Let and
+            // Both zero and -1 are treated as an invalid handle; storing zero makes ReleaseHold and
             // Dispose skip the release.
             if (_request == IntPtr.Zero || _request == new IntPtr(-1)) { _request = IntPtr.Zero; logger.LogWarning("Could not create the power request; the PC may sleep during the backup"); return; }
             // A refused set keeps the handle, so it is still cleared and closed when the last hold
@@ -58,11 +58,11 @@ public sealed class WindowsKeepAwake(ILogger<WindowsKeepAwake> logger) : IKeepAw
         }
     }
 
-    private void Let()
+    private void ReleaseHold()
     {
         lock (_gate)
         {
-            // Clamped at zero so a Let after Dispose reset the count cannot drive it negative.
+            // Clamped at zero so a ReleaseHold after Dispose reset the count cannot drive it negative.
             _holds = Math.Max(0, _holds - 1);
             // The request is cleared only when the last hold goes and one was actually created.
             if (_holds == 0 && _request != IntPtr.Zero && OperatingSystem.IsWindows()) ReleaseRequest();
@@ -77,7 +77,7 @@ public sealed class WindowsKeepAwake(ILogger<WindowsKeepAwake> logger) : IKeepAw
         var context = new NativeMethods.REASON_CONTEXT
         {
             Version = NativeMethods.POWER_REQUEST_CONTEXT_VERSION,
-            Flags = (uint)NativeMethods.POWER_REQUEST_CONTEXT_SIMPLE_STRING,
+            Flags = NativeMethods.POWER_REQUEST_CONTEXT_SIMPLE_STRING,
             SimpleReasonString = reason,
         };
         return NativeMethods.PowerCreateRequest(ref context);
@@ -98,7 +98,7 @@ public sealed class WindowsKeepAwake(ILogger<WindowsKeepAwake> logger) : IKeepAw
         lock (_gate)
         {
             // Drops every hold at once; Release objects given out earlier then only reach the
-            // clamp in Let.
+            // clamp in ReleaseHold.
             _holds = 0;
             if (_request != IntPtr.Zero && OperatingSystem.IsWindows()) ReleaseRequest();
         }
@@ -111,7 +111,7 @@ public sealed class WindowsKeepAwake(ILogger<WindowsKeepAwake> logger) : IKeepAw
         /// Exchange makes a second Dispose of the same hold a no-op, so one hold can never be
         /// released twice.
         /// </summary>
-        public void Dispose() => Interlocked.Exchange(ref _owner, null)?.Let();
+        public void Dispose() => Interlocked.Exchange(ref _owner, null)?.ReleaseHold();
     }
 
     private static class NativeMethods

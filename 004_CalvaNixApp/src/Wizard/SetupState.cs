@@ -58,7 +58,7 @@ public sealed record SetupState(
     /// before. This is the one state that is not a per-PC fact: it is about the
     /// program, and it is what makes the window offer a look at the new page.
     /// </summary>
-    public bool HasNewPages => Completed && SetupVersion < 1;
+    public bool HasNewPages => Completed && SetupVersion < SetupWizardViewModel.Version;
 
     /// <summary>
     /// The things that stop a nightly backup from being set up, plainly, in order.

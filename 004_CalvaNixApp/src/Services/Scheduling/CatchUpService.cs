@@ -130,7 +130,7 @@ public sealed class CatchUpService : IDisposable
 
         try
         {
-            var worst = 0;
+            var worst = HeadlessRunner.ExitOk;
 
             if (decision.CatchUp.Count > 0)
             {

@@ -182,10 +182,10 @@ public sealed class SchedulerService
     public static string DescribeResult(int? exitCode) => exitCode switch
     {
         null => "never ran",
-        0 => "ok",
-        1 => "finished with problems",
-        2 => "failed",
-        3 => "a connection name was not found",
+        HeadlessRunner.ExitOk => "ok",
+        HeadlessRunner.ExitProblems => "finished with problems",
+        HeadlessRunner.ExitFailed => "failed",
+        HeadlessRunner.ExitUnknownConnection => "a connection name was not found",
         267009 => "running now",
         267011 => "has not run yet",
         _ => $"exit {exitCode}",

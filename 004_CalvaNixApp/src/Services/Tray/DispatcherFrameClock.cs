@@ -3,7 +3,7 @@ using System.Windows.Threading;
 namespace CalvaNix.App.Services.Tray;
 
 /// <summary>
-/// The dispatcher half of IMP-278's seam: one timer, owned by the dispatcher, that can be stopped and restarted, which is
+/// The dispatcher half of the animation clock's seam: one timer, owned by the dispatcher, that can be stopped and restarted, which is
 /// what makes "nothing animates while nothing is happening" true rather than a policy.
 /// </summary>
 public sealed class DispatcherFrameClock : IFrameClock

@@ -3,7 +3,7 @@ using Microsoft.Win32;
 namespace CalvaNix.App.Services.Tray;
 
 /// <summary>
-/// "Start with Windows" (IMP-272, CR-0053). The per-user Run key, nothing machine-wide, so it never needs elevation and a
+/// "Start with Windows". The per-user Run key, nothing machine-wide, so it never needs elevation and a
 /// machine full of accounts each decide for themselves.
 ///
 /// The command carries --tray, so the app starts in the tray without showing a window.

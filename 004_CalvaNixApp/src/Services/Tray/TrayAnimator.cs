@@ -3,7 +3,7 @@ using System.Windows.Threading;
 namespace CalvaNix.App.Services.Tray;
 
 /// <summary>
-/// The one real timer behind the tray animation (IMP-278). Play(state) and Stop() are the whole public surface; everything
+/// The one real timer behind the tray animation. Play(state) and Stop() are the whole public surface; everything
 /// else is a private tick. Nothing here changes while the app goes unused.
 ///
 /// Two behaviours are load-bearing and both are pinned by TrayAnimatorTests:

@@ -5,7 +5,7 @@ using System.Windows;
 namespace CalvaNix.App.Services.Tray;
 
 /// <summary>
-/// Where the tray icon lives and which one a given state uses (IMP-280/IMP-125). Five states, one icon each; Running
+/// Where the tray icon lives and which one a given state uses. Five states, one icon each; Running
 /// cycles through RunningFrames frames, running-00.ico to running-11.ico.
 /// </summary>
 public static class TrayIcons
@@ -49,7 +49,7 @@ public static class TrayIcons
     }
 
     /// <summary>
-    /// The colour a state is drawn around (IMP-275).
+    /// The colour a state is drawn around.
     /// </summary>
     public static Color TintColor(TrayState state) => state switch
     {

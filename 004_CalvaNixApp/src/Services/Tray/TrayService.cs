@@ -180,15 +180,15 @@ public sealed partial class TrayService : IDisposable
 					// failure ourselves so the next catch-up retries the copy.
 					if (recorded != null)
 					{
-						var later = HeartbeatRule.CrashedOutcome(beat, recorded, now);
+						var crashed = HeartbeatRule.CrashedOutcome(beat, recorded, now);
 						// The failure is written before the pulse is cleared and the outcome
 						// marked seen. If Write throws, the beat survives and the next Refresh
 						// tries again, rather than the crash being lost.
-						_outcomes.Write(later);
+						_outcomes.Write(crashed);
 						_heartbeat.Clear();
 						_logger.LogError("Backup of {Name} stopped reporting at {At}; recorded as failed", beat.ConnectionName, beat.At);
-						Show(TrayText.ForOutcome(later));
-						_outcomes.MarkSeen(later.ConnectionId);
+						Show(TrayText.ForOutcome(crashed));
+						_outcomes.MarkSeen(crashed.ConnectionId);
 						// The summary is recomputed because the outcome just written is now the
 						// newest for that connection. The summary built above would still carry
 						// the run's earlier state.

@@ -17,7 +17,7 @@ using Microsoft.Extensions.Logging;
 namespace CalvaNix.App.Wizard.Pages;
 
 /// <summary>
-/// Step two: the hosting account.  The typed form is the normal path (a host and a username); a
+/// The hosting account.  The typed form is the normal path (a host and a username); a
 /// host already listed in an SSH config collapses to a one-tick import row above it.  One account
 /// is enough to continue; the advanced fields are shown on demand.
 ///

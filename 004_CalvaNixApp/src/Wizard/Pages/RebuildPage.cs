@@ -161,7 +161,7 @@ public sealed partial class RebuildPage : WizardPage
     public static string Describe(RebuildReport done, RebuildSource source)
     {
         // Accounts and websites are always listed, even at zero; servers only when there is at
-        // least one, so the list has two or three entries, which is all line 154 handles.
+        // least one, so the list has two or three entries, which is all the sentence below handles.
         var made = new List<string> { $"{done.Accounts} account" + (done.Accounts == 1 ? string.Empty : "s") };
         made.Add($"{done.Sites} website" + (done.Sites == 1 ? string.Empty : "s"));
         if (done.Servers > 0)
