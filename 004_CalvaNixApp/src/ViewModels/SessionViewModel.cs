@@ -599,11 +599,6 @@ public sealed partial class SessionViewModel : ObservableObject, IAsyncDisposabl
 
         try
         {
-            lock (_liveRestores)
-            {
-                _pendingLiveEnqueues++;
-            }
-
             var batch = await _transfers.EnqueueAsync(
                 new TransferRequest(Profile, TransferDirection.Upload, plan.LocalEntries, plan.LiveDirectory),
                 _ => Task.FromResult(OverwriteDecision.Overwrite));
@@ -616,20 +611,18 @@ public sealed partial class SessionViewModel : ObservableObject, IAsyncDisposabl
             }
 
             // Keyed by batch id so OnBatchFinished can tell a live restore's upload from an
-            // ordinary transfer of the same connection.
-            // A batch that already finished before this point was held back by OnBatchFinished.
-            TransferBatch? finishedEarly;
+            // ordinary transfer of the same connection. A batch that already finished found no
+            // plan in OnBatchFinished, so it is taken back out and verified here.
+            LiveRestorePlan? finishedEarly = null;
             lock (_liveRestores)
             {
-                if (!_finishedEarly.Remove(batch.Id, out finishedEarly))
-                {
-                    _liveRestores[batch.Id] = plan;
-                }
+                _liveRestores[batch.Id] = plan;
+                if (batch.IsFinished) _liveRestores.Remove(batch.Id, out finishedEarly);
             }
 
             if (finishedEarly is not null)
             {
-                _ = VerifyLiveRestoreAsync(plan, finishedEarly);
+                _ = VerifyLiveRestoreAsync(finishedEarly, batch);
             }
 
             _logger.LogWarning("Restoring {Count} item(s) from snapshot {Id} onto {Name} in {Directory}",
@@ -642,16 +635,6 @@ public sealed partial class SessionViewModel : ObservableObject, IAsyncDisposabl
             // cleaned up here.
             LiveRestore.Cleanup(plan);
             await _dialogs.ShowErrorAsync("Restore to server", ex);
-        }
-        finally
-        {
-            lock (_liveRestores)
-            {
-                if (--_pendingLiveEnqueues == 0)
-                {
-                    _finishedEarly.Clear();
-                }
-            }
         }
     }
 
@@ -1199,10 +1182,7 @@ public sealed partial class SessionViewModel : ObservableObject, IAsyncDisposabl
         // once and then dropped.
         lock (_liveRestores)
         {
-            if (!_liveRestores.Remove(batch.Id, out restored) && _pendingLiveEnqueues > 0)
-            {
-                _finishedEarly[batch.Id] = batch;
-            }
+            _liveRestores.Remove(batch.Id, out restored);
         }
 
         if (restored is not null)
@@ -1233,10 +1213,6 @@ public sealed partial class SessionViewModel : ObservableObject, IAsyncDisposabl
     /// entry by entry and says (in the status bar) what made it there.
     /// </summary>
     private readonly Dictionary<Guid, LiveRestorePlan> _liveRestores = new();
-
-    // Batches that finished while a live restore was still being enqueued; guarded by _liveRestores.
-    private readonly Dictionary<Guid, TransferBatch> _finishedEarly = new();
-    private int _pendingLiveEnqueues;
 
     private async Task<IFileSystem?> OpenWithHostKeyPromptAsync()
     {
