@@ -66,20 +66,19 @@ public sealed class FtpSessionFactory
         HostKeyVerification? verification = null;
         client.ValidateCertificate += (_, e) =>
         {
+            var presented = new HostKeyRecord(profile.Host, profile.Port, CertificateAlgorithm,
+                Fingerprint(e.Certificate), DateTimeOffset.UtcNow);
             // A certificate that validates normally is always accepted, but it is still pinned on
             // first use so that a later certificate with policy errors is compared against it.
             if (e.PolicyErrors == SslPolicyErrors.None)
             {
-                HostKeyVerifier.Verify(_hostKeys, new HostKeyRecord(profile.Host, profile.Port, CertificateAlgorithm,
-                    Fingerprint(e.Certificate), DateTimeOffset.UtcNow));
+                HostKeyVerifier.Verify(_hostKeys, presented);
                 e.Accept = true;
                 return;
             }
 
             // Every failure class is assessed against the pin rather than tolerated: a self-signed or
             // expired certificate gets no free pass just by being inconvenient.
-            var presented = new HostKeyRecord(profile.Host, profile.Port, CertificateAlgorithm,
-                Fingerprint(e.Certificate), DateTimeOffset.UtcNow);
             // The outcome is captured so that MapConnectError can tell a pin mismatch from any
             // other TLS failure after Connect throws.
             verification = HostKeyVerifier.Verify(_hostKeys, presented);
