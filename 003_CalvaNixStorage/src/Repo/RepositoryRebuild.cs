@@ -192,10 +192,11 @@ public sealed class RepositoryRebuild
         // The trailing separator keeps a sibling such as "locksmith" from being skipped by the
         // prefix match.
         var locks = Path.Combine(from, "locks") + Path.DirectorySeparatorChar;
+        var config = Path.Combine(from, "config");
         var files = Directory.EnumerateFiles(from, "*", SearchOption.AllDirectories)
             .Where(f => !f.StartsWith(locks, StringComparison.OrdinalIgnoreCase))
             // The top-level "config" file goes last, so a copy cut short does not look complete.
-            .OrderBy(f => string.Equals(f, Path.Combine(from, "config"), StringComparison.OrdinalIgnoreCase))
+            .OrderBy(f => string.Equals(f, config, StringComparison.OrdinalIgnoreCase))
             .ToList();
 
         var copied = 0;
