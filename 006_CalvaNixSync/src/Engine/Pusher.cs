@@ -110,9 +110,6 @@ public sealed class Pusher
             Report(context, path, SyncAction.Skipped, 0,
                 "in use; tried again after the next change", now);
 
-        // The changes left for a watcher to carry into its next pass when the connection is lost.
-        var pending = new List<PendingChange>();
-
         foreach (var upload in plan.Uploads)
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -129,13 +126,10 @@ public sealed class Pusher
             {
                 // Lost the connection while checking a file: the changes not yet sent are owed a retry, so
                 // the watcher is left carrying them rather than the event disappearing with the pass.
-                pending.AddRange(toUpload.Select(t => t.Upload)
-                                 .Concat(plan.Uploads.SkipWhile(u => u != upload))
-                                 .Select(u => new PendingChange(u.RelativePath, ChangeKind.Modified, now)));
                 // Deletions are all still owed here, because the delete loop runs only after every
                 // upload has been classified.
-                pending.AddRange(plan.Deletions.Select(d => new PendingChange(d, ChangeKind.Deleted, now)));
-                Remaining = pending;
+                Remaining = Owed(toUpload.Select(t => t.Upload).Concat(plan.Uploads.SkipWhile(u => u != upload)),
+                                 plan.Deletions, now);
                 throw;
             }
 
@@ -177,10 +171,7 @@ public sealed class Pusher
             }
             catch (TransientTransportException)
             {
-                Remaining = toUpload.Select(u => new PendingChange(u.Upload.RelativePath, ChangeKind.Modified, now))
-                                    .Concat(toDelete.Concat(plan.Deletions.SkipWhile(d => d != path))
-                                                    .Select(d => new PendingChange(d, ChangeKind.Deleted, now)))
-                                    .ToList();
+                Remaining = Owed(toUpload.Select(t => t.Upload), toDelete.Concat(plan.Deletions.SkipWhile(d => d != path)), now);
                 throw;
             }
             if (atServer is null)
@@ -299,10 +290,7 @@ public sealed class Pusher
                 // set deletes nothing.
                 await CleanUpAsync(fileSystem, partial).ConfigureAwait(false);
                 // This upload, the ones after it and every deletion are owed a retry.
-                Remaining = toUpload.Skip(i - 1).Select(u => new PendingChange(u.Upload.RelativePath,
-                                                                              ChangeKind.Modified, now))
-                                    .Concat(toDelete.Select(d => new PendingChange(d, ChangeKind.Deleted, now)))
-                                    .ToList();
+                Remaining = Owed(toUpload.Skip(i - 1).Select(t => t.Upload), toDelete, now);
                 throw;
             }
             catch (Exception transferEx) when (transferEx is TransportException
@@ -386,6 +374,13 @@ public sealed class Pusher
         ConflictFound?.Invoke(this, conflict);
         Report(context, upload.RelativePath, SyncAction.Conflict, 0, conflict.Summary, now);
     }
+
+    /// <summary>The uploads and deletions a lost connection leaves owed, as the watcher carries them.</summary>
+    private static List<PendingChange> Owed(IEnumerable<PlannedUpload> uploads, IEnumerable<string> deletions,
+                                            DateTimeOffset at)
+        => uploads.Select(u => new PendingChange(u.RelativePath, ChangeKind.Modified, at))
+                  .Concat(deletions.Select(d => new PendingChange(d, ChangeKind.Deleted, at)))
+                  .ToList();
 
     private void Report(PushContext context, string path, SyncAction action, long bytes, string? detail,
                         DateTimeOffset at)
