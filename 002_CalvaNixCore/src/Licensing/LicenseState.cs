@@ -76,7 +76,7 @@ public sealed record LicenseState(
             warning = new LicenseNotice(LicenseNoticeKind.BetaEndsSoon, ends, builtIn);
         }
 
-        return new LicenseState(license.Tier, license.SiteLimit, license, warning, builtIn);
+        return new LicenseState(license.Tier, license.SiteLimit ?? LicenseLimits.SitesFor(license.Tier), license, warning, builtIn);
     }
 
     /// <summary>Whether adding or keeping <paramref name="count"/> sites is inside the limit.</summary>

@@ -53,4 +53,15 @@ public class LicensingTests
         Assert.Equal(tier == LicenseTier.Free ? 2 : 25, state.SiteLimit);
         Assert.Equal(tier != LicenseTier.Free, state.Allows(3));
     }
+
+    [Theory]
+    [InlineData(LicenseTier.Free, null, 2)]
+    [InlineData(LicenseTier.Pro, null, 25)]
+    [InlineData(LicenseTier.Agency, null, null)]
+    [InlineData(LicenseTier.Pro, 40, 40)]
+    public void AKeyWithoutASiteOverrideGetsItsTiersLimit(LicenseTier tier, int? overridden, int? limit)
+    {
+        var state = LicenseState.Decide(Pro with { Tier = tier, SiteLimit = overridden }, new DateOnly(2026, 12, 1), new DateOnly(2026, 12, 1));
+        Assert.Equal(limit, state.SiteLimit);
+    }
 }
