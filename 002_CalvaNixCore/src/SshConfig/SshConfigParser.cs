@@ -65,10 +65,9 @@ public static partial class SshConfigParser
                 continue; // a line without key-value shape is meaningless in ssh_config.
             }
             var key = match.Groups["key"].Value.ToLowerInvariant();
-            // Only a value that both starts and ends with a quote loses them here; for Host, Match
-            // and Include the value is split again, so an inner quoted pair such as a "b c" still
-            // groups.
-            var value = Unquote(match.Groups["value"].Value.Trim());
+            // Host, Match and Include split the value as written, so a quoted "b c" stays one
+            // argument; other keywords lose only quotes that both start and end the value.
+            var value = match.Groups["value"].Value.Trim();
 
             switch (key)
             {
@@ -98,7 +97,7 @@ public static partial class SshConfigParser
                     }
                     break;
                 default:
-                    current.Directives.Add(new KeyValuePair<string, string>(key, value));
+                    current.Directives.Add(new KeyValuePair<string, string>(key, Unquote(value)));
                     break;
             }
         }

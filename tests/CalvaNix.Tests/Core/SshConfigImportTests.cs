@@ -49,4 +49,25 @@ public class SshConfigImportTests
             Directory.Delete(dir, recursive: true);
         }
     }
+
+    [Fact]
+    public void AQuotedIncludePathWithASpaceIsOnePath()
+    {
+        var dir = Directory.CreateTempSubdirectory("calvanix-ssh-").FullName;
+        try
+        {
+            var work = Path.Combine(dir, "Site Admin", "work.conf");
+            Directory.CreateDirectory(Path.GetDirectoryName(work)!);
+            File.WriteAllText(work, "Host shop\n  HostName shop.example.test\n");
+            File.WriteAllText(Path.Combine(dir, "config"), $"Include \"{work}\"\n");
+
+            var result = SshConfigImporter.ImportFile(Path.Combine(dir, "config"));
+
+            Assert.Equal(["shop.example.test"], result.Profiles.Select(p => p.Host));
+        }
+        finally
+        {
+            Directory.Delete(dir, recursive: true);
+        }
+    }
 }
