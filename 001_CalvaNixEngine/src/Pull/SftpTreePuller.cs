@@ -190,9 +190,10 @@ public sealed class SftpTreePuller
 
     private static string RelativeTo(string root, string path)
     {
-        // Paths outside root + '/' are returned unchanged, and the root itself also comes back as
-        // given.
-        return path.StartsWith(root + '/', StringComparison.Ordinal) ? path[(root.Length + 1)..] : path;
+        // Paths outside the root are returned unchanged, and the root itself also comes back as
+        // given; a root of "/" or with a trailing slash takes its slash once.
+        string prefix = root.TrimEnd('/') + '/';
+        return path.StartsWith(prefix, StringComparison.Ordinal) ? path[prefix.Length..] : path;
     }
 
     private static void TryDelete(string path)

@@ -8,7 +8,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 namespace CalvaNix.Tests.Engine;
 
 [Collection(EngineHosts.Name)]
-public sealed class AccountTests(EngineHosts hosts)
+public sealed class AccountTests(EngineHosts hosts, FtpHost ftp) : IClassFixture<FtpHost>
 {
     [Fact]
     public async Task Account_files_and_database_land_verified_and_a_second_run_fetches_only_what_changed()
@@ -70,6 +70,20 @@ public sealed class AccountTests(EngineHosts hosts)
         var rows = await ServerProcess.RunAsync("mariadb", ["--no-defaults", "-S", hosts.MariaDb.SocketPath, "-u", "root", "-N", "-B", "-r", "restored_walk", "-e",
             "SELECT CONCAT_WS('|', id, title, HEX(body), at, flag) FROM posts ORDER BY id; SELECT COUNT(*) FROM titles"]);
         Assert.Equal("1|It's \\ new|00FF|2024-01-02 03:04:05|5\n2|0\n2\n", rows);
+    }
+
+    [Fact]
+    public async Task A_site_at_the_root_of_a_chrooted_ftp_account_is_walked_and_verified()
+    {
+        File.WriteAllText(Path.Combine(ftp.RootFolder, "index.php"), "<?php echo 'root';");
+        using var connections = new Transport.Connections();
+        var profile = connections.WithPassword(ftp.Profile(tls: false), ftp.Password);
+        var site = new Site { ConnectionId = profile.Id, Name = "root.test", RootPath = "/" };
+        var plan = BackupPlanner.PlanAccount(profile, [site], Path.Combine(hosts.Folder, "ftp-root"), EngineHosts.Today, PlanOptions.OneSite(offsite: false));
+
+        var state = await EngineHosts.RunAsync(plan, connections.Factory);
+
+        Assert.Equal(ItemStatus.Verified, state.Find(BackupPlanner.SiteId(site))!.Status);
     }
 
     [Fact]
