@@ -92,8 +92,10 @@ public sealed class BackupRunner(
                     }).ConfigureAwait(false);
             }
 
+            // Anything copied again needs a new snapshot: the follow-on steps a resume kept run again.
+            var copied = batches.Count > 0;
             var ended = false;
-            foreach (var item in plan.Items.Where(i => i.State.OutputPath.Length == 0 && ToRun(run, i)))
+            foreach (var item in plan.Items.Where(i => i.State.OutputPath.Length == 0 && (ToRun(run, i) || copied && i.State.Status != ItemStatus.Skipped)))
             {
                 if (ended = await RunStageAsync(plan, run, item, cancellationToken).ConfigureAwait(false)) break;
             }

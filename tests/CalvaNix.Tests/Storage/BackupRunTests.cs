@@ -54,4 +54,32 @@ public sealed class BackupRunTests(EngineHosts hosts)
         Assert.Equal((snapshot.Id, OffsiteState.HandedToSync), (recorded.SnapshotId, recorded.Offsite));
         Assert.NotNull(new MaintenanceState(rig.Layout.Runs).Load().LastLocalCheckAt);
     }
+
+    [Fact]
+    public async Task ARunResumedAfterAFailedDumpTakesANewSnapshotThatHoldsIt()
+    {
+        var account = await hosts.AccountAsync("resumed");
+        using var rig = await new StorageRig(account.BackupRoot).CreateAsync();
+        var profiles = new ProfileStore(rig.Paths.ProfilesFile, new InMemorySecretStore());
+        profiles.Upsert(account.Profile);
+        var catalog = new BackupCatalogStore(rig.Paths.CatalogFile);
+        catalog.UpsertSite(account.Site);
+        var plan = BackupPlanner.PlanAccount(account.Profile, [account.Site], account.BackupRoot, EngineHosts.Today, PlanOptions.OneSite(offsite: false));
+        var config = account.Site.Databases[0].ConfigPath!;
+        var written = File.ReadAllText(config);
+        async Task<BackupRunState> RunAsync()
+        {
+            using var run = BackupRun.Open(plan, allowResume: true);
+            return await EngineHosts.Runner(hosts.Connections(), stages: Stages(rig, profiles, catalog)).RunAsync(plan, run, 2, default);
+        }
+
+        File.WriteAllText(config, written.Replace(@"p\'w-resumed", "wrong"));
+        var first = await RunAsync();
+        File.WriteAllText(config, written);
+        var second = await RunAsync();
+
+        Assert.Equal((RunStatus.CompletedWithProblems, RunStatus.Completed), (first.Status, second.Status));
+        Assert.NotEqual(first.SnapshotId, second.SnapshotId);
+        Assert.Contains(await rig.Setup.OpenLocal().LsAsync(second.SnapshotId!, null, true, default), n => n.Name == account.Database + ".sql");
+    }
 }
