@@ -293,7 +293,8 @@ public sealed class BackupRunner(
         if (Directory.Exists(folder)) Directory.Delete(folder, recursive: true);
         var unpack = new PipedWriteStream<ExtractResult>(stream =>
         {
-            using var gunzip = new GZipStream(stream, CompressionMode.Decompress);
+            // The pipe's stream stays open, so what the unpacking leaves unread is drained, not refused.
+            using var gunzip = new GZipStream(stream, CompressionMode.Decompress, leaveOpen: true);
             return TarExtractor.Extract(gunzip, folder, null, cancellationToken);
         });
         DumpResult dumped;
