@@ -20,6 +20,7 @@ namespace CalvaNix.App.ViewModels
         private readonly CapabilityProbe _probe;
         private readonly ILogger<ConnectionEditorViewModel> _logger;
         private ConnectionProfile? _original;
+        private ConnectionProfile? _draft;
         private ProbeReport? _lastProbe;
 
         [ObservableProperty] private string _name = string.Empty;
@@ -81,6 +82,7 @@ namespace CalvaNix.App.ViewModels
         public void Load(ConnectionProfile? profile)
         {
             _original = profile;
+            _draft = null;
             if (profile is null) return;
 
             Name = profile.Name;
@@ -121,8 +123,9 @@ namespace CalvaNix.App.ViewModels
             if (auth == AuthMethod.Password && IsNew && string.IsNullOrEmpty(Password)) { ValidationMessage = "Enter the password."; return null; }
 
             // Editing starts from the loaded profile, so any field not set below (the secret refs,
-            // for example) carries over through the with-copy.
-            var baseline = _original ?? new ConnectionProfile { Name = string.Empty, Host = string.Empty, Username = string.Empty };
+            // for example) carries over through the with-copy. A new profile keeps one draft, so
+            // every Build of it shares its Id.
+            var baseline = _original ?? (_draft ??= new ConnectionProfile { Name = string.Empty, Host = string.Empty, Username = string.Empty });
             return baseline with
             {
                 Name = string.IsNullOrWhiteSpace(Name) ? Host.Trim() : Name.Trim(),
