@@ -154,6 +154,7 @@ namespace CalvaNix.App.ViewModels
             {
                 _secrets.Set(profile.PasswordRef, Password);
                 PasswordIsSaved = true;
+                OnPropertyChanged(nameof(PasswordIsSaved));
             }
             if (!string.IsNullOrEmpty(KeyPassphrase))
                 _secrets.Set(profile.KeyPassphraseRef, KeyPassphrase);
