@@ -41,16 +41,18 @@ public sealed partial class AddSiteViewModel : ObservableObject
     [ObservableProperty]
     private string _docRoot = "public_html";
 
+    private string _filledRootPath = string.Empty;
+
     /// <summary>Typing a name pre-fills the folder on accounts that advertise a home directory,
-    /// as long as no folder has been entered yet.</summary>
+    /// as long as no folder has been entered by hand.</summary>
     partial void OnNameChanged(string value)
     {
-        // The folder is filled only while it is empty, so a path the user typed is never
-        // overwritten. A blank or whitespace-only name fills nothing.
-        if (RootPath.Length == 0 && _connection.Capabilities?.HomeDirectory is { } home && value.Trim().Length > 0)
+        // The folder follows the name while it is empty or still holds what was filled in, so a
+        // path the user typed is never overwritten. A blank or whitespace-only name fills nothing.
+        if ((RootPath.Length == 0 || RootPath == _filledRootPath) && _connection.Capabilities?.HomeDirectory is { } home && value.Trim().Length > 0)
         {
             // For example, home "/home/u1/" and name " a.com " give "/home/u1/domains/a.com".
-            RootPath = home.TrimEnd('/') + "/domains/" + value.Trim();
+            RootPath = _filledRootPath = home.TrimEnd('/') + "/domains/" + value.Trim();
         }
     }
 
