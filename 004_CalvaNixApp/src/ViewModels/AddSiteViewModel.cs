@@ -86,7 +86,7 @@ public sealed partial class AddSiteViewModel : ObservableObject
             ConnectionId = _connection.Id,
             Name = Name.Trim(),
             RootPath = root.Length == 0 ? "/" : root,
-            DocRoot = doc.Length == 0 ? null : (root.Length == 0 ? "/" : root) + "/" + doc,
+            DocRoot = doc.Length == 0 ? null : root + "/" + doc,
             Source = SiteSource.Manual,
         };
     }
