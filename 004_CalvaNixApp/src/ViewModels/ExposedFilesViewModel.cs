@@ -337,15 +337,16 @@ public sealed partial class ExposedFilesViewModel : ObservableObject
 		try
 		{
 			var files = new List<ExposedFile>();
-			// One scan per site, using the first file's site name; sites without a mirror are not
-			// scanned and keep their earlier files in the reloaded list.
-			foreach (var siteId in _report.Files.Select(f => f.SiteId).Distinct())
+			// One scan per web root (site id with site name, since a server's web roots share its
+			// id), each from its own mirror; web roots without a mirror are not scanned and keep
+			// their earlier files in the reloaded list.
+			foreach (var (siteId, siteName) in _report.Files.Select(f => (f.SiteId, f.SiteName)).Distinct())
 			{
-				var existing = _report.Files.First(f => f.SiteId == siteId);
+				var existing = _report.Files.First(f => f.SiteId == siteId && f.SiteName == siteName);
 				var mirrorRoot = PathsFor(existing).mirrorRoot;
 				if (mirrorRoot is null)
 				{
-					files.AddRange(_report.Files.Where(f => f.SiteId == siteId));
+					files.AddRange(_report.Files.Where(f => f.SiteId == siteId && f.SiteName == siteName));
 					continue;
 				}
 				Status = "Re-checking " + existing.SiteName + "…";
