@@ -215,11 +215,11 @@ public sealed partial class ExposedFilesViewModel : ObservableObject
 				row.IsChecked = !recheck.Blocked;
 			}
 
+			SaveReport();
 			Status = verification.Passed
 				? $"{site.Name}: rule in place, {rechecks.Count} file{(rechecks.Count == 1 ? "" : "s")} now blocked, homepage answers {after?.ToString() ?? "as before"}."
 				: $"{site.Name}: {(verification.HomepageUnchanged ? string.Empty : $"the homepage changed from {before} to {after}; ")}" +
 				  $"{verification.StillReachable} still reachable. Rollback puts the saved .htaccess back.";
-			SaveReport();
 		}
 		catch (Exception ex) when (ex is TransportException or IOException or UnauthorizedAccessException or HttpRequestException)
 		{
