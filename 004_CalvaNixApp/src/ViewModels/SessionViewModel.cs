@@ -363,10 +363,11 @@ public sealed partial class SessionViewModel : ObservableObject, IAsyncDisposabl
 
     public async Task SelectSnapshotAsync(SnapshotChipViewModel chip)
     {
-        // In history mode the current path is already virtual. Otherwise the live path saved when
+        // Once a snapshot is attached the current path is already virtual. Until then it is still
+        // live (the checkbox and Ctrl+H switch history mode on first), so the live path saved when
         // history was turned on is mapped into the snapshot tree.
-        var livePath = Remote.HistoryMode ? Remote.Path : _livePathBeforeHistory;
-        var wantedVirtual = Remote.HistoryMode ? livePath : livePath is null ? null : Map.ToVirtual(livePath);
+        var livePath = Remote.CurrentIndex is not null ? Remote.Path : _livePathBeforeHistory;
+        var wantedVirtual = Remote.CurrentIndex is not null ? livePath : livePath is null ? null : Map.ToVirtual(livePath);
         Remote.IsBusy = true;
         Remote.ErrorMessage = null;
         try
@@ -376,8 +377,8 @@ public sealed partial class SessionViewModel : ObservableObject, IAsyncDisposabl
             // The same folder is reopened in the chosen snapshot when that snapshot has it;
             // otherwise the view starts at the root.
             var start = wantedVirtual is not null && index.IsDirectory(wantedVirtual) ? wantedVirtual : "/";
-            // The index is attached before history mode is switched on, so the pane never shows
-            // history mode without a tree.
+            // The checkbox and Ctrl+H switch history mode on before the index is attached, so it is
+            // normally on already, and the pane is not ready until AttachHistory above.
             if (!Remote.HistoryMode)
             {
                 Remote.HistoryMode = true;
