@@ -6,6 +6,7 @@ using CalvaNix.Core.Settings;
 using CalvaNix.Storage.History;
 using CalvaNix.Storage.Restic;
 using CalvaNix.Storage.Restore;
+using CalvaNix.Storage.Stages;
 using CalvaNix.Transport;
 using CalvaNix.Transport.Abstractions;
 using CalvaNix.Transport.HostKeys;
@@ -979,7 +980,7 @@ public sealed partial class SessionViewModel : ObservableObject, IAsyncDisposabl
 
     /// <summary>
     /// Status column, one pass per pane navigation. Live panes compare against the
-    /// newest snapshot of this connection; the history tree compares the shown
+    /// newest backup snapshot of this connection; the history tree compares the shown
     /// snapshot against the live server.
     /// </summary>
     private async Task ApplyStatusesAsync(string path)
@@ -1048,16 +1049,16 @@ public sealed partial class SessionViewModel : ObservableObject, IAsyncDisposabl
                 await LoadSnapshotsAsync();
             }
 
-            var newestSnapshot = _secondCopy
-                ? (await _history.GetSnapshotsAsync(Profile, false, secondCopy: false)).FirstOrDefault()
-                : Remote.Snapshots.FirstOrDefault()?.Snapshot;
+            var newestSnapshot = (await _history.GetSnapshotsAsync(Profile, false, secondCopy: false))
+                .FirstOrDefault(s => s.HasTag(SnapshotStage.ConnectionTag(Profile.Id)));
             if (newestSnapshot is not { } newest)
             {
                 return;
             }
 
             // The live status column always compares against the local repository's newest
-            // snapshot, whichever source the history tree shows.
+            // backup snapshot (the connection's tag, not a sync's undo snapshot), whichever source
+            // the history tree shows.
             var newestIndex = await _history.GetIndexAsync(newest, secondCopy: false);
             Apply(path, rows, row =>
             {
