@@ -215,11 +215,11 @@ public sealed partial class ExposedFilesViewModel : ObservableObject
 				row.IsChecked = !recheck.Blocked;
 			}
 
+			SaveReport();
 			Status = verification.Passed
 				? $"{site.Name}: rule in place, {rechecks.Count} file{(rechecks.Count == 1 ? "" : "s")} now blocked, homepage answers {after?.ToString() ?? "as before"}."
 				: $"{site.Name}: {(verification.HomepageUnchanged ? string.Empty : $"the homepage changed from {before} to {after}; ")}" +
 				  $"{verification.StillReachable} still reachable. Rollback puts the saved .htaccess back.";
-			SaveReport();
 		}
 		catch (Exception ex) when (ex is TransportException or IOException or UnauthorizedAccessException or HttpRequestException)
 		{
@@ -337,15 +337,16 @@ public sealed partial class ExposedFilesViewModel : ObservableObject
 		try
 		{
 			var files = new List<ExposedFile>();
-			// One scan per site, using the first file's site name; sites without a mirror are not
-			// scanned and keep their earlier files in the reloaded list.
-			foreach (var siteId in _report.Files.Select(f => f.SiteId).Distinct())
+			// One scan per web root (site id with site name, since a server's web roots share its
+			// id), each from its own mirror; web roots without a mirror are not scanned and keep
+			// their earlier files in the reloaded list.
+			foreach (var (siteId, siteName) in _report.Files.Select(f => (f.SiteId, f.SiteName)).Distinct())
 			{
-				var existing = _report.Files.First(f => f.SiteId == siteId);
+				var existing = _report.Files.First(f => f.SiteId == siteId && f.SiteName == siteName);
 				var mirrorRoot = PathsFor(existing).mirrorRoot;
 				if (mirrorRoot is null)
 				{
-					files.AddRange(_report.Files.Where(f => f.SiteId == siteId));
+					files.AddRange(_report.Files.Where(f => f.SiteId == siteId && f.SiteName == siteName));
 					continue;
 				}
 				Status = "Re-checking " + existing.SiteName + "…";

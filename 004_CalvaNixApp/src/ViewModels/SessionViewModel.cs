@@ -6,6 +6,7 @@ using CalvaNix.Core.Settings;
 using CalvaNix.Storage.History;
 using CalvaNix.Storage.Restic;
 using CalvaNix.Storage.Restore;
+using CalvaNix.Storage.Stages;
 using CalvaNix.Transport;
 using CalvaNix.Transport.Abstractions;
 using CalvaNix.Transport.HostKeys;
@@ -363,10 +364,11 @@ public sealed partial class SessionViewModel : ObservableObject, IAsyncDisposabl
 
     public async Task SelectSnapshotAsync(SnapshotChipViewModel chip)
     {
-        // In history mode the current path is already virtual. Otherwise the live path saved when
+        // Once a snapshot is attached the current path is already virtual. Until then it is still
+        // live (the checkbox and Ctrl+H switch history mode on first), so the live path saved when
         // history was turned on is mapped into the snapshot tree.
-        var livePath = Remote.HistoryMode ? Remote.Path : _livePathBeforeHistory;
-        var wantedVirtual = Remote.HistoryMode ? livePath : livePath is null ? null : Map.ToVirtual(livePath);
+        var livePath = Remote.CurrentIndex is not null ? Remote.Path : _livePathBeforeHistory;
+        var wantedVirtual = Remote.CurrentIndex is not null ? livePath : livePath is null ? null : Map.ToVirtual(livePath);
         Remote.IsBusy = true;
         Remote.ErrorMessage = null;
         try
@@ -376,8 +378,8 @@ public sealed partial class SessionViewModel : ObservableObject, IAsyncDisposabl
             // The same folder is reopened in the chosen snapshot when that snapshot has it;
             // otherwise the view starts at the root.
             var start = wantedVirtual is not null && index.IsDirectory(wantedVirtual) ? wantedVirtual : "/";
-            // The index is attached before history mode is switched on, so the pane never shows
-            // history mode without a tree.
+            // The checkbox and Ctrl+H switch history mode on before the index is attached, so it is
+            // normally on already, and the pane is not ready until AttachHistory above.
             if (!Remote.HistoryMode)
             {
                 Remote.HistoryMode = true;
@@ -978,7 +980,7 @@ public sealed partial class SessionViewModel : ObservableObject, IAsyncDisposabl
 
     /// <summary>
     /// Status column, one pass per pane navigation. Live panes compare against the
-    /// newest snapshot of this connection; the history tree compares the shown
+    /// newest backup snapshot of this connection; the history tree compares the shown
     /// snapshot against the live server.
     /// </summary>
     private async Task ApplyStatusesAsync(string path)
@@ -1047,16 +1049,16 @@ public sealed partial class SessionViewModel : ObservableObject, IAsyncDisposabl
                 await LoadSnapshotsAsync();
             }
 
-            var newestSnapshot = _secondCopy
-                ? (await _history.GetSnapshotsAsync(Profile, false, secondCopy: false)).FirstOrDefault()
-                : Remote.Snapshots.FirstOrDefault()?.Snapshot;
+            var newestSnapshot = (await _history.GetSnapshotsAsync(Profile, false, secondCopy: false))
+                .FirstOrDefault(s => s.HasTag(SnapshotStage.ConnectionTag(Profile.Id)));
             if (newestSnapshot is not { } newest)
             {
                 return;
             }
 
             // The live status column always compares against the local repository's newest
-            // snapshot, whichever source the history tree shows.
+            // backup snapshot (the connection's tag, not a sync's undo snapshot), whichever source
+            // the history tree shows.
             var newestIndex = await _history.GetIndexAsync(newest, secondCopy: false);
             Apply(path, rows, row =>
             {
