@@ -208,7 +208,7 @@ public sealed partial class TrayService : IDisposable
 		// A recorded outcome or heartbeat takes precedence over the in-memory run. The engine's
 		// own state only fills in when the summary has nothing to show.
 		var status = summary.Status ?? inMemory?.Status;
-		var at = summary.At ?? inMemory?.FinishedAt;
+		var at = summary.Status is null ? inMemory?.FinishedAt : summary.At;
 
 		// Suppression and state come from the SAME test: a tray that counts the session as backup activity
 		// while showing a warning marker is exactly the contradiction this avoids.

@@ -60,7 +60,6 @@ public static class TrayText
         var worstRank = -1;
         DateTimeOffset? stalest = null;
         var running = false;
-        var usingSchedule = scheduled is { Count: > 0 };
         foreach (var outcome in newestPerConnection)
         {
             var status = outcome.Status;
@@ -91,7 +90,7 @@ public static class TrayText
 
             // Unscheduled connections still count toward the worst status above but are skipped
             // here, so they never make the tray stale.
-            if (usingSchedule && !scheduled!.Contains(outcome.ConnectionId))
+            if (scheduled is null || !scheduled.Contains(outcome.ConnectionId))
                 continue;
 
             // The oldest newest outcome is kept, so a single quiet scheduled connection is enough
