@@ -182,9 +182,10 @@ public sealed partial class TrayService : IDisposable
 					{
 						var crashed = HeartbeatRule.CrashedOutcome(beat, recorded, now);
 						// The failure is written before the pulse is cleared and the outcome
-						// marked seen. If Write throws, the beat survives and the next Refresh
+						// marked seen. If Write fails, the beat survives and the next Refresh
 						// tries again, rather than the crash being lost.
-						_outcomes.Write(crashed);
+						if (!_outcomes.Write(crashed))
+							break;
 						_heartbeat.Clear();
 						_logger.LogError("Backup of {Name} stopped reporting at {At}; recorded as failed", beat.ConnectionName, beat.At);
 						Show(TrayText.ForOutcome(crashed));
