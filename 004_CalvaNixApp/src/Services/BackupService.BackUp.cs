@@ -24,7 +24,7 @@ public sealed partial class BackupService
 
         if (profile.LoginRefusedAt is not null)
         {
-            return await RefuseAsync(profile, interactive, now, "Backups of " + profile.Name + " are off",
+            return await RefuseAsync(profile, interactive, attempt, now, "Backups of " + profile.Name + " are off",
                 "The host refused the login. Open the connection, check the password or key, and press Test; backups start again once the test passes.",
                 "The host refused the login; backups stay off until the connection's Test passes.");
         }
@@ -34,7 +34,7 @@ public sealed partial class BackupService
             var reason = _repository.State == RepositoryState.PassphraseMissing
                 ? "The key to your backups is not on this PC. Enter it under Backup, Set up repository."
                 : "The backup repository is not set up. Choose Backup, Set up repository first.";
-            return await RefuseAsync(profile, interactive, now, "Nothing was backed up", reason, reason);
+            return await RefuseAsync(profile, interactive, attempt, now, "Nothing was backed up", reason, reason);
         }
 
         var server = _catalog.ServerFor(profile.Id);
@@ -42,7 +42,7 @@ public sealed partial class BackupService
         if (server is not null && _license is not null && _license.Allowance(profile.Id) == 0)
         {
             var words = Infrastructure.LicenseWords.ServerNotCovered(_license.State);
-            return await RefuseAsync(profile, interactive, now, "Not covered by the licence", words, words);
+            return await RefuseAsync(profile, interactive, attempt, now, "Not covered by the licence", words, words);
         }
 
         var cancellation = new CancellationTokenSource();
@@ -55,7 +55,7 @@ public sealed partial class BackupService
         if (!claimed)
         {
             cancellation.Dispose();
-            return await RefuseAsync(profile, interactive, now, "A backup is already running",
+            return await RefuseAsync(profile, interactive, attempt, now, "A backup is already running",
                 "Wait for the running backup to finish, then try again.", "Another backup was running.");
         }
 
@@ -80,13 +80,13 @@ public sealed partial class BackupService
                 var space = _health.CheckSpace(_outcomes.Read(profile.Id)?.DataAdded);
                 if (!space.Ok)
                 {
-                    return await RefuseAsync(profile, interactive, now, "Not enough free space", space.Reason, space.Reason!);
+                    return await RefuseAsync(profile, interactive, attempt, now, "Not enough free space", space.Reason, space.Reason!);
                 }
             }
             catch (Exception ex) when (ex is not OutOfMemoryException)
             {
                 var reason = RepositoryHealth.Describe(ex, _repository.Layout) ?? ex.Message;
-                return await RefuseAsync(profile, interactive, now, "The backups could not be opened", reason, reason);
+                return await RefuseAsync(profile, interactive, attempt, now, "The backups could not be opened", reason, reason);
             }
 
             // An interrupted run of yesterday, not older than the resume window, is finished in its

@@ -123,10 +123,10 @@ public sealed partial class BackupService : IBackupService
     }
 
     /// <summary>Refuses a run: shows the reason when someone is watching, otherwise logs it and records the refusal.</summary>
-    private async Task<RunOutcome> RefuseAsync(ConnectionProfile profile, bool interactive, DateTimeOffset now,
+    private async Task<RunOutcome> RefuseAsync(ConnectionProfile profile, bool interactive, int attempt, DateTimeOffset now,
         string? dialogTitle, string? dialogText, string reason)
     {
-        var outcome = RunOutcome.Refused(profile, reason, now, interactive);
+        var outcome = RunOutcome.Refused(profile, reason, now, interactive) with { Attempt = attempt };
         // A watched refusal is shown, not logged or written to the outcome store; it is still
         // returned to the caller.
         if (interactive)
