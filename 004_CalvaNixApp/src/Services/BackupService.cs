@@ -217,9 +217,9 @@ public sealed partial class BackupService : IBackupService
         // a run that stopped early did not check what it had not reached: an empty scope is not evidence of nothing
         if (state.Status is RunStatus.Cancelled or RunStatus.Failed or RunStatus.Interrupted && items.All(i => i.Status == ItemStatus.Skipped))
             return OutcomeStatus.Failed;
-        // Warnings map to Warning, so a scope with only warned items is never reported
-        // as Verified.
-        if (items.Any(i => i.Status == ItemStatus.Warning)) return OutcomeStatus.Warning;
+        // Warnings and licence skips map to Warning, so a scope with only warned or
+        // unlicensed items is never reported as Verified.
+        if (items.Any(i => i.Status == ItemStatus.Warning || i.IsSkippedForLicence)) return OutcomeStatus.Warning;
         return OutcomeStatus.Verified;
     }
 }
