@@ -195,7 +195,7 @@ public sealed partial class SettingsViewModel : ObservableObject
             KeepYearly = KeepYearly,
         },
         RequirePassphraseForRestore = RequirePassphraseForRestore,
-        Schedule = ScheduleFromRows(),
+        Schedule = ScheduleFromRows() with { UnknownValues = current.Schedule.UnknownValues },
         Tray = current.Tray with
         {
             CloseToTray = CloseToTray,
