@@ -67,8 +67,9 @@ public sealed partial class SiteGroup : ObservableObject
 
     public void Clear()
     {
-        // ByHand is not reset here, so a later AddByHand keeps counting from before.
+        // ByHand is reset too, so DiscoverPendingAsync searches every cleared group again.
         Result = null;
+        ByHand = 0;
         Error = null;
         Headline = null;
         CanAddByHand = false;
