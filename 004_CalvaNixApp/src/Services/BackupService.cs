@@ -123,10 +123,10 @@ public sealed partial class BackupService : IBackupService
     }
 
     /// <summary>Refuses a run: shows the reason when someone is watching, otherwise logs it and records the refusal.</summary>
-    private async Task<RunOutcome> RefuseAsync(ConnectionProfile profile, bool interactive, DateTimeOffset now,
+    private async Task<RunOutcome> RefuseAsync(ConnectionProfile profile, bool interactive, int attempt, DateTimeOffset now,
         string? dialogTitle, string? dialogText, string reason)
     {
-        var outcome = RunOutcome.Refused(profile, reason, now, interactive);
+        var outcome = RunOutcome.Refused(profile, reason, now, interactive) with { Attempt = attempt };
         // A watched refusal is shown, not logged or written to the outcome store; it is still
         // returned to the caller.
         if (interactive)
@@ -217,9 +217,9 @@ public sealed partial class BackupService : IBackupService
         // a run that stopped early did not check what it had not reached: an empty scope is not evidence of nothing
         if (state.Status is RunStatus.Cancelled or RunStatus.Failed or RunStatus.Interrupted && items.All(i => i.Status == ItemStatus.Skipped))
             return OutcomeStatus.Failed;
-        // Warnings map to Warning, so a scope with only warned items is never reported
-        // as Verified.
-        if (items.Any(i => i.Status == ItemStatus.Warning)) return OutcomeStatus.Warning;
+        // Warnings and licence skips map to Warning, so a scope with only warned or
+        // unlicensed items is never reported as Verified.
+        if (items.Any(i => i.Status == ItemStatus.Warning || i.IsSkippedForLicence)) return OutcomeStatus.Warning;
         return OutcomeStatus.Verified;
     }
 }

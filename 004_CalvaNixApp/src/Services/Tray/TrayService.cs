@@ -182,9 +182,10 @@ public sealed partial class TrayService : IDisposable
 					{
 						var crashed = HeartbeatRule.CrashedOutcome(beat, recorded, now);
 						// The failure is written before the pulse is cleared and the outcome
-						// marked seen. If Write throws, the beat survives and the next Refresh
+						// marked seen. If Write fails, the beat survives and the next Refresh
 						// tries again, rather than the crash being lost.
-						_outcomes.Write(crashed);
+						if (!_outcomes.Write(crashed))
+							break;
 						_heartbeat.Clear();
 						_logger.LogError("Backup of {Name} stopped reporting at {At}; recorded as failed", beat.ConnectionName, beat.At);
 						Show(TrayText.ForOutcome(crashed));
@@ -208,7 +209,7 @@ public sealed partial class TrayService : IDisposable
 		// A recorded outcome or heartbeat takes precedence over the in-memory run. The engine's
 		// own state only fills in when the summary has nothing to show.
 		var status = summary.Status ?? inMemory?.Status;
-		var at = summary.At ?? inMemory?.FinishedAt;
+		var at = summary.Status is null ? inMemory?.FinishedAt : summary.At;
 
 		// Suppression and state come from the SAME test: a tray that counts the session as backup activity
 		// while showing a warning marker is exactly the contradiction this avoids.
