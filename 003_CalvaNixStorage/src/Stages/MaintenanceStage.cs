@@ -77,11 +77,13 @@ public sealed class MaintenanceStage : IRunStage
                 record = record with { LastLocalDeepCheckAt = now };
 
             // The start time is saved before pruning begins, so a prune that is killed part way is
-            // not started again on every following night.
+            // not started again on every following night; a prune restic refuses puts the earlier
+            // time back, so it is due again tomorrow.
+            var lastPrune = record.LastLocalPruneAt;
             if (maintenance.IsDue(record.LastLocalPruneAt, MaintenanceState.LocalPruneInterval, now,
                 started => { maintenance.Save(record = record with { LastLocalPruneAt = started }); }) &&
-                await PruneAsync(local, "local prune (weekly)", done, warnings, log, cancellationToken).ConfigureAwait(false))
-                record = record with { LastLocalPruneAt = now };
+                !await PruneAsync(local, "local prune (weekly)", done, warnings, log, cancellationToken).ConfigureAwait(false))
+                record = record with { LastLocalPruneAt = lastPrune };
 
             // Offsite upkeep runs only after every local step, and only when the offsite
             // repository exists and opens.
@@ -91,10 +93,11 @@ public sealed class MaintenanceStage : IRunStage
                     await CheckAsync(offsite, subset: null, "second copy check", done, problems, warnings, log, cancellationToken).ConfigureAwait(false))
                     record = record with { LastOffsiteCheckAt = now };
 
+                lastPrune = record.LastOffsitePruneAt;
                 if (maintenance.IsDue(record.LastOffsitePruneAt, MaintenanceState.OffsitePruneInterval, now,
                     started => { maintenance.Save(record = record with { LastOffsitePruneAt = started }); }) &&
-                    await PruneAsync(offsite, "second copy prune (monthly)", done, warnings, log, cancellationToken).ConfigureAwait(false))
-                    record = record with { LastOffsitePruneAt = now };
+                    !await PruneAsync(offsite, "second copy prune (monthly)", done, warnings, log, cancellationToken).ConfigureAwait(false))
+                    record = record with { LastOffsitePruneAt = lastPrune };
             }
 
             // Trimming runs even when no check or prune was due, so old run folders shrink every

@@ -56,6 +56,8 @@ public sealed class StageTests : IDisposable
 
         Assert.Equal(VerificationStatus.Problem, damaged.Verification.Status);
         Assert.Contains("local check found", damaged.Verification.Summary);
+        // restic refuses to prune it, so the prune keeps no stamp and is due again on the next run.
+        Assert.Null(new MaintenanceState(_rig.Layout.Runs).Load().LastLocalPruneAt);
     }
 
     [Fact]
