@@ -210,7 +210,7 @@ public sealed class Pusher
         {
             status?.Report($"Saving {toSave.Count:N0} server version{(toSave.Count == 1 ? "" : "s")} to History…");
             undoId = await _undo.CaptureAsync(context.Connection, context.Site, context.StagingMap,
-                                              context.Map, fileSystem, toSave, Guid.NewGuid(), status,
+                                              context.Map, fileSystem, toSave, status,
                                               cancellationToken)
                                 .ConfigureAwait(false);
         }

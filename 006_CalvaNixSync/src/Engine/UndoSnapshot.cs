@@ -29,11 +29,12 @@ public sealed class UndoSnapshot(RepositorySetup setup, AppPaths paths, ILogger<
         PathMap map,
         IFileSystem fileSystem,
         IReadOnlyCollection<string> relativePaths,
-        Guid batchId,
         IProgress<string>? status,
         CancellationToken cancellationToken)
     {
-        var root = Path.Combine(paths.TempRoot, "undo", batchId.ToString("N"));
+        // One folder per site, so restic's forget, which groups by host and paths, thins a site's
+        // undo snapshots together.
+        var root = Path.Combine(paths.TempRoot, "undo", site.Id.ToString("N"));
         try
         {
             var saved = 0;

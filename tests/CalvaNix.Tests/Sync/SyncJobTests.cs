@@ -1,5 +1,6 @@
 using System.Text;
 using CalvaNix.Core.Model;
+using CalvaNix.Storage.Restic;
 using CalvaNix.Storage.Stages;
 using CalvaNix.Sync.Engine;
 using CalvaNix.Tests.Hosts;
@@ -109,6 +110,24 @@ public sealed class SyncJobTests(SshHost ssh, FtpHost ftp) : IClassFixture<SshHo
         var virtualPath = site.History.MapFor(site.Connection).ToVirtual(site.RemotePath + "/index.html")!;
         await site.History.Open(index).DownloadAsync(virtualPath, copy, null);
         Assert.Equal("v1", Encoding.UTF8.GetString(copy.ToArray()));
+    }
+
+    [Fact]
+    public async Task A_sites_undo_snapshots_are_thinned_together()
+    {
+        await using var site = await SyncSite.CreateAsync(ssh.Profile());
+        var engine = site.Engine();
+        foreach (var text in new[] { "v1", "v2 here", "v3 at last" })
+        {
+            SyncSite.Write(site.Local, "index.html", text);
+            engine.RequestRescan();
+            await engine.FlushAsync(default);
+        }
+
+        // restic's forget groups by host and paths, as the retention stage's sync forget does; here it keeps one.
+        await site.Storage.Setup.OpenLocal().ForgetAsync(new RetentionPolicy(1, 0, 0, 0, 0), false, site.Connection.Name,
+            [SnapshotStage.SyncTag(site.Connection.Id)], default);
+        Assert.Single(await site.History.GetSnapshotsAsync(site.Connection, true, default));
     }
 
     [Fact]
