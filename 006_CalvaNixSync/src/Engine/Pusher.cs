@@ -209,10 +209,19 @@ public sealed class Pusher
         if (toSave.Count > 0)
         {
             status?.Report($"Saving {toSave.Count:N0} server version{(toSave.Count == 1 ? "" : "s")} to History…");
-            undoId = await _undo.CaptureAsync(context.Connection, context.Site, context.StagingMap,
-                                              context.Map, fileSystem, toSave, status,
-                                              cancellationToken)
-                                .ConfigureAwait(false);
+            try
+            {
+                undoId = await _undo.CaptureAsync(context.Connection, context.Site, context.StagingMap,
+                                                  context.Map, fileSystem, toSave, status,
+                                                  cancellationToken)
+                                    .ConfigureAwait(false);
+            }
+            catch (TransientTransportException)
+            {
+                // Nothing is sent yet: every classified upload and deletion is owed a retry.
+                Remaining = Owed(toUpload.Select(t => t.Upload), toDelete, now);
+                throw;
+            }
         }
 
         // Shared across uploads so each remote folder is created or checked once per run.

@@ -168,6 +168,27 @@ public sealed class SyncJobTests(SshHost ssh, FtpHost ftp) : IClassFixture<SshHo
         Assert.Equal(["a.txt=server edit"], site.RemoteFiles());
     }
 
+    [Fact]
+    public async Task A_push_cut_off_while_its_undo_copies_are_saved_is_sent_after_reconnecting()
+    {
+        using var relay = new TcpProxy(ssh.Port);
+        await using var site = await SyncSite.CreateAsync(ssh.Profile() with { Port = relay.Port });
+        SyncSite.Write(site.Local, "a.txt", "a");
+        SyncSite.Write(site.Local, "gone.txt", "gone");
+        var engine = site.Engine();
+        await engine.FlushAsync(default);
+        SyncSite.Write(site.Local, "a.txt", "local edit");
+        SyncSite.Write(site.RemoteFolder, "gone.txt", "server edit");
+        File.Delete(Path.Combine(site.Local, "gone.txt"));
+        // The deletion is checked last, so the drop comes just before the server's a.txt is saved to History.
+        engine.Activity += (_, a) => { if (a.Action == SyncAction.Conflict) relay.DropAll(); };
+
+        engine.RequestRescan();
+        await Assert.ThrowsAsync<TransientTransportException>(() => engine.FlushAsync(default));
+        await engine.FlushAsync(default);
+        Assert.Equal(["a.txt=local edit", "gone.txt=server edit"], site.RemoteFiles());
+    }
+
     private static async Task UntilAsync(Func<bool> condition)
     {
         for (var waited = 0; !condition(); waited += 100)
