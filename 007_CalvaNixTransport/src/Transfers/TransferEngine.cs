@@ -286,13 +286,20 @@ public sealed class TransferEngine : IAsyncDisposable
         }
     }
 
-    private void FailAllQueued(Guid profileId, string error)
+    /// <summary>True when the claimed item went back to the queue for another live worker of the host.</summary>
+    private bool FailAllQueued(Guid profileId, TransferItem claimed, string error)
     {
         List<TransferItem> failed;
         lock (_gate)
         {
+            if (_workers.GetValueOrDefault(profileId) > 1)
+            {
+                claimed.SetState(TransferState.Queued);
+                return true;
+            }
+
             failed = _items
-                .Where(i => i.Profile.Id == profileId && i.State is TransferState.Queued or TransferState.Running)
+                .Where(i => i.Profile.Id == profileId && (i.State == TransferState.Queued || i == claimed))
                 .ToList();
             foreach (var item in failed)
             {
@@ -304,12 +311,15 @@ public sealed class TransferEngine : IAsyncDisposable
         {
             Finish(item);
         }
+
+        return false;
     }
 
     private async Task RunWorkerAsync(ConnectionProfile profile)
     {
         IFileSystem? remote = null;
         HashSet<string> knownDirectories = new(StringComparer.Ordinal);
+        var handedBack = false;
         try
         {
             // A worker keeps claiming items for its host until none are queued, so an item
@@ -330,10 +340,11 @@ public sealed class TransferEngine : IAsyncDisposable
                     catch (TransportException ex)
                     {
                         _logger.LogError("Transfer worker could not connect to {Name}: {Message}", profile.Name, ex.Message);
-                        // A failed connect fails every queued or running item of this host,
-                        // including the one just claimed, instead of leaving them queued with no
-                        // worker to pick them up.
-                        FailAllQueued(profile.Id, ex.Message);
+                        // A failed connect leaves the items other workers of this host are
+                        // running to them, and gives the one just claimed back to the queue while
+                        // another worker is alive; the last worker fails it and every queued item
+                        // of this host, instead of leaving them queued with no worker to pick them up.
+                        handedBack = FailAllQueued(profile.Id, item, ex.Message);
                         break;
                     }
                 }
@@ -361,17 +372,20 @@ public sealed class TransferEngine : IAsyncDisposable
                 await remote.DisposeAsync().ConfigureAwait(false);
             }
 
+            int left;
             lock (_gate)
             {
                 // The count is clamped at zero so a worker exiting after its entry was never
                 // raised cannot drive it negative; EnsureWorkers reads this count to decide how
                 // many more workers to start.
-                _workers[profile.Id] = Math.Max(0, _workers.GetValueOrDefault(profile.Id) - 1);
+                left = _workers[profile.Id] = Math.Max(0, _workers.GetValueOrDefault(profile.Id) - 1);
             }
 
             // An item queued (a retry, a new batch) after this worker's last claim but while it
-            // still counted as running found no worker to start; one is started for it now.
-            EnsureWorkers(profile);
+            // still counted as running found no worker to start; one is started for it now. A
+            // worker that could not connect starts none while the worker it handed its item to
+            // lives, or each new one would try, and fail, to connect in turn.
+            if (!handedBack || left == 0) EnsureWorkers(profile);
         }
     }
 

@@ -85,6 +85,50 @@ public sealed class TransferEngineTests(SshHost host) : IClassFixture<SshHost>
         }
     }
 
+    /// <summary>
+    /// A worker that cannot connect leaves the file another worker is sending to it and hands back
+    /// the item it claimed, which that worker then sends.
+    /// </summary>
+    [Fact]
+    public async Task A_worker_that_cannot_connect_leaves_its_items_to_the_worker_still_connected()
+    {
+        using var connections = new Connections();
+        var profile = connections.WithPassword(host.Profile(AuthMethod.Password), host.Password);
+        await using var engine = new TransferEngine(connections.Factory, 2, NullLogger<TransferEngine>.Instance);
+        await using var fs = await connections.Factory.OpenFileSystemAsync(profile);
+        var remote = $"{await fs.GetInitialDirectoryAsync()}/refused-{Guid.NewGuid():N}";
+        var local = Directory.CreateTempSubdirectory("calvanix-transfer-").FullName;
+        var relay = new TcpProxy(host.Port);
+        try
+        {
+            foreach (var name in new[] { "a.txt", "b.txt" }) File.WriteAllText(Path.Combine(local, name), name);
+            File.WriteAllBytes(Path.Combine(local, "big.bin"), new byte[64 << 20]);
+            var stat = (string name) => new LocalFileSystem().StatAsync(Path.Combine(local, name));
+            await fs.CreateDirectoryAsync(remote);
+            await fs.SetPermissionsAsync(remote, 365); // 0555: both fail, to be retried
+            var small = new TransferRequest(profile with { Port = relay.Port }, TransferDirection.Upload, [(await stat("a.txt"))!, (await stat("b.txt"))!], remote);
+            var failed = (await RunAsync(engine, small, OverwriteDecision.Overwrite, []))!.Items;
+            await fs.SetPermissionsAsync(remote, 493); // 0755
+            relay.Dispose(); // the relay's port now refuses, as a host refusing one more connection does
+
+            var finished = new System.Collections.Concurrent.ConcurrentQueue<TransferState>();
+            var three = new TaskCompletionSource();
+            engine.ItemFinished += (_, item) => { finished.Enqueue(item.State); if (finished.Count == 3) three.TrySetResult(); };
+            var big = (await engine.EnqueueAsync(new TransferRequest(profile, TransferDirection.Upload, [(await stat("big.bin"))!], remote),
+                _ => Task.FromResult(OverwriteDecision.Overwrite)))!.Items.Single();
+            while (big.Transferred == 0 && !big.IsFinished) await Task.Delay(10);
+            foreach (var item in failed) engine.Retry(item);
+            await three.Task.WaitAsync(TimeSpan.FromSeconds(60));
+            Assert.Equal([TransferState.Done, TransferState.Done, TransferState.Done], finished);
+        }
+        finally
+        {
+            relay.Dispose();
+            await CalvaNix.Transport.FileSystemOperations.DeleteRecursiveAsync(fs, (await fs.StatAsync(remote))!, null, default);
+            Directory.Delete(local, recursive: true);
+        }
+    }
+
     /// <summary>Enqueues a request, answering a clash prompt with <paramref name="answer"/>, and waits for its BatchFinished.</summary>
     private static async Task<TransferBatch?> RunAsync(TransferEngine engine, TransferRequest request, OverwriteDecision answer, List<OverwritePrompt> asked)
     {
