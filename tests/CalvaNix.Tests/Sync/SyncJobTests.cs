@@ -1,5 +1,6 @@
 using System.Text;
 using CalvaNix.Core.Model;
+using CalvaNix.Storage.Restic;
 using CalvaNix.Storage.Stages;
 using CalvaNix.Sync.Engine;
 using CalvaNix.Tests.Hosts;
@@ -112,6 +113,24 @@ public sealed class SyncJobTests(SshHost ssh, FtpHost ftp) : IClassFixture<SshHo
     }
 
     [Fact]
+    public async Task A_sites_undo_snapshots_are_thinned_together()
+    {
+        await using var site = await SyncSite.CreateAsync(ssh.Profile());
+        var engine = site.Engine();
+        foreach (var text in new[] { "v1", "v2 here", "v3 at last" })
+        {
+            SyncSite.Write(site.Local, "index.html", text);
+            engine.RequestRescan();
+            await engine.FlushAsync(default);
+        }
+
+        // restic's forget groups by host and paths, as the retention stage's sync forget does; here it keeps one.
+        await site.Storage.Setup.OpenLocal().ForgetAsync(new RetentionPolicy(1, 0, 0, 0, 0), false, site.Connection.Name,
+            [SnapshotStage.SyncTag(site.Connection.Id)], default);
+        Assert.Single(await site.History.GetSnapshotsAsync(site.Connection, true, default));
+    }
+
+    [Fact]
     public async Task A_push_cut_off_midway_finishes_after_reconnecting()
     {
         using var relay = new TcpProxy(ssh.Port);
@@ -147,6 +166,27 @@ public sealed class SyncJobTests(SshHost ssh, FtpHost ftp) : IClassFixture<SshHo
         await Assert.ThrowsAsync<TransientTransportException>(() => engine.FlushAsync(default));
         await engine.FlushAsync(default);
         Assert.Equal(["a.txt=server edit"], site.RemoteFiles());
+    }
+
+    [Fact]
+    public async Task A_push_cut_off_while_its_undo_copies_are_saved_is_sent_after_reconnecting()
+    {
+        using var relay = new TcpProxy(ssh.Port);
+        await using var site = await SyncSite.CreateAsync(ssh.Profile() with { Port = relay.Port });
+        SyncSite.Write(site.Local, "a.txt", "a");
+        SyncSite.Write(site.Local, "gone.txt", "gone");
+        var engine = site.Engine();
+        await engine.FlushAsync(default);
+        SyncSite.Write(site.Local, "a.txt", "local edit");
+        SyncSite.Write(site.RemoteFolder, "gone.txt", "server edit");
+        File.Delete(Path.Combine(site.Local, "gone.txt"));
+        // The deletion is checked last, so the drop comes just before the server's a.txt is saved to History.
+        engine.Activity += (_, a) => { if (a.Action == SyncAction.Conflict) relay.DropAll(); };
+
+        engine.RequestRescan();
+        await Assert.ThrowsAsync<TransientTransportException>(() => engine.FlushAsync(default));
+        await engine.FlushAsync(default);
+        Assert.Equal(["a.txt=local edit", "gone.txt=server edit"], site.RemoteFiles());
     }
 
     private static async Task UntilAsync(Func<bool> condition)
