@@ -149,27 +149,33 @@ public sealed class SyncJobTests(SshHost ssh, FtpHost ftp) : IClassFixture<SshHo
     [Fact]
     public async Task A_deletion_cut_off_while_being_checked_is_sent_after_reconnecting()
     {
-        using var relay = new TcpProxy(ssh.Port);
-        await using var site = await SyncSite.CreateAsync(ssh.Profile() with { Port = relay.Port });
-        SyncSite.Write(site.Local, "a.txt", "a");
-        SyncSite.Write(site.Local, "gone.txt", "gone");
-        var engine = site.Engine();
-        await engine.FlushAsync(default);
-        SyncSite.Write(site.RemoteFolder, "a.txt", "server edit");
-        SyncSite.Write(site.Local, "a.txt", "local edit");
-        File.Delete(Path.Combine(site.Local, "gone.txt"));
         // The uploads are all checked before any deletion, so the drop comes while gone.txt is checked.
-        var dropped = false;
-        engine.Activity += (_, a) => { if (a.Action == SyncAction.Conflict && !dropped) { dropped = true; relay.DropAll(); } };
-
-        engine.RequestRescan();
-        await Assert.ThrowsAsync<TransientTransportException>(() => engine.FlushAsync(default));
-        await engine.FlushAsync(default);
-        Assert.Equal(["a.txt=server edit"], site.RemoteFiles());
+        var files = await CutAtTheFirstConflictAsync(site =>
+        {
+            SyncSite.Write(site.RemoteFolder, "a.txt", "server edit");
+            SyncSite.Write(site.Local, "a.txt", "local edit");
+        });
+        Assert.Equal(["a.txt=server edit"], files);
     }
 
     [Fact]
     public async Task A_push_cut_off_while_its_undo_copies_are_saved_is_sent_after_reconnecting()
+    {
+        // The deletion is checked last, so the drop comes just before the server's a.txt is saved to History.
+        var files = await CutAtTheFirstConflictAsync(site =>
+        {
+            SyncSite.Write(site.Local, "a.txt", "local edit");
+            SyncSite.Write(site.RemoteFolder, "gone.txt", "server edit");
+        });
+        Assert.Equal(["a.txt=local edit", "gone.txt=server edit"], files);
+    }
+
+    /// <summary>
+    /// Pushes a.txt and gone.txt, lets <paramref name="edit"/> change them, deletes gone.txt locally,
+    /// cuts the connection at the next pass's first conflict and, once that pass has failed, runs
+    /// it again; returns the server's files.
+    /// </summary>
+    private async Task<IReadOnlyList<string>> CutAtTheFirstConflictAsync(Action<SyncSite> edit)
     {
         using var relay = new TcpProxy(ssh.Port);
         await using var site = await SyncSite.CreateAsync(ssh.Profile() with { Port = relay.Port });
@@ -177,16 +183,15 @@ public sealed class SyncJobTests(SshHost ssh, FtpHost ftp) : IClassFixture<SshHo
         SyncSite.Write(site.Local, "gone.txt", "gone");
         var engine = site.Engine();
         await engine.FlushAsync(default);
-        SyncSite.Write(site.Local, "a.txt", "local edit");
-        SyncSite.Write(site.RemoteFolder, "gone.txt", "server edit");
+        edit(site);
         File.Delete(Path.Combine(site.Local, "gone.txt"));
-        // The deletion is checked last, so the drop comes just before the server's a.txt is saved to History.
-        engine.Activity += (_, a) => { if (a.Action == SyncAction.Conflict) relay.DropAll(); };
+        var dropped = false;
+        engine.Activity += (_, a) => { if (a.Action == SyncAction.Conflict && !dropped) { dropped = true; relay.DropAll(); } };
 
         engine.RequestRescan();
         await Assert.ThrowsAsync<TransientTransportException>(() => engine.FlushAsync(default));
         await engine.FlushAsync(default);
-        Assert.Equal(["a.txt=local edit", "gone.txt=server edit"], site.RemoteFiles());
+        return site.RemoteFiles().ToList();
     }
 
     private static async Task UntilAsync(Func<bool> condition)
