@@ -142,6 +142,9 @@ public sealed class TransferEngine : IAsyncDisposable
         foreach (var item in items)
         {
             ItemAdded?.Invoke(this, item);
+            // A skipped item is finished already; no worker will call Finish for it.
+            if (item.State == TransferState.Skipped)
+                ItemFinished?.Invoke(this, item);
         }
 
         _logger.LogInformation(
@@ -307,9 +310,10 @@ public sealed class TransferEngine : IAsyncDisposable
             }
         }
 
+        // Every item is failed before any is finished, so only a batch's last one announces it.
         foreach (var item in failed)
         {
-            Finish(item);
+            Finish(item, announceBatch: item == failed.Last(other => other.Batch == item.Batch));
         }
 
         return false;
@@ -535,10 +539,10 @@ public sealed class TransferEngine : IAsyncDisposable
     /// <summary>
     /// Announces the batch when its last item finishes; called once per finished item.
     /// </summary>
-    private void Finish(TransferItem item)
+    private void Finish(TransferItem item, bool announceBatch = true)
     {
         ItemFinished?.Invoke(this, item);
-        if (item.Batch.IsFinished)
+        if (announceBatch && item.Batch.IsFinished)
         {
             _logger.LogInformation(
                 "Batch finished on {Name}: {Done} done, {Skipped} skipped, {Failed} failed, {Cancelled} cancelled",

@@ -36,8 +36,11 @@ public sealed class TransferEngineTests(SshHost host) : IClassFixture<SshHost>
 
             File.WriteAllText(Path.Combine(tree, "a.txt"), "a2");
             Assert.Null(await RunAsync(engine, upload, OverwriteDecision.Cancel, asked));
+            var ended = new System.Collections.Concurrent.ConcurrentBag<TransferItem>();
+            engine.ItemFinished += (_, item) => ended.Add(item);
             var skipped = await RunAsync(engine, upload, OverwriteDecision.Skip, asked);
             Assert.Equal(2, skipped!.Count(TransferState.Skipped));
+            Assert.All(skipped.Items.Where(i => i.State == TransferState.Skipped), i => Assert.Contains(i, ended));
             Assert.Equal("a1", await ReadAsync(fs, remote + "/site/a.txt"));
             await RunAsync(engine, upload, OverwriteDecision.Overwrite, asked);
             Assert.Equal("a2", await ReadAsync(fs, remote + "/site/a.txt"));
@@ -120,6 +123,45 @@ public sealed class TransferEngineTests(SshHost host) : IClassFixture<SshHost>
             foreach (var item in failed) engine.Retry(item);
             await three.Task.WaitAsync(TimeSpan.FromSeconds(60));
             Assert.Equal([TransferState.Done, TransferState.Done, TransferState.Done], finished);
+        }
+        finally
+        {
+            relay.Dispose();
+            await CalvaNix.Transport.FileSystemOperations.DeleteRecursiveAsync(fs, (await fs.StatAsync(remote))!, null, default);
+            Directory.Delete(local, recursive: true);
+        }
+    }
+
+    /// <summary>A batch whose only worker cannot connect fails each of its items and is announced once.</summary>
+    [Fact]
+    public async Task A_batch_whose_worker_cannot_connect_fails_its_items_and_finishes_once()
+    {
+        using var connections = new Connections();
+        var profile = connections.WithPassword(host.Profile(AuthMethod.Password), host.Password);
+        await using var engine = new TransferEngine(connections.Factory, 1, NullLogger<TransferEngine>.Instance);
+        await using var fs = await connections.Factory.OpenFileSystemAsync(profile);
+        var remote = $"{await fs.GetInitialDirectoryAsync()}/unreached-{Guid.NewGuid():N}";
+        var local = Directory.CreateTempSubdirectory("calvanix-transfer-").FullName;
+        var relay = new TcpProxy(host.Port);
+        try
+        {
+            await fs.CreateDirectoryAsync(remote);
+            var sources = new List<RemoteEntry>();
+            foreach (var name in new[] { "a.txt", "b.txt" })
+            {
+                File.WriteAllText(Path.Combine(local, name), name);
+                sources.Add((await new LocalFileSystem().StatAsync(Path.Combine(local, name)))!);
+                await fs.UploadAsync(new MemoryStream(), $"{remote}/{name}", true, null);
+            }
+            var announced = 0;
+            engine.BatchFinished += (_, _) => Interlocked.Increment(ref announced);
+            var finished = NextBatch(engine);
+            // The clash prompt comes after planning and before the worker connects: the relay goes then.
+            var batch = await engine.EnqueueAsync(new TransferRequest(profile with { Port = relay.Port }, TransferDirection.Upload, sources, remote),
+                _ => { relay.Dispose(); return Task.FromResult(OverwriteDecision.Overwrite); });
+            await finished;
+            await engine.DisposeAsync(); // waits for the worker to end
+            Assert.Equal((TransferState.Failed, 1), (batch!.Items.Select(i => i.State).Distinct().Single(), announced));
         }
         finally
         {
