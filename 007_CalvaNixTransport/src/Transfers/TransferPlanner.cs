@@ -103,7 +103,15 @@ public static class TransferPlanner
     public static string JoinTarget(string directory, string relative, bool remote)
     {
         if (!remote)
-            return Path.Combine(directory, relative.Replace('/', Path.DirectorySeparatorChar));
+        {
+            var local = Path.Combine(directory, relative.Replace('/', Path.DirectorySeparatorChar));
+            // A server's name may hold "..", a drive or a backslash: one that would land outside
+            // the chosen folder stops the download before anything is written.
+            var inside = Path.GetRelativePath(directory, local);
+            if (Path.IsPathRooted(inside) || inside == ".." || inside.StartsWith(".." + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                throw new TransportException($"'{relative}' would be written outside {directory}.");
+            return local;
+        }
         return RemotePath.Combine(new[] { directory, relative.Replace('\\', '/') });
     }
 
