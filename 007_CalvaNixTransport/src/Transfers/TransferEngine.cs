@@ -311,9 +311,10 @@ public sealed class TransferEngine : IAsyncDisposable
         }
 
         // Every item is failed before any is finished, so only a batch's last one announces it.
+        var lastOfBatch = failed.GroupBy(item => item.Batch).Select(batch => batch.Last()).ToHashSet();
         foreach (var item in failed)
         {
-            Finish(item, announceBatch: item == failed.Last(other => other.Batch == item.Batch));
+            Finish(item, announceBatch: lastOfBatch.Contains(item));
         }
 
         return false;
